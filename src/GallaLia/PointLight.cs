@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace GallaLia  {
+public class PointLight: BaseLight {
+	
+}
+
+} // End namespace

@@ -2,7 +2,6 @@
  * Contract for objects that take a hit split into normal and environmental amounts, along with the
  * hit's source position and damage kind.
  */
-using Protolib;
 using GallaLia;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 /*
  * Lists the terrain kinds: metal and elevator.
  */
-using Protolib;
 using UnityEngine;
 
 public enum TerrainType { Metal, Elevator };

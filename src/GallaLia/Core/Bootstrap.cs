@@ -15,10 +15,10 @@ namespace GallaLia.Core
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void LoadCoreScene()
         {
-            if (!SceneManager.GetSceneByName(CORE_MODULE).IsValid())
+            if (!UnityEngine.SceneManagement.SceneManager.GetSceneByName(CORE_MODULE).IsValid())
             {
                 Debug.LogFormat("Bootstrap: Loading core scene");
-                SceneManager.LoadScene(CORE_MODULE, LoadSceneMode.Additive);
+                UnityEngine.SceneManagement.SceneManager.LoadScene(CORE_MODULE, LoadSceneMode.Additive);
             }
         }
         

@@ -9,6 +9,8 @@ using UnityEngine.SceneManagement;
 
 namespace GallaLia.Assets.Modules.Scripts
 {
+    using SceneManager = UnityEngine.SceneManagement.SceneManager;
+
     internal class CoreScene : MonoBehaviour
     {
         const string CORE_SCENE = "Core";

@@ -26,7 +26,7 @@ namespace GallaLia
     public class LocalizationManager : MonoBehaviour
     {
         public static readonly UnityEngine.SystemLanguage DEFAULT_LANGUAGE = UnityEngine.SystemLanguage.English;
-        public static readonly string DEFAULT_ASSET_BUNDLE_NAME = "Text/" + UnityEngine.SystemLanguage.English.ToString().ToLower();
+        public static readonly string DEFAULT_ASSET_BUNDLE_NAME = "text/" + UnityEngine.SystemLanguage.English.ToString().ToLower();
         public static readonly string ASSET_BUNDLE_ROOT = Path.Combine(Application.streamingAssetsPath, "AssetBundles");
 
         private readonly List<string> PLATFORM_NAMES = new List<string>{ "xbox", "ps4", "steam", "switch", "keyboard" };

@@ -227,7 +227,7 @@ namespace GallaLia
 			}
 			else
 			{
-				_loadedGame = null;
+				_loadedLevel = null;
 			}
 		}
 

@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine's UnityEngine.Assertions: a failed assertion is logged as an error.
+namespace UnityEngine.Assertions
+{
+    public static class Assert
+    {
+        public static void IsTrue(bool condition, string message = null) { if (!condition) Debug.LogError("Assertion failed. " + message); }
+    }
+}

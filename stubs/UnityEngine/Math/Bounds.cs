@@ -5,6 +5,8 @@ namespace UnityEngine
 {
     // An axis-aligned box, kept as its center and half-size (extents).
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Bounds : IEquatable<Bounds>
     {
         public Vector3 center;

@@ -5,6 +5,8 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Color : IEquatable<Color>
     {
         public float r;
@@ -63,6 +65,8 @@ namespace UnityEngine
     }
 
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Color32 : IEquatable<Color32>
     {
         public byte r;

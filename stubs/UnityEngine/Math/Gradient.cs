@@ -26,11 +26,13 @@ namespace UnityEngine
     // Colour and alpha are keyed separately; Evaluate blends each between its neighbouring keys
     // (or steps to the next key in Fixed mode) and holds the end keys' values outside them.
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public class Gradient
     {
-        private GradientColorKey[] m_ColorKeys =
+        [SerializeField] private GradientColorKey[] m_ColorKeys =
             { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        private GradientAlphaKey[] m_AlphaKeys =
+        [SerializeField] private GradientAlphaKey[] m_AlphaKeys =
             { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
         public GradientMode mode = GradientMode.Blend;

@@ -4,9 +4,11 @@ using System;
 namespace UnityEngine
 {
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct LayerMask
     {
-        private int m_Mask;
+        [SerializeField] private int m_Mask;
 
         // The layer table of the project settings: Unity's built-in layers, plus any the host adds
         // with SetLayerName (for example "Hero" or "Monster") before the game looks them up.

@@ -6,6 +6,8 @@ namespace UnityEngine
 {
     // Column-vector convention as in Unity: a point p maps to M * p, and TRS = T * R * S.
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Matrix4x4 : IEquatable<Matrix4x4>
     {
         public float m00, m10, m20, m30;

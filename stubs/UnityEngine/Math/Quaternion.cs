@@ -7,6 +7,8 @@ namespace UnityEngine
     // Rotations follow Unity's conventions: left-handed axes, angles in degrees, and Euler angles
     // applied Z first, then X, then Y (so Euler(x, y, z) == AngleAxis(y, up) * AngleAxis(x, right) * AngleAxis(z, forward)).
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Quaternion : IEquatable<Quaternion>
     {
         public float x;

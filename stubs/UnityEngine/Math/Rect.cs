@@ -5,6 +5,8 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Rect : IEquatable<Rect>
     {
         public float x;

@@ -4,6 +4,8 @@ using System;
 namespace UnityEngine
 {
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Vector2Int : IEquatable<Vector2Int>
     {
         public int x;
@@ -33,6 +35,8 @@ namespace UnityEngine
     }
 
     [Serializable]
+    // JSON holds the fields only, as Unity's serializer does, never computed properties such as normalized.
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
     public struct Vector3Int : IEquatable<Vector3Int>
     {
         public int x;

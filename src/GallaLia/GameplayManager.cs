@@ -4,14 +4,12 @@ using System.Collections;
 using System.Collections.Generic;
 using GallaLia;
 using GallaLia.Core;
-using GallaLia.Core.AssetBundleManager;
-using GallaLia.Core.DialogManager;
-using GallaLia.Core.LocalizationManager;
+using static GallaLia.Core.AssetBundleManager;
 using GallaLia.Data;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
-using Rewired.Utils.Libraries.TinyJson;
-using QuataNia.Core.InputWrapper;
+using QuataNia.Core;
+using static QuataNia.Core.InputWrapper;
 
 namespace GallaLia
 {

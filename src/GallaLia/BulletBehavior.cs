@@ -155,7 +155,7 @@ namespace GallaLia
             IsExploded = false;
         }
 
-        public void ShootBullet(Vector2 v, Vector2 playerVel, float damage, float environmentDamage, bool shotByPlayer)
+        public void ShootBullet(Vector2 v, Vector2 playerVel, float damage, float environmentDamage = 0f, bool shotByPlayer = false)
         {
             firePosition = transform.position;
             _remainingLifespan = BulletLife;

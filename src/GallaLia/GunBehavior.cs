@@ -265,7 +265,7 @@ namespace GallaLia
 
             BulletBehavior bullet = CreateBullet();
 
-            bullet.ShootBullet(targetDir, _playerBody.velocity, Damage, EnvironmentDamage);
+            bullet.ShootBullet(targetDir, _playerBody.velocity, Damage, EnvironmentDamage, true);
         }
 
         public void FireChargeBullet(string BulletName, float ChargeBulletDamage, Vector3 targetDir, bool playAudio = true)
@@ -277,7 +277,7 @@ namespace GallaLia
 
             BulletBehavior bullet = CreateChargeBullet(BulletName);
 
-            bullet.ShootBullet(targetDir, _playerBody.velocity, ChargeBulletDamage, EnvironmentDamage);
+            bullet.ShootBullet(targetDir, _playerBody.velocity, ChargeBulletDamage, EnvironmentDamage, true);
         }
 
         public void AddAmmoToClip(int rounds)

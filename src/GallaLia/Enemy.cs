@@ -869,7 +869,7 @@ namespace GallaLia
         /// Sets the velocity in a specified direction either horizontally or vertically based on the ControlYMovement option.
         /// Vertical movement is instant, so this may include gravity to slow down / stop.
         /// </summary>
-        public void MoveInDirection(float xDir, float yDir, float speedMultiplier, float zeroGSpeedMultiplier, float hiGSpeedMultiplier)
+        public void MoveInDirection(float xDir, float yDir, float speedMultiplier, float zeroGSpeedMultiplier = 1f, float hiGSpeedMultiplier = 1f)
         {
             xDir = Mathf.Abs(xDir) > Mathf.Epsilon ? Mathf.Sign(xDir) : 0;
             yDir = Mathf.Abs(yDir) > Mathf.Epsilon ? Mathf.Sign(yDir) : 0;

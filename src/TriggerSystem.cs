@@ -37,7 +37,7 @@ public class TriggerSystem : MonoBehaviour
 		}
 	}
 
-	public void Trigger(GameObject actor, GameObject source, string trigger, object data)
+	public void Trigger(GameObject actor, GameObject source, string trigger, object data = null)
 	{
 		if(String.IsNullOrEmpty(trigger))
 		{

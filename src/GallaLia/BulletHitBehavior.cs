@@ -79,8 +79,8 @@ namespace GallaLia
                                 transform.position,
                                 ExplodeDamage,
                                 0,
-                                friendlyFire: true,
-                                screenShake: true,
+                                canHitPlayer: true,
+                                canHitEnemy: true,
                                 damageType: DamageType.Explosion);
                         }
                     }

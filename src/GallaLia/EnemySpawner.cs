@@ -185,7 +185,7 @@ namespace GallaLia
         {
             // With no enemy type no load is ever started, so the load callback runs directly with
             // null. That skips the asset load but still performs the setup.
-            if (_enemyType == EnemyType.UNDEFINED)
+            if (_enemyType == EnemyType.Undefined)
             {
                 Debug.LogErrorFormat("{0}: enemy type is undefined.", gameObject.name);
                 OnEnemyPrefabLoaded(null);

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using MoreMountains.CorgiEngine;
 using Rewired;
 using FMODUnity;
 
@@ -208,7 +207,7 @@ namespace GallaLia
 				return;
 			}
 
-			if (GameplayManager.instance.currentGravityLevel == GravityLevel.ZERO)
+			if (GameplayManager.instance.currentGravityLevel == GravityLevel.High)
 			{
 				if (!_isHighGravity)
 				{

@@ -1,5 +1,4 @@
 using System.Collections;
-using GallaLia.Dialogue;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEditor;
 using RotaryHeart.Lib.SerializableDictionary;
 
 namespace GallaLia

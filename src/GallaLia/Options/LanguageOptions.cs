@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using QuataNia.Options;
 using GallaLia.Data;
 using TMPro;
 using QuataNia.Core.UI.LayoutExtensions;

@@ -2225,6 +2225,7 @@ namespace GallaLia
 
         public void Win()
         {
+            gameState.GameComplete = true;
             gameState.Stats.SetStat(GameStatId.FinishedGame);
             UpdateSavedState();
             IsLevelLoading = true;

@@ -1824,6 +1824,7 @@ namespace GallaLia {
         }
 
         void OnDeath(Enemy deadEnemy) {
+            GameState.instance.Stats.SetStat(GameStatId.BeatQueen);
             if(_currentBehavior != BehaviorState.None) {
                 _behaviors[_currentBehavior].End();
             }

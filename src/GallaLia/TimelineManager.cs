@@ -34,18 +34,19 @@ namespace GallaLia
 			var assetLoader = new GallaLia.Core.AssetBundleManager.PrefabAssetLoader
 			(
 				bundleName,
-				Core.AssetBundleManager.ASSET_BUNDLE_ROOT + timelinePath
+				Core.AssetBundleManager.PREFAB_ASSET_ROOT + timelinePath
 			);
 
 			yield return assetLoader;
 
 			if (assetLoader.asset != null)
 			{
-				PlayTimeline timeline = assetLoader.asset.GetComponent<PlayTimeline>();
+				GameObject cutscene = Instantiate(assetLoader.asset);
+				PlayTimeline timeline = cutscene.GetComponent<PlayTimeline>();
 
 				if (timeline == null)
 				{
-					timeline = assetLoader.asset.transform.GetComponentInChildren<PlayTimeline>();
+					timeline = cutscene.transform.GetComponentInChildren<PlayTimeline>();
 				}
 
 				if (timeline != null)

@@ -9,6 +9,9 @@ namespace UnityEngine.EventSystems
     public partial class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
+        protected virtual void OnEnable() { }
+        protected virtual void OnDisable() { }
+        protected virtual void OnRectTransformDimensionsChange() { }
     }
 }
 

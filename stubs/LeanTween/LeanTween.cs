@@ -164,6 +164,8 @@ public class LeanTween
         => Add(gameObject, time, () => new Vector4(FirstColor(gameObject).w, 0f),
             v => { foreach (var g in Graphics(gameObject)) { var c = g.color; c.a = v.x; g.color = c; } }, new Vector4(to, 0f));
     public static LTDescr alpha(RectTransform rectTrans, float to, float time) => alpha(rectTrans.gameObject, to, time);
+    public static LTDescr alphaCanvas(CanvasGroup canvasGroup, float to, float time)
+        => Add(canvasGroup.gameObject, time, () => new Vector4(canvasGroup.alpha, 0f), v => canvasGroup.alpha = v.x, new Vector4(to, 0f));
 
     public static void cancel(GameObject gameObject) => Cancel(d => d.target == gameObject);
     public static void cancel(GameObject gameObject, int uniqueId) => Cancel(d => d.target == gameObject && d.uniqueId == uniqueId);

@@ -246,6 +246,7 @@ namespace UnityEngine
             Time.Reset();
             SceneManagement.SceneManager.Reset();
             Application.Reset();
+            Physics2D.Reset();
         }
     }
 

@@ -160,6 +160,9 @@ public class UIManager : MonoBehaviour
     [SerializeField]
     GallaLia.BossHealthMeter _bossHealth = null;
 
+    [SerializeField]
+    GallaLia.UI.ControllerDisconnectedNotice _controllerDisconnectedNotice = null;
+
     static UIManager _instance = null;
     /// <summary>
     /// Instantiates the "UI" prefab from Resources on first access, marks it to survive scene loads
@@ -271,6 +274,7 @@ public class UIManager : MonoBehaviour
         {
             InputWrapper.InstanceNoConstruct?.PopHandlerSet(_menuControlHandler);
         }
+        if (InputWrapper.InstanceNoConstruct != null) InputWrapper.InstanceNoConstruct.ControllerDisconnected -= OnControllerDisconnected;
     }
 
 
@@ -298,7 +302,11 @@ public class UIManager : MonoBehaviour
         // created UI starts with the HUD at alpha 0.
         var alpha = _isHUDEnabled ? 1 : 0;
         _hud.GetComponent<CanvasGroup>().alpha = alpha;
+        InputWrapper.Instance.ControllerDisconnected += OnControllerDisconnected;
     }
+
+    // The controller in use went away: the notice asks for it back and pauses until dismissed.
+    void OnControllerDisconnected(string controllerName) => _controllerDisconnectedNotice?.Show(controllerName);
 
     public void ShowHUD()
     {

@@ -10,8 +10,8 @@ using GallaLia.Core.LocalizationManager;
 using GallaLia.Data;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
-using Rewired.Utils.Libraries.TinyJson;
-using QuataNia.Core.InputWrapper;
+using QuataNia.Core;
+using static QuataNia.Core.InputWrapper;
 
 namespace GallaLia
 {

@@ -93,6 +93,7 @@ public class LTSeq
     public LTSeq append(float delay) { _total += delay; return this; }
     public LTSeq append(LTDescr tween) { tween.setDelay(_total); _total += tween.time; return this; }
     public LTSeq append(Action callback) { LeanTween.Add(null, 0f, null, null, default).setDelay(_total).setOnComplete(callback); return this; }
+    public LTSeq append(Action<object> callback, object obj) => append(() => callback(obj));
 }
 
 public class LeanTween

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 using Xunit;
@@ -48,6 +49,59 @@ namespace GallaLia.Tests
             go.transform.SetParent(parent);
             var layer = go.AddComponent<DeltaTileLayer>();
             return layer.Set("_tileMap", go.GetComponent<Tilemap>()).Set("_parallaxSlide", parallax).Set("_useParallax", useParallax);
+        }
+    }
+
+    public class SwitchTests : IDisposable
+    {
+        readonly List<(string trigger, object data)> _fired = new List<(string, object)>();
+
+        public SwitchTests() => EngineHost.Reset();
+        public void Dispose() => EngineHost.Reset();
+
+        [Fact]
+        public void FlippedByItsInteractableItFiresItsTriggersAndItsStateComesBackInANewObject()
+        {
+            SwitchBehavior lever = Switch(false);
+            var robot = new GameObject("Robot", typeof(BoxCollider2D));
+            var interactable = lever.GetComponent<Interactable>();
+            EngineHost.Step(1f / 60f);
+
+            EngineHost.TouchTrigger(robot.GetComponent<BoxCollider2D>(), lever.GetComponent<BoxCollider2D>());
+            interactable.BecomeActive(robot);
+            interactable.Interact(robot, Interactable.InteractionDirection.Center);
+            interactable.Interact(robot, Interactable.InteractionDirection.Center);
+            interactable.Interact(robot, Interactable.InteractionDirection.Center);
+
+            Assert.Equal(new (string, object)[] { ("Door Open", "a"), ("Door Close", "b"), ("Door Open", "a") }, _fired);
+            string saved = lever.Save();
+
+            SwitchBehavior copy = Switch(false);
+            copy.Restore(copy.SaveVersion, saved);
+            EngineHost.Step(1f / 60f);
+
+            Assert.True(copy.GetComponent<Animator>().GetBool("On"));
+            Assert.Equal(saved, copy.Save());
+        }
+
+        SwitchBehavior Switch(bool isOn)
+        {
+            SwitchBehavior lever = null;
+            EngineHost.Build(() =>
+            {
+                if (TriggerSystem.instance == null)
+                {
+                    var triggers = new GameObject("Triggers").AddComponent<TriggerSystem>();
+                    triggers.RegisterTriggerHandler("Door Open", (actor, source, trigger, data) => _fired.Add((trigger, data)));
+                    triggers.RegisterTriggerHandler("Door Close", (actor, source, trigger, data) => _fired.Add((trigger, data)));
+                }
+                var go = new GameObject("Switch", typeof(BoxCollider2D));
+                go.GetComponent<BoxCollider2D>().isTrigger = true;
+                lever = go.AddComponent<SwitchBehavior>()
+                    .Set("_triggerOnName", "Door Open").Set("_triggerOnParameter", "a")
+                    .Set("_triggerOffName", "Door Close").Set("_triggerOffParameter", "b").Set("_isOn", isOn);
+            });
+            return lever;
         }
     }
 }

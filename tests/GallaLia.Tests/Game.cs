@@ -66,19 +66,3 @@ namespace GallaLia.Tests
     }
 }
 
-namespace GallaLia.Tests
-{
-    public static class Inspector
-    {
-        /// <summary>Sets a serialized field as the inspector would.</summary>
-        public static T Set<T>(this T target, string field, object value)
-        {
-            for (var type = target.GetType(); type != null; type = type.BaseType)
-            {
-                var f = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null) { f.SetValue(target, value); return target; }
-            }
-            throw new ArgumentException(target.GetType().Name + " has no field " + field);
-        }
-    }
-}

@@ -24,7 +24,7 @@ namespace GallaLia.Tests
 
             Assert.True(AppManager.IsReady);
             Assert.Equal("Splashes", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-            Assert.NotNull(global::GameManager.instance);
+            Assert.Same(global::GameManager.instance, GallaLia.SceneManager.instance.gameManager);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Tilemaps;
+using GallaLia.Host;
 using Xunit;
 
 namespace GallaLia.Tests

@@ -18,12 +18,17 @@ namespace GallaLia.Tests
         public void Dispose() => Game.Stop(_data);
 
         [Fact]
-        public void StartOnEmptyFolderReachesSplashes()
+        public void StartCommandOnAnEmptyFolderPrintsTheStagesAndReachesSplashes()
         {
-            Game.Start(_data);
+            Game.Fresh();
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try { Assert.Equal(0, GallaLia.Host.Program.Main(new[] { _data, "2" })); }
+            finally { Console.SetOut(console); }
 
-            Assert.True(AppManager.IsReady);
-            Assert.Equal("Splashes", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.Contains("Initializing filesystem\nInitializing settings\nInitializing achievements", log.ToString().Replace("\r", ""));
+            Assert.EndsWith("ready: True; active scene: Splashes", log.ToString().TrimEnd());
             Assert.Same(global::GameManager.instance, GallaLia.SceneManager.instance.gameManager);
         }
 

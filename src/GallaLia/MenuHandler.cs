@@ -97,7 +97,7 @@ namespace GallaLia
 							do
 							{
 								newControl += 1;
-							} while(newControl < controls.Length - 1 && !controls[newControl].activeSelf && !controls[newControl].GetComponent<Button>().IsInteractable());
+							} while(newControl < controls.Length - 1 && !(controls[newControl].activeSelf && controls[newControl].GetComponent<Button>().IsInteractable()));
 						}
 						break;
 					case AxisDirection.Negative:
@@ -106,11 +106,11 @@ namespace GallaLia
 							do
 							{
 								newControl -= 1;
-								if(newControl <= 0 || controls[newControl].activeSelf)
+								if(newControl <= 0)
 								{
 									break;
 								}
-							} while(!controls[newControl].GetComponent<Button>().IsInteractable());
+							} while(!controls[newControl].activeSelf || !controls[newControl].GetComponent<Button>().IsInteractable());
 						}
 						break;
 				}

@@ -49,7 +49,11 @@ namespace UnityEngine
             return new AssetBundle(Norm(rel), assets ?? new Dictionary<string, Object>(), Directory.Exists(full) ? full : null);
         }
 
-        internal static void Clear() { _scenes.Clear(); _resources.Clear(); _bundles.Clear(); }
+        internal static void Clear()
+        {
+            _scenes.Clear(); _resources.Clear(); _bundles.Clear();
+            foreach (var bundle in AssetBundle.GetAllLoadedAssetBundles()) bundle.Unload(true);
+        }
     }
 
     public class TextAsset : Object

@@ -36,6 +36,7 @@ namespace GallaLia.Tests
             {
                 (typeof(GallaLia.Data.Settings), "_instance"), (typeof(QuataNia.Core.AchievementTracker), "_instance"),
                 (typeof(AppManager), "_isReady"), (typeof(GameState), "_instance"), (typeof(QuataNia.Core.FileUtils), "_backend"),
+                (typeof(GallaLia.LocalizationManager), "_applicationIsQuitting"),
             })
             {
                 var f = type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic);

@@ -86,7 +86,7 @@ namespace GallaLia.Tests
             Tap("J");
             Assert.True(result);
             InputWrapper.Instance.SaveUserControlMapping();
-            System.IO.File.WriteAllText("/tmp/prefs_peek.json", Game.WaitForFile(PlayerControlMappingStore.GetPrefDataFile(), text => text.Contains("\"J\"")));
+            Game.WaitForFile(PlayerControlMappingStore.GetPrefDataFile(), text => text.Contains("\"J\""));
 
             Game.Start(_data);
             var jumps = 0;

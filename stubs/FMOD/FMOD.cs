@@ -14,7 +14,7 @@ namespace FMOD
     public enum RESULT { OK, ERR_EVENT_NOTFOUND, ERR_INVALID_HANDLE }
 
     public struct VECTOR { public float x, y, z; }
-    public struct ATTRIBUTES_3D { public VECTOR position, velocity, forward, up; }
+    public struct ATTRIBUTES_3D { public VECTOR position, forward, up; }
 
     /// <summary>The core system: keeps its 3D settings.</summary>
     public struct System
@@ -31,9 +31,9 @@ namespace FMOD
 
 namespace FMOD.Studio
 {
-    public enum PLAYBACK_STATE { PLAYING, SUSTAINING, STOPPED, STARTING, STOPPING }
+    public enum PLAYBACK_STATE { PLAYING, STOPPED, STOPPING }
     public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
-    [global::System.Flags] public enum EVENT_CALLBACK_TYPE : uint { STARTED = 0x40, STOPPED = 0x100 }
+    [global::System.Flags] public enum EVENT_CALLBACK_TYPE : uint { }
     public delegate RESULT EVENT_CALLBACK(EVENT_CALLBACK_TYPE type, global::System.IntPtr instance, global::System.IntPtr parameters);
 
     public struct EventInstance

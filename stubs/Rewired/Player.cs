@@ -17,7 +17,6 @@ namespace Rewired
 
         internal Player(int id) { this.id = id; controllers = new ControllerHelper(); }
 
-        public bool GetButton(int actionId) => GetAxis(actionId) != 0f;
         public float GetAxis(int actionId)
         {
             float sum = 0f;

@@ -3,7 +3,7 @@
  * holds the input configuration (the players and the default controller maps by controller type
  * and map category); its Awake starts ReInput with it and its OnDestroy stops it. ReInput keeps the
  * players, the keyboard, the mouse and the connected joysticks, the controller last used, and
- * raises the connect and disconnect events. The host's part presses keys and moves axes with
+ * raises the connect and disconnect events. The host's part presses and releases elements with
  * SetElementState, and plugs joysticks in and out with ConnectJoystick and DisconnectJoystick.
  */
 using System;
@@ -52,8 +52,6 @@ namespace Rewired
         public sealed class ControllerHelper
         {
             public Keyboard Keyboard => _controllers.OfType<Keyboard>().FirstOrDefault();
-            public Mouse Mouse => _controllers.OfType<Mouse>().FirstOrDefault();
-            public IList<Joystick> Joysticks => _controllers.OfType<Joystick>().ToList();
             public Controller GetLastActiveController() { Sync(); return _lastActive; }
             public ControllerPollingInfo PollControllerForFirstElementDown(ControllerType controllerType, int controllerId)
                 => _controllers.FirstOrDefault(c => c.type == controllerType && c.id == controllerId)?.PollForFirstElementDown() ?? default;
@@ -61,8 +59,6 @@ namespace Rewired
 
         /// <summary>Host's part: presses (1) or releases (0) an element, from the next frame on.</summary>
         public static void SetElementState(Controller controller, string elementName, bool pressed) => controller.Set(elementName, pressed ? 1f : 0f);
-        /// <summary>Host's part: sets an element's value (-1..1 for axes), from the next frame on.</summary>
-        public static void SetElementState(Controller controller, string elementName, float value) => controller.Set(elementName, value);
 
         public static Joystick ConnectJoystick(string name)
         {

@@ -28,7 +28,6 @@ namespace UnityEngine
             float t = ((_unscaled ? Time.unscaledTime : Time.time) - _start) / _duration;
             return Mathf.Lerp(_from, _to, Mathf.Clamp01(t));
         }
-        public void SetAlpha(float alpha) { _from = _to = alpha; _duration = 0f; }
 
         internal void FadeAlpha(float alpha, float duration, bool unscaled)
         {

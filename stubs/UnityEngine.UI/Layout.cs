@@ -10,10 +10,9 @@ namespace UnityEngine
     public sealed partial class CanvasGroup : Behaviour
     {
         [SerializeField] float m_Alpha = 1f;
-        [SerializeField] bool m_Interactable = true, m_BlocksRaycasts = true, m_IgnoreParentGroups;
+        [SerializeField] bool m_Interactable = true, m_IgnoreParentGroups;
         public float alpha { get => m_Alpha; set => m_Alpha = value; }
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-        public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
         public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
     }
 
@@ -73,7 +72,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
+        public enum Axis { Horizontal = 0 }
         public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
         [SerializeField] Vector2 m_Spacing;
         [SerializeField] Axis m_StartAxis;
@@ -94,11 +93,6 @@ namespace UnityEngine.UI
 
         public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(GetNormalized(0), GetNormalized(1));
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
 
         // The content's lower edge in the viewport's space, with content placed directly under the viewport.
         float ContentMin(int axis) => m_Content.localPosition[axis] + m_Content.rect.min[axis];

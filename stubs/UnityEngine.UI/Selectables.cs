@@ -38,18 +38,17 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
 
         void Press() { if (IsActive() && IsInteractable()) m_OnClick.Invoke(); }
         public virtual void OnPointerClick(PointerEventData eventData) => Press();
         public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
         [SerializeField] bool m_IsOn;
@@ -57,12 +56,6 @@ namespace UnityEngine.UI
         public ToggleEvent onValueChanged = new ToggleEvent();
 
         public bool isOn { get => m_IsOn; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-        public ToggleGroup group
-        {
-            get => m_Group;
-            set { m_Group?.toggles.Remove(this); m_Group = value; if (value != null && IsActive()) Register(); }
-        }
 
         void Register()
         {
@@ -84,7 +77,6 @@ namespace UnityEngine.UI
 
         void Flip() { if (IsActive() && IsInteractable()) isOn = !isOn; }
         public virtual void OnPointerClick(PointerEventData eventData) => Flip();
-        public virtual void OnSubmit(BaseEventData eventData) => Flip();
     }
 
     public class ToggleGroup : UIBehaviour
@@ -92,7 +84,6 @@ namespace UnityEngine.UI
         [SerializeField] bool m_AllowSwitchOff;
         [NonSerialized] internal readonly List<Toggle> toggles = new List<Toggle>();
         public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
-        public bool AnyTogglesOn() => toggles.Any(t => t.isOn);
 
         internal void NotifyToggleOn(Toggle on, bool notify)
         {
@@ -107,12 +98,8 @@ namespace UnityEngine.UI
         [SerializeField] bool m_WholeNumbers;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
-        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         void Set(float input, bool notify)
         {

@@ -24,18 +24,9 @@ namespace UnityEngine
             _scenes.RemoveAll(s => s.name == name);
             _scenes.Add((name, build ?? (() => { })));
         }
-        public static void AddResource(string path, Object asset) => _resources[path] = asset;
-        /// <summary>Puts an asset in a bundle; the bundle is named by its path under StreamingAssets/AssetBundles, such as "levels/level1".</summary>
-        public static void AddBundleAsset(string bundle, string assetName, Object asset)
-        {
-            if (!_bundles.TryGetValue(Norm(bundle), out var assets)) _bundles[Norm(bundle)] = assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
-            assets[assetName] = asset;
-        }
 
         internal static bool HasScene(string name) => _scenes.Any(s => s.name == name);
         internal static Action SceneBuilder(string name) => _scenes.FirstOrDefault(s => s.name == name).build;
-        internal static int SceneIndex(string name) => _scenes.FindIndex(s => s.name == name);
-        internal static string SceneName(int index) => index >= 0 && index < _scenes.Count ? _scenes[index].name : null;
         internal static Object Resource(string path) => _resources.TryGetValue(path, out var o) ? o : null;
 
         static string Norm(string bundle) => bundle.Replace('\\', '/').Trim('/');
@@ -58,7 +49,6 @@ namespace UnityEngine
         public TextAsset() : this("") { }
         public TextAsset(string text) { _text = text; }
         public string text => _text;
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(_text);
     }
 
     public static class Resources
@@ -66,8 +56,6 @@ namespace UnityEngine
         public static Object Load(string path) => AssetRegistry.Resource(path);
         public static T Load<T>(string path) where T : Object => Load(path) as T;
         public static ResourceRequest LoadAsync(string path) => new ResourceRequest(Load(path));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest(Load<T>(path));
-        public static void UnloadAsset(Object asset) { }
     }
 
     public class ResourceRequest : AsyncOperation
@@ -99,7 +87,6 @@ namespace UnityEngine
         }
         string _source;
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest(path);
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => _open.Where(b => b).ToArray();
 
         public Object LoadAsset(string assetName) => LoadAsset<Object>(assetName);
         public T LoadAsset<T>(string assetName) where T : Object
@@ -114,9 +101,6 @@ namespace UnityEngine
             return null;
         }
         public AssetBundleRequest LoadAssetAsync(string assetName) => new AssetBundleRequest(() => LoadAsset(assetName));
-        public AssetBundleRequest LoadAssetAsync<T>(string assetName) where T : Object => new AssetBundleRequest(() => LoadAsset<T>(assetName));
-        public string[] GetAllAssetNames() => _assets.Keys.ToArray();
-        public string[] GetAllScenePaths() => new string[0];
         public void Unload(bool unloadAllLoadedObjects) { _open.Remove(this); destroyed = true; }
     }
 
@@ -133,6 +117,5 @@ namespace UnityEngine
         Object _asset;
         internal AssetBundleRequest(Func<Object> load) { completed += op => _asset = load(); }
         public Object asset => _asset;
-        public Object[] allAssets => _asset == null ? new Object[0] : new[] { _asset };
     }
 }

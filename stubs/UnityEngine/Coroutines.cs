@@ -99,9 +99,7 @@ namespace UnityEngine
         readonly Action _work;
         bool _isDone;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public bool isDone => _isDone;
-        public float progress => _isDone ? 1f : 0.9f;
         public event Action<AsyncOperation> completed;
 
         internal AsyncOperation(Action work = null) { _work = work; Engine.AddOperation(this); }

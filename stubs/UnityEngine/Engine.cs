@@ -173,8 +173,6 @@ namespace UnityEngine
             => _invokes.Add(new Invocation { target = target, method = method, at = Time.time + delay, repeat = repeat });
         public static void CancelInvoke(MonoBehaviour target, string method)
             => _invokes.RemoveAll(i => ReferenceEquals(i.target, target) && (method == null || i.method == method));
-        public static bool IsInvoking(MonoBehaviour target, string method)
-            => _invokes.Any(i => ReferenceEquals(i.target, target) && i.method == method);
 
         public static void AddOperation(AsyncOperation op) => _operations.Add(op);
 
@@ -288,14 +286,6 @@ namespace UnityEngine
 
         /// <summary>Builds objects as a scene or prefab file would hold them: Awake and OnEnable wait until the build returns.</summary>
         public static void Build(Action build) => Engine.Build(build);
-
-        /// <summary>Builds a prefab: objects made inside are assets that never wake; Instantiate makes live copies.</summary>
-        public static GameObject Prefab(string name, Action<GameObject> build = null)
-        {
-            Engine.assetDepth++;
-            try { var go = new GameObject(name); build?.Invoke(go); return go; }
-            finally { Engine.assetDepth--; }
-        }
 
         /// <summary>Destroys every object and resets time, scenes and the registry, as a fresh start of the player.</summary>
         public static void Reset()

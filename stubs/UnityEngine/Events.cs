@@ -20,12 +20,7 @@ namespace UnityEngine.Events
         [NonSerialized] readonly List<Delegate> _listeners = new List<Delegate>();
         readonly List<(Object target, string method, object argument)> _persistent = new List<(Object, string, object)>();
 
-        /// <summary>Wires a call as the inspector does: a method of the target object, by name, with an optional fixed argument.</summary>
-        public void AddPersistentListener(Object target, string methodName, object argument = null) => _persistent.Add((target, methodName, argument));
         public int GetPersistentEventCount() => _persistent.Count;
-        public string GetPersistentMethodName(int index) => _persistent[index].method;
-        public Object GetPersistentTarget(int index) => _persistent[index].target;
-        public void RemoveAllListeners() => _listeners.Clear();
         protected void Add(Delegate d) { if (d != null) _listeners.Add(d); }
         protected void Remove(Delegate d) => _listeners.Remove(d);
 
@@ -52,7 +47,6 @@ namespace UnityEngine.Events
     [Serializable] public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) => InvokeAll(arg0);
     }
     [Serializable] public class UnityEvent<T0, T1> : UnityEventBase

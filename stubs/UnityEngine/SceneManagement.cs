@@ -22,10 +22,7 @@ namespace UnityEngine.SceneManagement
         public int handle => _handle;
         public string name => _name;
         public string path => _name == null ? null : "Assets/Scenes/" + _name + ".unity";
-        public int buildIndex => AssetRegistry.SceneIndex(_name);
-        public bool isLoaded => SceneManager.IsLoaded(this);
         public bool IsValid() => _handle != 0 && (SceneManager.IsLoaded(this) || _handle == -1);
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             var self = this;
@@ -61,11 +58,9 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged?.Invoke(old, scene);
             return true;
         }
-        public static Scene GetSceneAt(int index) => _loaded[index];
         public static Scene GetSceneByName(string name) => _loaded.FirstOrDefault(s => s.name == name);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode);
-        public static void LoadScene(int index, LoadSceneMode mode = LoadSceneMode.Single) => Load(AssetRegistry.SceneName(index), mode);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
@@ -83,7 +78,6 @@ namespace UnityEngine.SceneManagement
             if (!scene.IsValid() || _loaded.Count <= 1) return null;
             return new AsyncOperation(() => Unload(scene));
         }
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene.name);
 
         static void Load(string name, LoadSceneMode mode)
         {

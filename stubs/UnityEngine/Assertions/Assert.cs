@@ -1,8 +1,6 @@
-// Stand-in for the Unity engine's UnityEngine.Assertions: a failed assertion is logged as an error.
+// Stand-in for the Unity engine's UnityEngine.Assertions.
 namespace UnityEngine.Assertions
 {
-    public static class Assert
-    {
-        public static void IsTrue(bool condition, string message = null) { if (!condition) Debug.LogError("Assertion failed. " + message); }
-    }
+    // Present because the game's files import this namespace; nothing in them uses its members.
+    public static class Assert { }
 }

@@ -8,12 +8,8 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
     }
 
     public class AudioSource : Behaviour
@@ -25,7 +21,6 @@ namespace UnityEngine
         public float volume { get => _volume; set => _volume = Mathf.Clamp01(value); }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float time { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
@@ -38,12 +33,7 @@ namespace UnityEngine
             if (time >= clip.length) time = 0f;
             _playing = true;
         }
-        public void Pause() => _playing = false;
         public void Stop() { _playing = false; time = 0f; _oneShotLeft = 0f; }
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            if (clip != null) _oneShotLeft = Mathf.Max(_oneShotLeft, clip.length / Mathf.Max(Mathf.Abs(pitch), 0.01f));
-        }
 
         void Update()
         {

@@ -25,8 +25,6 @@ namespace UnityEngine
             return names;
         }
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
@@ -36,8 +34,6 @@ namespace UnityEngine
             if (layer < 0 || layer > 31) throw new ArgumentOutOfRangeException(nameof(layer), "Layer index must be 0..31.");
             s_LayerNames[layer] = string.IsNullOrEmpty(name) ? null : name;
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? (s_LayerNames[layer] ?? "") : "";
 
         // -1 for a name that no layer has.
         public static int NameToLayer(string layerName)

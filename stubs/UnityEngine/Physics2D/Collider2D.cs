@@ -36,7 +36,7 @@ namespace UnityEngine
             return Physics2D.Fill(found, results);
         }
 
-        /// <summary>The colliders the host reported touching this one (EngineHost.Collide/TouchTrigger), filtered.</summary>
+        /// <summary>The colliders the host reported touching this one (EngineHost.TouchTrigger), filtered.</summary>
         public int GetContacts(ContactFilter2D contactFilter, Collider2D[] colliders)
         {
             var found = new List<Collider2D>();

@@ -4,7 +4,7 @@
  * geometry (Shape2D) from the live colliders: active, enabled, on a simulated body, in the layer mask,
  * triggers only while queriesHitTriggers. Casts are sorted by distance; a cast starting inside a
  * collider hits it at distance 0 with the normal against the direction. It also keeps the touching
- * pairs the host reports (EngineHost.Collide / TouchTrigger).
+ * pairs the host reports (EngineHost.TouchTrigger).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +17,7 @@ namespace UnityEngine
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
         public static bool queriesHitTriggers { get; set; } = true;
 
-        internal class Touch { public Collider2D a, b; public bool trigger; public Vector2 point, normal; }
+        internal class Touch { public Collider2D a, b; public bool trigger; }
         internal static readonly List<Touch> touches = new List<Touch>();
 
         internal static void Reset()

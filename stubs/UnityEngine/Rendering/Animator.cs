@@ -13,7 +13,6 @@ namespace UnityEngine
         public int shortNameHash { get; internal set; }
         public int fullPathHash { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == shortNameHash || h == fullPathHash; }
     }
 
     public partial class Animator : Behaviour
@@ -51,16 +50,11 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => _floats[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
 
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => _ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => _ints.TryGetValue(id, out var v) ? v : 0;
 
         public void SetLayerWeight(int layerIndex, float weight) => _weights[layerIndex] = weight;
-        public float GetLayerWeight(int layerIndex) => _weights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
 
         // A name with a dot is a full path; a plain name is taken to be on the base layer.
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
@@ -107,6 +101,5 @@ namespace UnityEngine
     public abstract partial class StateMachineBehaviour : ScriptableObject
     {
         public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 }

@@ -46,10 +46,6 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public float constantMin, constantMax;
-            public MinMaxCurve(float constant) { constantMin = 0f; constantMax = constant; }
-            public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set => constantMax = value; }
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
     }
 }

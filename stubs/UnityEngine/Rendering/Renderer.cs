@@ -10,12 +10,9 @@ namespace UnityEngine
     public sealed partial class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
     }
 
     public abstract partial class Renderer : Component
@@ -71,11 +68,6 @@ namespace UnityEngine
         public Gradient colorGradient { get; set; } = new Gradient();
         public float widthMultiplier { get; set; } = 1f;
 
-        public int positionCount
-        {
-            get => _positions.Count;
-            set { while (_positions.Count > value) _positions.RemoveAt(_positions.Count - 1); while (_positions.Count < value) _positions.Add(Vector3.zero); }
-        }
         public void SetPosition(int index, Vector3 position)
         {
             if (index < 0 || index >= _positions.Count) Debug.LogError("LineRenderer.SetPosition index out of bounds!");

@@ -1,40 +1,31 @@
 /*
- * Stand-in for the Unity engine's Texture, Texture2D and Sprite. A Texture2D keeps its pixels on
- * the CPU side, so what SetPixel(s) writes GetPixel(s) reads back; Apply has no GPU to upload to.
+ * Stand-in for the Unity engine's Texture, Texture2D and Sprite. A Texture2D keeps the pixels
+ * SetPixels writes on the CPU side; Apply has no GPU to upload to.
  */
 using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAFloat = 20 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
     public partial class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     }
 
     public sealed partial class Texture2D : Texture
     {
         readonly Color[] _pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width; this.height = height;
             _pixels = new Color[width * height];
         }
 
-        // Coordinates outside the texture wrap or clamp as wrapMode says.
-        int Index(int x, int y) => Wrap(y, height) * width + Wrap(x, width);
-        int Wrap(int v, int size) => wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(v, 0, size - 1) : ((v % size) + size) % size;
-
-        public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
-        public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
         // Fills the blockWidth x blockHeight block at (x, y) from colors, row by row from the bottom.
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {

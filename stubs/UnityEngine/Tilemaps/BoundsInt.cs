@@ -11,10 +11,6 @@ namespace UnityEngine
 
         public BoundsInt(Vector3Int position, Vector3Int size) { this.position = position; this.size = size; }
 
-        public Vector3Int min => position;
         public Vector3Int max => position + size;
-        public bool Contains(Vector3Int p)
-            => p.x >= min.x && p.y >= min.y && p.z >= min.z && p.x < max.x && p.y < max.y && p.z < max.z;
-        public override string ToString() => "Position: " + position + ", Size: " + size;
     }
 }

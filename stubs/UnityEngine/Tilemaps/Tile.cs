@@ -7,7 +7,7 @@ using System;
 namespace UnityEngine.Tilemaps
 {
     [Flags]
-    public enum TileFlags { None = 0, LockColor = 1, LockTransform = 2, LockAll = LockColor | LockTransform }
+    public enum TileFlags { LockColor = 1 }
 
     public struct TileData
     {
@@ -37,7 +37,7 @@ namespace UnityEngine.Tilemaps
     [Serializable]
     public class Tile : TileBase
     {
-        public enum ColliderType { None, Sprite, Grid }
+        public enum ColliderType { None, Sprite }
 
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;

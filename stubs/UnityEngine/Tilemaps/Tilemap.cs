@@ -1,31 +1,24 @@
 /*
  * Stand-in for the Unity engine's Tilemap: a sparse store of tiles by cell, bounds that grow as
- * tiles are set and shrink on CompressBounds, and each cell's render data asked of its tile
+ * tiles are set, and each cell's render data asked of its tile
  * (TileBase.GetTileData) whenever the cell is refreshed. Nothing is drawn.
  */
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine.Tilemaps
 {
-    public class Tilemap : GridLayout
+    public class Tilemap : Behaviour
     {
         readonly Dictionary<Vector3Int, TileBase> _tiles = new Dictionary<Vector3Int, TileBase>();
         readonly Dictionary<Vector3Int, TileData> _data = new Dictionary<Vector3Int, TileData>();
         ITilemap _itilemap;
         ITilemap Wrapper => _itilemap ??= new ITilemap(this);
 
-        public Color color { get; set; } = Color.white;
-        public Vector3 tileAnchor { get; set; } = new Vector3(0.5f, 0.5f, 0f);
         public Vector3Int origin { get; private set; }
         public Vector3Int size { get; private set; }
         public BoundsInt cellBounds => new BoundsInt(origin, size);
-        public Grid layoutGrid => GetComponentInParent<Grid>();
 
         public TileBase GetTile(Vector3Int position) => _tiles.TryGetValue(position, out var tile) ? tile : null;
-        public T GetTile<T>(Vector3Int position) where T : TileBase => GetTile(position) as T;
-        public bool HasTile(Vector3Int position) => _tiles.ContainsKey(position);
-        public Sprite GetSprite(Vector3Int position) => _data.TryGetValue(position, out var data) ? data.sprite : null;
 
         public void SetTile(Vector3Int position, TileBase tile)
         {
@@ -52,17 +45,6 @@ namespace UnityEngine.Tilemaps
             _data[position] = data;
         }
 
-        public void RefreshAllTiles()
-        {
-            foreach (var position in _tiles.Keys.ToArray()) RefreshTile(position);
-        }
-
-        public void CompressBounds()
-        {
-            origin = size = Vector3Int.zero;
-            foreach (var position in _tiles.Keys) Include(position);
-        }
-
         void Include(Vector3Int p)
         {
             if (size.x <= 0 || size.y <= 0 || size.z <= 0) { origin = p; size = Vector3Int.one; return; }
@@ -79,8 +61,6 @@ namespace UnityEngine.Tilemaps
     {
         readonly Tilemap _tilemap;
         internal ITilemap(Tilemap tilemap) { _tilemap = tilemap; }
-        public TileBase GetTile(Vector3Int position) => _tilemap.GetTile(position);
-        public T GetTile<T>(Vector3Int position) where T : TileBase => _tilemap.GetTile<T>(position);
         public void RefreshTile(Vector3Int position) => _tilemap.RefreshTile(position);
     }
 }

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the Unity engine's Timeline assets: a TimelineAsset lasts its fixed duration and
- * has one output per track, named by the track and keyed by it for the director's bindings.
+ * Stand-in for the Unity engine's Timeline assets: a TimelineAsset has one output per
+ * track, named by the track and keyed by it for the director's bindings.
  */
 using System;
 using System.Collections.Generic;
@@ -18,16 +18,6 @@ namespace UnityEngine.Timeline
     {
         [SerializeField] List<TrackAsset> _tracks = new List<TrackAsset>();
 
-        public double fixedDuration { get; set; }
-        public override double duration => fixedDuration;
         public override IEnumerable<PlayableBinding> outputs => _tracks.Select(t => new PlayableBinding(t.name, t));
-
-        public T CreateTrack<T>(TrackAsset parent, string name) where T : TrackAsset, new()
-        {
-            var track = CreateInstance<T>();
-            track.name = name;
-            _tracks.Add(track);
-            return track;
-        }
     }
 }

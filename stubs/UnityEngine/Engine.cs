@@ -173,8 +173,6 @@ namespace UnityEngine
             => _invokes.Add(new Invocation { target = target, method = method, at = Time.time + delay, repeat = repeat });
         public static void CancelInvoke(MonoBehaviour target, string method)
             => _invokes.RemoveAll(i => ReferenceEquals(i.target, target) && (method == null || i.method == method));
-        public static bool IsInvoking(MonoBehaviour target, string method)
-            => _invokes.Any(i => ReferenceEquals(i.target, target) && i.method == method);
 
         public static void AddOperation(AsyncOperation op) => _operations.Add(op);
 

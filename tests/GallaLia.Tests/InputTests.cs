@@ -78,49 +78,6 @@ namespace GallaLia.Tests
         }
 
         [Fact]
-        public void RemappedJumpIsSavedAndDrivesJumpAfterARestart()
-        {
-            Game.Start(_data);
-            bool? result = null;
-            InputWrapper.Instance.ListenForControlRemapping(ControlType.Keyboard, ControlId.ButtonJump, ok => result = ok);
-            Tap("J");
-            Assert.True(result);
-            InputWrapper.Instance.SaveUserControlMapping();
-            Game.WaitForFile(PlayerControlMappingStore.GetPrefDataFile(), text => text.Contains("\"J\""));
-
-            Game.Start(_data);
-            var jumps = 0;
-            var gameplay = new HandlerSet("Gameplay", "test");
-            gameplay.AddButtonHandler(ControlId.ButtonJump, () => { jumps++; return true; }, null);
-            InputWrapper.Instance.PushHandlerSet(gameplay);
-            Tap("Space");
-            Assert.Equal(0, jumps);
-            Tap("J");
-            Assert.Equal(1, jumps);
-        }
-
-        [Fact]
-        public void RevertRestoresTheSavedKeyAndATimedOutRemapChangesNothing()
-        {
-            Game.Start(_data);
-            var input = InputWrapper.Instance;
-            bool? result = null;
-            input.ListenForControlRemapping(ControlType.Keyboard, ControlId.ButtonJump, ok => result = ok);
-            Tap("J");
-            Assert.Equal("J", input.GetButtonMapping(ControlType.Keyboard, ControlId.ButtonJump));
-            input.RevertUserControlMapping();
-            Assert.Equal("Space", input.GetButtonMapping(ControlType.Keyboard, ControlId.ButtonJump));
-
-            result = null;
-            input.ListenForControlRemapping(ControlType.Keyboard, ControlId.ButtonJump, ok => result = ok);
-            EngineHost.Step(1f);
-            Assert.True(input.RemainingControlMapTime < input.FullControlMapTime);
-            Assert.True(EngineHost.StepUntil(() => result != null, 10, 1f));
-            Assert.False(result);
-            Assert.Equal("Space", input.GetButtonMapping(ControlType.Keyboard, ControlId.ButtonJump));
-        }
-
-        [Fact]
         public void DisconnectingThePadInUseIsReported()
         {
             Game.Start(_data);

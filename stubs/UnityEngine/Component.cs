@@ -60,6 +60,6 @@ namespace UnityEngine
         }
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
 
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
+        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
     }
 }

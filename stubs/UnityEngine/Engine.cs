@@ -28,7 +28,7 @@ namespace UnityEngine
         static readonly List<GameObject> _pendingWake = new List<GameObject>();
         internal static bool inFixedUpdate;
 
-        class Invocation { public MonoBehaviour target; public string method; public float at, repeat; }
+        class Invocation { public MonoBehaviour target; public string method; public float at; }
 
         public static bool IsSerializable(Type t) => (t.Attributes & TypeAttributes.Serializable) != 0;
 
@@ -139,7 +139,7 @@ namespace UnityEngine
             {
                 if (c.gameObject.activeInHierarchy) Sleep(c);
                 bool awake = _awoken.Remove(c);
-                if (c is MonoBehaviour mb) { StopCoroutines(mb); CancelInvoke(mb, null); }
+                if (c is MonoBehaviour mb) { StopCoroutines(mb); CancelInvokes(mb); }
                 if (awake) SendMessageTo(c, "OnDestroy");
                 c.destroyed = true;
                 c.gameObject.components.Remove(c);
@@ -169,10 +169,9 @@ namespace UnityEngine
             foreach (var co in _coroutines.Where(c => ReferenceEquals(c.owner, owner)).ToArray()) co.Stop();
         }
 
-        public static void AddInvoke(MonoBehaviour target, string method, float delay, float repeat)
-            => _invokes.Add(new Invocation { target = target, method = method, at = Time.time + delay, repeat = repeat });
-        public static void CancelInvoke(MonoBehaviour target, string method)
-            => _invokes.RemoveAll(i => ReferenceEquals(i.target, target) && (method == null || i.method == method));
+        public static void AddInvoke(MonoBehaviour target, string method, float delay)
+            => _invokes.Add(new Invocation { target = target, method = method, at = Time.time + delay });
+        public static void CancelInvokes(MonoBehaviour target) => _invokes.RemoveAll(i => ReferenceEquals(i.target, target));
 
         public static void AddOperation(AsyncOperation op) => _operations.Add(op);
 
@@ -220,7 +219,7 @@ namespace UnityEngine
             foreach (var inv in _invokes.ToArray())
             {
                 if (inv.at > Time.time || !_invokes.Contains(inv)) continue;
-                if (inv.repeat > 0f) inv.at += inv.repeat; else _invokes.Remove(inv);
+                _invokes.Remove(inv);
                 if (!inv.target.destroyed) SendMessageTo(inv.target, inv.method);
             }
             RunCoroutines(c => !(c.Waiting is WaitForEndOfFrame) && !(c.Waiting is WaitForFixedUpdate) && c.IsReady());

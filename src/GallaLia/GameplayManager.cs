@@ -342,6 +342,19 @@ namespace GallaLia
                 _handlerSet = null;
             }
 
+            // The UI lives across levels: drop the listeners Setup added to its menus.
+            if (_ui != null)
+            {
+                _ui.EscMenu.quit.RemoveListener(OnQuit);
+                _ui.EscMenu.resume.RemoveListener(OnResume);
+                _ui.EscMenu.exitToMainMenu.RemoveListener(OnMainMenu);
+                _ui.EscMenu.showOptionsMenu.RemoveListener(OnShowOptions);
+                _ui.ExitProgressWarning.confirm.RemoveListener(OnConfirmExitToMainMenu);
+                _ui.ExitProgressWarning.cancel.RemoveListener(OnCancelExitToMainMenu);
+                _ui.GameOverMenu.quit.RemoveListener(OnMainMenu);
+                _ui.GameOverMenu.restart.RemoveListener(OnResumeFromCheckpoint);
+            }
+
             Time.timeScale = 1;
 
             _bulletPool.Reset();

@@ -98,6 +98,8 @@ namespace UnityEngine
     {
         readonly Action _work;
         bool _isDone;
+        internal bool loadsScene;
+        /// <summary>Holds back a scene load only; other operations complete whatever it says.</summary>
         public bool allowSceneActivation { get; set; } = true;
         public bool isDone => _isDone;
         public event Action<AsyncOperation> completed;
@@ -106,7 +108,7 @@ namespace UnityEngine
 
         internal bool TryComplete()
         {
-            if (!allowSceneActivation) return false;
+            if (loadsScene && !allowSceneActivation) return false;
             _isDone = true;
             _work?.Invoke();
             completed?.Invoke(this);

@@ -32,6 +32,40 @@ namespace UnityEngine
 
         public static bool IsSerializable(Type t) => (t.Attributes & TypeAttributes.Serializable) != 0;
 
+        /// <summary>Whether the engine serializes a field: all the state of its own components; of a script, the
+        /// public or [SerializeField] fields, not static, readonly or [NonSerialized], of a type it serializes.</summary>
+        public static bool IsSerialized(FieldInfo f)
+        {
+            if (f.DeclaringType.Assembly == typeof(Engine).Assembly) return f.IsPublic || !f.IsDefined(typeof(NonSerializedAttribute));
+            return !f.IsStatic && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField)))
+                && !f.IsDefined(typeof(NonSerializedAttribute)) && IsSerializedType(f.FieldType);
+        }
+        static bool IsSerializedType(Type t)
+        {
+            if (t.IsArray) return t.GetArrayRank() == 1 && IsSerializedType(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializedType(t.GetGenericArguments()[0]);
+            return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
+                || IsSerializable(t) && !typeof(Delegate).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
+        }
+
+        /// <summary>The scene and prefab reader never leaves a script's serialized string, array, list or serializable class null.</summary>
+        public static void FillSerialized(object target, int depth = 0)
+        {
+            for (var type = target.GetType(); type != null && type.Assembly != typeof(Engine).Assembly; type = type.BaseType)
+                foreach (var f in type.GetFields(AnyInstance | BindingFlags.DeclaredOnly))
+                {
+                    var ft = f.FieldType;
+                    if (!IsSerialized(f) || ft.IsValueType || typeof(Object).IsAssignableFrom(ft)) continue;
+                    var value = f.GetValue(target);
+                    if (value == null)
+                    {
+                        if (ft.IsAbstract || !ft.IsArray && ft != typeof(string) && ft.GetConstructor(Type.EmptyTypes) == null) continue;
+                        f.SetValue(target, value = ft == typeof(string) ? "" : ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0) : Activator.CreateInstance(ft));
+                    }
+                    if (depth < 7 && !(value is string) && !(value is System.Collections.IEnumerable)) FillSerialized(value, depth + 1);
+                }
+        }
+
         public static void Register(GameObject go)
         {
             if (assetDepth > 0) { go.isAsset = true; return; }
@@ -113,6 +147,8 @@ namespace UnityEngine
             var made = _pendingWake.ToArray();
             _pendingWake.Clear();
             foreach (var go in made)
+                foreach (var c in go.components) FillSerialized(c);
+            foreach (var go in made)
                 foreach (var c in go.components.ToArray())
                 {
                     if (c is Behaviour b && !_behaviours.Contains(b)) _behaviours.Add(b);
@@ -128,6 +164,7 @@ namespace UnityEngine
             if (obj.destroyed) return;
             if (obj is GameObject go)
             {
+                foreach (var c in go.GetComponentsInChildren<Component>(true)) Sleep(c);
                 foreach (Transform child in go.transform) DestroyNow(child.gameObject);
                 foreach (var c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
                 go.destroyed = go.transform.destroyed = true;
@@ -212,6 +249,7 @@ namespace UnityEngine
                 Time.fixedTime += Time.fixedDeltaTime;
                 inFixedUpdate = true;
                 CallAll("FixedUpdate");
+                Physics2D.Simulate(Time.fixedDeltaTime);
                 RunCoroutines(c => c.Waiting is WaitForFixedUpdate);
                 inFixedUpdate = false;
             }
@@ -290,7 +328,13 @@ namespace UnityEngine
         public static GameObject Prefab(string name, Action<GameObject> build = null)
         {
             Engine.assetDepth++;
-            try { var go = new GameObject(name); build?.Invoke(go); return go; }
+            try
+            {
+                var go = new GameObject(name);
+                build?.Invoke(go);
+                foreach (var c in go.GetComponentsInChildren<Component>(true)) Engine.FillSerialized(c);
+                return go;
+            }
             finally { Engine.assetDepth--; }
         }
 

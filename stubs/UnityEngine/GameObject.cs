@@ -82,7 +82,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
+        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && (c.GetType().Name == type || c.GetType().FullName == type));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -128,9 +128,14 @@ namespace UnityEngine
         {
             if (name.Contains('/'))
             {
+                // Only a leading "/" anchors the path at a root object; else it may begin at any object.
                 var parts = name.TrimStart('/').Split('/', 2);
-                var root = Engine.AllObjects().FirstOrDefault(g => g.transform.parent == null && g.activeInHierarchy && g.name == parts[0]);
-                return parts.Length == 1 ? root : root?.transform.Find(parts[1])?.gameObject;
+                foreach (var start in Engine.AllObjects().Where(g => (g.transform.parent == null || name[0] != '/') && g.activeInHierarchy && g.name == parts[0]))
+                {
+                    var found = parts.Length == 1 ? start : start.transform.Find(parts[1])?.gameObject;
+                    if (found != null && found.activeInHierarchy) return found;
+                }
+                return null;
             }
             return Engine.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }

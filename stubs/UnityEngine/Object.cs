@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Unity engine's Object: names, instance ids, destruction at the end of the
  * frame (a destroyed object compares equal to null), Instantiate as a deep clone of a GameObject
- * with its children, components and their field values, and the object queries.
+ * with its children, components and the field values the engine serializes, and the object queries.
  */
 using System;
 using System.Collections.Generic;
@@ -132,8 +132,7 @@ namespace UnityEngine
             {
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsPublic) continue;
-                    f.SetValue(target, CopyValue(f.GetValue(source), map));
+                    if (Engine.IsSerialized(f)) f.SetValue(target, CopyValue(f.GetValue(source), map));
                 }
             }
         }
@@ -161,7 +160,7 @@ namespace UnityEngine
                 object copy = type.IsValueType ? value : Activator.CreateInstance(type);
                 for (var t = type; t != null && t != typeof(object); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        f.SetValue(copy, CopyValue(f.GetValue(value), map));
+                        if (Engine.IsSerialized(f)) f.SetValue(copy, CopyValue(f.GetValue(value), map));
                 return copy;
             }
             return value;

@@ -69,7 +69,7 @@ namespace UnityEngine.SceneManagement
                 Debug.LogErrorFormat("Scene '{0}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.", sceneName);
                 return null;
             }
-            return new AsyncOperation(() => Load(sceneName, mode));
+            return new AsyncOperation(() => Load(sceneName, mode)) { loadsScene = true };
         }
 
         public static AsyncOperation UnloadSceneAsync(string sceneName)

@@ -4,7 +4,7 @@
  * geometry (Shape2D) from the live colliders: active, enabled, on a simulated body, in the layer mask,
  * triggers only while queriesHitTriggers. Casts are sorted by distance; a cast starting inside a
  * collider hits it at distance 0 with the normal against the direction. It also keeps the touching
- * pairs the host reports (EngineHost.Collide / TouchTrigger).
+ * pairs the host reports (EngineHost.Collide / TouchTrigger). Each fixed step moves the kinematic bodies.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +25,17 @@ namespace UnityEngine
             gravity = new Vector2(0f, -9.81f);
             queriesHitTriggers = true;
             touches.Clear();
+        }
+
+        /// <summary>One physics step: kinematic bodies move by their velocity and turn by their angular velocity; nothing else is simulated.</summary>
+        internal static void Simulate(float dt)
+        {
+            foreach (var body in Object.FindObjectsOfType<Rigidbody2D>())
+            {
+                if (!body.simulated || body.bodyType != RigidbodyType2D.Kinematic) continue;
+                body.position += body.velocity * dt;
+                body.rotation += body.angularVelocity * dt;
+            }
         }
 
         internal static IEnumerable<Collider2D> Colliders(int layerMask, bool triggers)

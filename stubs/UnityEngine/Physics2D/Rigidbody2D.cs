@@ -1,7 +1,7 @@
 /*
- * Stand-in for the Unity engine's Rigidbody2D and its enums. Nothing is simulated: the body keeps
- * what it is given (velocities, forces, settings); position and rotation are the transform's, and
- * MovePosition moves the transform at once. An impulse changes the velocity by force / mass.
+ * Stand-in for the Unity engine's Rigidbody2D and its enums. Only a kinematic body moves (by its
+ * velocities, at each fixed step: Physics2D.Simulate); the body keeps what it is given (velocities,
+ * forces, settings); position and rotation are the transform's, and MovePosition moves the transform at once. An impulse changes the velocity by force / mass.
  */
 namespace UnityEngine
 {

@@ -43,6 +43,8 @@ namespace GallaLia.Tests
                 f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             }
             ((System.Collections.IDictionary)typeof(QuataNia.Core.FileUtils).GetField("_cache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            foreach (var field in new[] { "_loadingAssetBundles", "_loadedAssetBundles", "_assetRefCounts" })
+                ((System.Collections.IDictionary)typeof(AssetBundleManager).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         }
 
         public static void Stop(string dataPath)

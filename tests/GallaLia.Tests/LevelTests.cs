@@ -73,8 +73,6 @@ namespace GallaLia.Tests
                 Array.ConvertAll(destinations, d => new LevelExitBehavior.ExitSpec { MinShipParts = d.parts, DestinationLevel = d.level }));
         }
 
-        static void Touch(Component target) => EngineHost.TouchTrigger(Level.Player.GetComponent<CapsuleCollider2D>(), target.GetComponent<Collider2D>());
-
         string SavePath(string file) => Path.Combine(_data, "Save", "checkpoint", file);
 
         [Fact]
@@ -127,7 +125,7 @@ namespace GallaLia.Tests
             Assert.Null(Level.Player.Interactable);
             Assert.False(locked.GetComponent<Animator>().GetBool("Open"));
 
-            EngineHost.Untouch(Level.Player.GetComponent<CapsuleCollider2D>(), locked.GetComponent<Collider2D>());
+            Untouch(locked);
             Touch(last);
             MenuTests.Tap("E");
             last.SendMessage("OnDoorAnimationOpened");
@@ -136,11 +134,6 @@ namespace GallaLia.Tests
             Assert.True(GameState.instance.GameComplete);
         }
     
-        static void Keys(params string[] keys)
-        {
-            foreach (var key in keys) { MenuTests.Wait(0.6f); MenuTests.Tap(key); }
-        }
-
         [Fact]
         public void PauseStopsTimeUnderTheMenuResumeGoesOnAndMainMenuAsksFirstCancelReturnsQuitQuitsConfirmLeaves()
         {
@@ -176,8 +169,6 @@ namespace GallaLia.Tests
             Assert.True(Application.isQuitting);
         }
     
-        const string LeverAsset = "Assets/Prefabs/World Objects/Lever.prefab";
-
         /// <summary>A lever saved with the level (its prefab in "world-objects", which restore rebuilds).</summary>
         static SwitchBehavior Lever(GameObject go)
         {
@@ -191,7 +182,7 @@ namespace GallaLia.Tests
         {
             Game.Start(_data);
             Register();
-            AssetRegistry.AddBundleAsset("world-objects", LeverAsset, EngineHost.Prefab("Lever", go => Lever(go)));
+            AddPrefab("world-objects", "Assets/Prefabs/World Objects/Lever.prefab", go => Lever(go));
             AddLevel(Name, objects =>
             {
                 Spawner(objects, "Spawn", SpawnPosition, "", true);
@@ -210,7 +201,7 @@ namespace GallaLia.Tests
         {
             Touch(Find<SwitchBehavior>("Lever"));
             MenuTests.Tap("E");
-            EngineHost.Untouch(Level.Player.GetComponent<CapsuleCollider2D>(), Find<Collider2D>("Lever"));
+            Untouch(Find<Collider2D>("Lever"));
         }
 
         void Save(Vector3 position, float health)

@@ -2,8 +2,8 @@
  * Keeps player settings in memory as string key/value pairs, loaded once from settings.json in the
  * persistent data folder and saved back as a JSON list of K/V pairs. The first read of instance
  * creates the singleton and calls Initialize, which starts a background load; InitializeAsync and
- * LoadAsync offer a coroutine path instead. Both paths end in FinishLoading, which marks the
- * settings loaded, replaces the dictionary contents when the file parsed, and drops the promise.
+ * LoadAsync offer a coroutine path instead. Both paths end in FinishLoading, which replaces the
+ * dictionary contents when the file parsed, then marks the settings loaded and drops the promise.
  * Get and Set only log an error when the settings are not ready, then go on anyway, so early reads
  * return defaults and early writes are lost if the file loads successfully.
  */
@@ -50,7 +50,7 @@ namespace GallaLia.Data
         /// Non-null from the start of a load until FinishLoading has consumed the result.
         /// </summary>
         private FileUtils.ILoadPromise _loadPromise;
-        private bool _isLoaded;
+        private volatile bool _isLoaded;
 
         public static Settings instance
         {
@@ -67,15 +67,14 @@ namespace GallaLia.Data
         }
 
         /// <summary>
-        /// True once loading has finished, when no load has started yet, or when the pending read
-        /// is done even if FinishLoading has not run.
+        /// True once FinishLoading has put the loaded values in, or when no load has started yet.
         /// </summary>
         public bool IsReady
         {
             get
             {
                 if (_isLoaded) return true;
-                return _loadPromise == null || _loadPromise.IsDone;
+                return _loadPromise == null;
             }
         }
 
@@ -184,7 +183,6 @@ namespace GallaLia.Data
                 return;
             if (!_loadPromise.IsDone)
                 return;
-            _isLoaded = true;
             if (_loadPromise.IsSuccess)
             {
                 try
@@ -204,6 +202,7 @@ namespace GallaLia.Data
                 }   
             }
 
+            _isLoaded = true;
             _loadPromise = null;
         }
 

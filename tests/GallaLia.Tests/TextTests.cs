@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using GallaLia.Host;
+using GallaLia.Options;
+using QuataNia.Core.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using Xunit;
+using static GallaLia.Tests.MenuTests;
+using ControlId = QuataNia.Core.InputWrapper.ControlId;
+
+namespace GallaLia.Tests
+{
+    /// <summary>Sound volume, language and the shipped string tables.</summary>
+    public class TextTests : IDisposable
+    {
+        readonly string _data = Game.NewDataFolder();
+        public void Dispose() => Game.Stop(_data);
+
+        /// <summary>A call wired in the inspector: a method of the target, by name.</summary>
+        internal static T Call<T>(T evt, UnityEngine.Object target, string method) where T : UnityEventBase
+        {
+            evt.AddPersistentListener(target, method);
+            return evt;
+        }
+
+        /// <summary>The menu keys wired to a view's handlers, as the ControlHandler of its prefab holds them.</summary>
+        static void MenuKeys(GameObject view, MonoBehaviour target)
+        {
+            ControlHandler.DigitalControlEvent On(string method) => Call(new ControlHandler.DigitalControlEvent(), target, method);
+            ControlHandler.DigitalAxisControlSpec Axis(ControlId id, string axis) => new ControlHandler.DigitalAxisControlSpec
+                { Control = id, Positive = On("On" + axis + "Positive"), Negative = On("On" + axis + "Negative"), Released = On("On" + axis + "Neutral") };
+            view.AddComponent<ControlHandler>().Set("_controlScheme", "Menu")
+                .Set("_buttonControls", new[]
+                {
+                    new ControlHandler.ButtonControlSpec { Control = ControlId.ButtonSubmit, Released = On("OnSubmitButton") },
+                    new ControlHandler.ButtonControlSpec { Control = ControlId.ButtonCancel, Released = On("OnCancelButton") },
+                })
+                .Set("_digitalAxisControls", new[] { Axis(ControlId.AxisMenuVertical, "Vertical"), Axis(ControlId.AxisMenuHorizontal, "Horizontal") })
+                .Set("_analogAxisControls", new ControlHandler.AnalogAxisControlSpec[0]);
+        }
+
+        static void Press(string key)
+        {
+            Tap(key);
+            Wait(0.55f);
+        }
+
+        SoundOptions _sound;
+        Slider _music, _sfx;
+
+        /// <summary>Starts the game with the audio manager prefab playing the menu music, then opens the sound options view.</summary>
+        void StartWithSoundOptions()
+        {
+            Game.Start(_data);
+            AssetRegistry.AddResource("Audio Manager Prefab", EngineHost.Prefab("Audio Manager Prefab", go =>
+            {
+                go.AddComponent<FMODUnity.StudioListener>();
+                var layer = new GameObject("Menu Music").AddComponent<MusicLayer>();
+                layer.transform.SetParent(go.transform);
+                layer.layerName = "Menu";
+                layer.musicTracks = new[] { new MusicLayer.MusicTrackInfo { Event = "event:/Music/Menu" } };
+                go.AddComponent<AudioManager>().Set("musicLayers", new[] { layer });
+            }));
+            AudioManager.StartMusic("Menu");
+            Wait(0.1f);
+            EngineHost.Build(() =>
+            {
+                var view = new GameObject("Sound Options", typeof(RectTransform));
+                _sound = view.AddComponent<SoundOptions>();
+                Slider Row(string name, string handler)
+                {
+                    var slider = new GameObject(name, typeof(RectTransform)).AddComponent<Slider>();
+                    slider.transform.SetParent(view.transform);
+                    Call(slider.onValueChanged, _sound, handler);
+                    return slider;
+                }
+                _music = Row("Music Volume", "OnMusicVolumeChange");
+                _sfx = Row("SFX Volume", "OnSFXVolumeChange");
+                var ok = new GameObject("OK", typeof(RectTransform)).AddComponent<Button>();
+                ok.transform.SetParent(view.transform);
+                Call(ok.onClick, _sound, "OnOk");
+                _sound.Set("musicVolumeSlider", _music.gameObject).Set("sfxVolumeSlider", _sfx.gameObject)
+                    .Set("controls", new[] { _music.gameObject, _sfx.gameObject, ok.gameObject })
+                    .Set("buttonsArea", new GameObject("Buttons")).Set("gamepadCloseButton", new GameObject("Close"));
+                MenuKeys(view, _sound);
+            });
+            Wait(0.6f);
+        }
+
+        /// <summary>Checks the sliders, the music layer and the FMOD master bus.</summary>
+        void AssertVolumes(float music, float sfx)
+        {
+            var bus = (Dictionary<string, float>)typeof(FMODUnity.RuntimeManager).GetField("busVolumes", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Assert.Equal(music, _music.value, 3);
+            Assert.Equal(music, UnityEngine.Object.FindObjectOfType<MusicLayer>().Volume, 3);
+            Assert.Equal(sfx, _sfx.value, 3);
+            Assert.Equal(sfx, bus["bus:/"], 3);
+        }
+
+        [Fact]
+        public void SoundOptionsMovedByMenuKeysAreSavedByOkRevertedByCancelAndBackAfterARestart()
+        {
+            StartWithSoundOptions();
+            AssertVolumes(0.5f, 0.5f);
+
+            Press("Return");
+            for (int i = 0; i < 4; i++) Press("Right Arrow");
+            Press("Return");
+            Press("Down Arrow");
+            Press("Return");
+            for (int i = 0; i < 5; i++) Press("Left Arrow");
+            Press("Return");
+            AssertVolumes(0.7f, 0.25f);
+            Press("Down Arrow");
+            Press("Return");
+            Game.WaitForFile(Path.Combine(_data, "settings.json"), text => text.Contains("\"Music Volume\"") && text.Contains("\"SFX Volume\""));
+
+            Press("Up Arrow");
+            Press("Return");
+            Press("Right Arrow");
+            AssertVolumes(0.7f, 0.3f);
+            Press("ESC");
+            AssertVolumes(0.7f, 0.25f);
+
+            StartWithSoundOptions();
+            AssertVolumes(0.7f, 0.25f);
+        }
+
+        LanguageOptions _language;
+        TextMeshProUGUI _label;
+
+        /// <summary>Starts the game with a menu label localized by key, as a scene holds one.</summary>
+        void StartWithLabel(string expected)
+        {
+            Game.Start(_data);
+            EngineHost.Build(() =>
+            {
+                _label = new GameObject("Keyboard Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                _label.gameObject.AddComponent<Localizer>().Set("_localizationCategory", "ui").Set("_localizationKey", "control_keyboard").Set("_tmpText", _label);
+            });
+            Assert.True(EngineHost.StepUntil(() => _label.text == expected), "label: " + _label.text);
+        }
+
+        /// <summary>The language options view: an entry template in a toggle group that the view copies per language.</summary>
+        void OpenLanguageOptions()
+        {
+            EngineHost.Build(() =>
+            {
+                var view = new GameObject("Language Options", typeof(RectTransform));
+                _language = view.AddComponent<LanguageOptions>();
+                var scroller = new GameObject("Scroller", typeof(RectTransform)).AddComponent<ScrollRect>();
+                scroller.transform.SetParent(view.transform);
+                scroller.viewport = (RectTransform)new GameObject("Viewport", typeof(RectTransform)).transform;
+                scroller.content = (RectTransform)new GameObject("Content", typeof(RectTransform)).transform;
+                scroller.content.SetParent(scroller.viewport);
+                var entry = new GameObject("Entry", typeof(RectTransform)).AddComponent<Toggle>();
+                entry.transform.SetParent(scroller.content);
+                new GameObject("Name", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(entry.transform);
+                entry.Set("m_Group", scroller.content.gameObject.AddComponent<ToggleGroup>());
+                Call(entry.onValueChanged, _language, "OnLanguageChange");
+                _language.Set("_languageEntryTemplate", entry.gameObject).Set("_languageScroller", scroller)
+                    .Set("buttonArea", new GameObject("Buttons")).Set("gamepadCloseButton", new GameObject("Close"));
+                MenuKeys(view, _language);
+            });
+            Wait(0.6f);
+        }
+
+        [Fact]
+        public void GermanPickedInLanguageOptionsRelabelsIsSavedAndInForceAfterARestartThenEnglishAgain()
+        {
+            StartWithLabel("Keyboard");
+            OpenLanguageOptions();
+            var changes = 0;
+            LocalizationManager.Instance.LanguageChanged += () => changes++;
+
+            Press("Down Arrow");
+            Press("Return");
+            Assert.Equal(1, changes);
+            Assert.Equal("Tastatur", _label.text);
+            _language.OnOk();
+            Game.WaitForFile(Path.Combine(_data, "settings.json"), text => text.Contains("German"));
+
+            StartWithLabel("Tastatur");
+            Assert.Equal(SystemLanguage.German, LocalizationManager.Instance.Language);
+            OpenLanguageOptions();
+            Press("Up Arrow");
+            Press("Return");
+            Assert.Equal("Keyboard", _label.text);
+            _language.OnOk();
+            Game.WaitForFile(Path.Combine(_data, "settings.json"), text => text.Contains("English"));
+        }
+
+        static string[] Args(string text) => Regex.Matches(text, @"\{\w+\}").Select(m => m.Value).OrderBy(a => a).ToArray();
+
+        [Fact]
+        public void EachSupportedLanguageReadsItsShippedTableWithTheSameKeysAndArguments()
+        {
+            Game.Start(_data);
+            var manager = LocalizationManager.Instance;
+            Assert.True(EngineHost.StepUntil(() => manager.IsReady));
+            Dictionary<string, string> english = null;
+            foreach (var language in LocalizationManager.SUPPORTED_LANGUAGES.Values)
+            {
+                var file = Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "AssetBundles", "text", language.Language.ToString().ToLowerInvariant(),
+                    "Assets", "Data", "Text", "Strings-" + language.ISOKey + ".json");
+                var table = JsonUtility.FromJson<LocalizationManager.StringTable>(File.ReadAllText(file)).strings.ToDictionary(e => e.key.ToUpperInvariant(), e => e.value);
+                english ??= table;
+                Assert.Equal(english.Keys.OrderBy(k => k), table.Keys.OrderBy(k => k));
+                foreach (var key in english.Keys)
+                    Assert.True(Args(english[key]).SequenceEqual(Args(table[key])), language.ISOKey + " " + key);
+
+                manager.Language = language.Language;
+                Assert.Equal(table["UI/DOOR_LOCKED"], manager.GetText("ui/door_locked"));
+            }
+        }
+    }
+}

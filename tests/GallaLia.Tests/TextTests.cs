@@ -221,4 +221,95 @@ namespace GallaLia.Tests
             }
         }
     }
+
+    /// <summary>Comm dialogs and status messages in a running level, read in German from the shipped table.</summary>
+    public class DialogTests : IDisposable
+    {
+        readonly string _data = Game.NewDataFolder();
+        readonly List<string> _fired = new List<string>();
+        public void Dispose() => Game.Stop(_data);
+
+        /// <summary>
+        /// Starts in German (the test level registers an English table of its own, an empty one) and loads the level with
+        /// a pausing and a non-pausing comm dialog trigger and a status message trigger; the comm dialog's OK is its menu's control.
+        /// </summary>
+        void StartLevel()
+        {
+            File.WriteAllText(Path.Combine(_data, "settings.json"), "{\"Values\":[{\"K\":\"Language\",\"V\":\"German\"}]}");
+            Game.Start(_data);
+            Level.Register();
+            var comm = Resources.Load<GameObject>("UI").GetComponent<UIManager>().CommDialog;
+            comm.GetComponent<MenuHandler>().Set("controls", new[] { Level.GetField<Button>(comm, "_okButton").gameObject });
+            DialogEntry[] Entry(string speaker) => new[] { new DialogEntry { CharacterName = speaker, DialogBody = "Dialog/GameOver" } };
+            Level.AddLevel(Level.Name, objects =>
+            {
+                Level.Spawner(objects, "Spawn", Level.SpawnPosition, "", true);
+                Level.Child(objects.gameObject, "Queen Call").AddComponent<CommDialogTrigger>().Set("_trigger", "Call")
+                    .Set("_completedTrigger", "Call Done").Set("_pauseGame", true).Set("_dialogEntries", Entry("ALIEN QUEEN"));
+                Level.Child(objects.gameObject, "Joule Note").AddComponent<CommDialogTrigger>().Set("_trigger", "Note")
+                    .Set("_completedTrigger", "Note Done").Set("_dialogEntries", Entry("JOULE"));
+                Level.Child(objects.gameObject, "Door Message").AddComponent<StatusMessageTrigger>().Set("_trigger", "Show")
+                    .Set("_hideTrigger", "Hide").Set("_dialogText", new[] { "ui/door_locked" });
+            });
+            Level.Load();
+            foreach (var done in new[] { "Call Done", "Note Done" })
+                TriggerSystem.instance.RegisterTriggerHandler(done, (actor, source, name, data) => _fired.Add(name));
+        }
+
+        static void Fire(string trigger) => TriggerSystem.instance.Trigger(null, null, trigger, null);
+
+        [Fact]
+        public void CommDialogsShowTheSpeakerAndSegmentsThePausingOneByOkAfterItsDelayTheOtherByItselfEachFiringItsTriggerOnce()
+        {
+            StartLevel();
+            var dialog = Level.UI.CommDialog;
+            var title = Level.GetField<TextMeshProUGUI>(dialog, "_title");
+            var body = Level.GetField<TextMeshProUGUI>(dialog, "_body");
+
+            Fire("Call");
+            Assert.True(Level.UI.IsCommDialogVisible());
+            Assert.Equal(0f, Time.timeScale);
+            Assert.Equal("Alien-Königin", title.text);
+            Assert.Equal("Du bist gefallen.", body.text);
+            Tap("Return");
+            Assert.Equal("Du bist gefallen.", body.text);
+            Wait(0.8f);
+            Tap("Return");
+            Assert.Equal("Versuche es ab dem letzten Kontrollpunkt erneut.", body.text);
+            Wait(0.8f);
+            Tap("Return");
+            Assert.False(Level.UI.IsCommDialogVisible());
+            Assert.Equal(new[] { "Call Done" }, _fired);
+            Wait(0.5f);
+            Assert.Equal(1f, Time.timeScale);
+
+            Fire("Note");
+            Assert.Equal("Joule", title.text);
+            Assert.False(Level.GetField<Button>(dialog, "_okButton").gameObject.activeSelf);
+            Wait(5.1f);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.Equal("Versuche es ab dem letzten Kontrollpunkt erneut.", body.text);
+            Wait(5.1f);
+            Assert.False(Level.UI.IsCommDialogVisible());
+            Assert.Equal(new[] { "Call Done", "Note Done" }, _fired);
+        }
+
+        [Fact]
+        public void StatusMessagesFromATriggerAndFromCodeQueueAndTheOffTriggerRemovesItsOwn()
+        {
+            StartLevel();
+            var body = Level.GetField<TextMeshProUGUI>(Level.UI.StatusDialog, "_body");
+
+            Fire("Show");
+            var gun = Level.Player.CurrentGun;
+            gun.Overheated = true;
+            gun.MakeCurrent(true);
+            Assert.True(Level.UI.IsStatusDialogVisible());
+            Assert.Equal("Die Tür ist verschlossen.", body.text);
+            Fire("Hide");
+            Assert.Equal("Waffe überhitzt!", body.text);
+            Wait(3.2f);
+            Assert.False(Level.UI.IsStatusDialogVisible());
+        }
+    }
 }

@@ -267,14 +267,17 @@ namespace GallaLia.Tests
             Assert.False(GetField<bool>(Find<SwitchBehavior>("Lever"), "_isOn"));
         }
 
-        /// <summary>Damage to zero health, the death animation's end, OK on the game-over dialog and Restart in the menu.</summary>
+        /// <summary>Damage to zero health, the death animation's end, OK on each segment of the game-over dialog and Restart in the menu.</summary>
         static void DieAndRestart()
         {
             Level.Gameplay.PlayerReceivesDamage(10f, false, Vector2.zero, DamageType.Bullet);
             AnimationEvent(Level.Player, "DeathAnimationComplete");
             Assert.True(EngineHost.StepUntil(() => Level.UI.IsCommDialogVisible(), 300));
-            MenuTests.Wait(0.5f);
-            Keys("Return");
+            for (int segment = 0; segment < 3 && !Level.UI.IsGameOverMenuVisible(); segment++)
+            {
+                MenuTests.Wait(0.5f);
+                Keys("Return");
+            }
             Assert.True(EngineHost.StepUntil(() => Level.UI.IsGameOverMenuVisible(), 300));
             MenuTests.Wait(1f);
             Keys("Return");

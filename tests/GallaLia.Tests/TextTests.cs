@@ -230,7 +230,7 @@ namespace GallaLia.Tests
         public void Dispose() => Game.Stop(_data);
 
         /// <summary>
-        /// Starts in German (the test level registers an English table of its own, an empty one) and loads the level with
+        /// Starts in German and loads the level with
         /// a pausing and a non-pausing comm dialog trigger and a status message trigger; the comm dialog's OK is its menu's control.
         /// </summary>
         void StartLevel()

@@ -238,6 +238,10 @@ namespace GallaLia
 
             if (!IsInteracting)
             {
+                if (_currentInteractable != null)
+                {
+                    _currentInteractable.SetAsCurrent(gameObject, false);
+                }
                 _currentInteractable = target;
                 target.SetAsCurrent(gameObject, true);
                 if (_currentInteractable.Automatic)

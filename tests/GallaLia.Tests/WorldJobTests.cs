@@ -60,6 +60,23 @@ namespace GallaLia.Tests
             Assert.Equal(new[] { "Pressed" }, _fired);
         }
 
+        [Fact]
+        public void LeavingOneOfTwoInteractablesLeavesThePromptOnTheOther()
+        {
+            GameObject a = null, b = null;
+            Play(o => { a = Lever(o); b = Lever(o); }, "Door Open");
+            var anchor = a.GetComponent<Interactable>().interactDisplayAnchor;
+
+            Enter(a);
+            Enter(b);
+            Leave(b);
+            var prompt = Level.GetField<GameObject>(Level.UI, "_interactOptionInstance");
+            Assert.True(prompt.activeSelf);
+            Assert.Same(anchor.transform, prompt.transform.parent);
+            Tap("E");
+            Assert.True(a.GetComponent<Animator>().GetBool("On"));
+        }
+
         // ---- 25 Pick up items
 
         [Fact]
@@ -307,6 +324,70 @@ namespace GallaLia.Tests
 
             SaveGameManager.Instance.SaveGame(GameplayManager.CHECKPOINT, null);
             Game.WaitForFile(Path.Combine(_data, "Save", GameplayManager.CHECKPOINT, "global.json"), text => text.Contains("\"plate\""));
+        }
+
+        [Fact]
+        public void FiltersUnpoweredAndSpentPartsPassNothingUntilTheirConditionHolds()
+        {
+            GameObject plate = null, deadPlate = null;
+            Play(o =>
+            {
+                plate = Thing(o, "Plate", 10f, typeof(TriggerCollision));
+                plate.GetComponent<TriggerCollision>().Set("_enterTriggerName", "Plate").Set("_enterTriggerParameter", "x").Set("_oneShot", true);
+                deadPlate = Thing(o, "Dead Plate", 11f, typeof(TriggerCollision));
+                deadPlate.GetComponent<TriggerCollision>().Set("_enterTriggerName", "Dead Plate").GetComponent<Powered>().Set("_hasPower", false);
+                Thing(o, "Flag Filter", 0f, typeof(GameFlagFilter)).GetComponent<GameFlagFilter>()
+                    .Set("_inputTrigger", "Go").Set("_requiredGlobalFlags", new[] { "g" }).Set("_requiredLevelFlag", "l").Set("_outputTrigger", "Flags");
+                Thing(o, "Level Filter", 0f, typeof(PreviousLevelFilter)).GetComponent<PreviousLevelFilter>()
+                    .Set("_inputTrigger", "Go").Set("_requiredLevel", "Ship").Set("_outputTrigger", "From Ship");
+                Thing(o, "Parts Filter", 0f, typeof(ShipPartsFilter)).GetComponent<ShipPartsFilter>()
+                    .Set("_inputTrigger", "Go").Set("_minShipParts", 1).Set("_maxShipParts", 2).Set("_outputTrigger", "Parts");
+                Thing(o, "Multiplex", 0f, typeof(Multiplex)).GetComponent<Multiplex>().Set("_inputTriggerName", "Go").Set("_inputTriggerParameter", "x")
+                    .Set("_oneShot", true).Set("_outputTriggers", new[] { new Multiplex.OutputTriggerSpec { TriggerName = "Mux", UseInputParameter = true } });
+                Thing(o, "Level Flag", 0f, typeof(SetGameFlag)).GetComponent<SetGameFlag>()
+                    .Set("_trigger", new TriggerEventSpec { TriggerName = "Plate", TriggerParameter = "x" }).Set("_flagName", "l").Set("_global", false);
+            }, "Plate", "Dead Plate", "Flags", "From Ship", "Parts", "Mux");
+            void Go(string data) { TriggerSystem.instance.Trigger(null, null, "Go", data); EngineHost.Step(1f / 60f); }
+
+            Enter(deadPlate);
+            GameState.instance.GlobalFlags.Add("g");
+            GameState.instance.ShipParts = 3;
+            Go("y");
+            Assert.Empty(_fired);
+
+            Enter(plate);
+            Leave(plate);
+            Enter(plate);
+            GameState.instance.LevelSource = "Ship";
+            GameState.instance.ShipParts = 2;
+            Go("x");
+            Go("x");
+            Assert.Equal(new[] { "Plate x", "Flags x", "From Ship x", "Parts x", "Mux x", "Flags x", "From Ship x", "Parts x" }, _fired);
+            Assert.True(GameState.instance.PerLevelFlags.IsSet(Level.Name, "l"));
+        }
+
+        [Fact]
+        public void CountersAndPowerLogicFireAtTheirCountsOnly()
+        {
+            Play(o =>
+            {
+                Thing(o, "Counter", 0f, typeof(TriggerCounter)).GetComponent<TriggerCounter>().Set("_incrementTrigger", "Up").Set("_decrementTrigger", "Down")
+                    .Set("_count", 0).Set("_triggerCount", 2f).Set("_triggerRepeat", true).Set("_triggerName", "Counted");
+                Thing(o, "And", 0f, typeof(PoweredLogicAND)).GetComponent<PoweredLogicAND>().Set("_outputEnableTriggerName", "All").Set("_outputDisableTriggerName", "Not All")
+                    .Set("_inputs", new[] { new PoweredLogicAND.TriggerSpec { EnableTriggerName = "A on", DisableTriggerName = "A off" }, new PoweredLogicAND.TriggerSpec { ToggleTriggerName = "B" } });
+                Thing(o, "Or", 0f, typeof(PoweredLogicOR)).GetComponent<PoweredLogicOR>().Set("_outputEnableTriggerName", "Any").Set("_outputDisableTriggerName", "None")
+                    .Set("_inputs", new[] { new PoweredLogicOR.TriggerSpec { EnableTriggerName = "A on", DisableTriggerName = "A off" }, new PoweredLogicOR.TriggerSpec { ToggleTriggerName = "B" } });
+            }, "Counted", "All", "Not All", "Any", "None");
+            var steps = new List<string>();
+            foreach (var t in new[] { "Up", "Up", "Up", "Up", "Up", "Down", "Down", "A on", "A on", "B", "A off", "A off", "B", "B" })
+            {
+                _fired.Clear();
+                TriggerSystem.instance.Trigger(null, null, t);
+                steps.Add(t + ": " + string.Join(", ", _fired));
+            }
+
+            Assert.Equal(new[] { "Up: ", "Up: Counted", "Up: ", "Up: Counted", "Up: ", "Down: Counted", "Down: Counted", "A on: Any", "A on: ", "B: All",
+                "A off: Not All", "A off: ", "B: None", "B: Any" }, steps);
         }
 
         // ---- 29 Elevators

@@ -1,6 +1,6 @@
 /*
- * Plays the "Hurt" trigger on this object's animator, and does nothing until Start has fetched the
- * animator.
+ * Plays the "Hurt" trigger on this object's animator, which Awake fetches when UIManager first
+ * activates the marquee to show it.
  */
 using UnityEngine;
 
@@ -10,7 +10,7 @@ public class MarqueeController : MonoBehaviour
 	[SerializeField] private UnityEngine.UI.Image MarqueeHurt;
 	private Animator anim;
 
-	private void Start()
+	private void Awake()
 	{
 		anim = GetComponent<Animator>();
 	}

@@ -671,6 +671,7 @@ public class UIManager : MonoBehaviour
 
     public void ShowHurtMarquee()
     {
+        _MarqueeController.gameObject.SetActive(true);
         _MarqueeController.ShowMarqueeHurt();
     }
 

@@ -139,10 +139,20 @@ namespace GallaLia
                 }
             }
             _markers.Clear();
+            ClearLayers();
+        }
+
+        private void ClearLayers()
+        {
+            foreach(var layer in _landscapeLayer.GetComponentsInChildren<MiniMapLayer>(true))
+            {
+                Destroy(layer.gameObject);
+            }
         }
 
         private void ScanMap()
         {
+            ClearLayers();
             var map = GameplayManager.instance.DeltaMap;
             Vector2 mapSize = map.MapSize;
             _shuttle.sizeDelta = mapSize;
@@ -170,7 +180,7 @@ namespace GallaLia
                     {
                         int colors_index = GetPixelIndex(layerMapSize, colIndex, rowIndex);
 
-                        TileBase tile = layer.TileMap.GetTile(new Vector3Int(layer.Min.x + colIndex, layer.Size.y + layer.Min.y - rowIndex, 0));
+                        TileBase tile = layer.TileMap.GetTile(new Vector3Int(layer.Min.x + colIndex, layer.Size.y + layer.Min.y - 1 - rowIndex, 0));
                         if(tile == null)
                         {
                             colors[colors_index] = Color.clear;

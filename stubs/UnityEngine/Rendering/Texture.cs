@@ -36,6 +36,7 @@ namespace UnityEngine
             for (int row = 0; row < blockHeight; row++)
                 Array.Copy(colors, row * blockWidth, _pixels, (y + row) * width + x, blockWidth);
         }
+        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 

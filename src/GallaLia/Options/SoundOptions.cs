@@ -305,6 +305,8 @@ namespace GallaLia.Options
             // commit changes to audio volume
             AudioManager.CommitSFXVolumeChange();
             AudioManager.CommitMusicVolumeChange();
+            _originalSFXVolume = _sfxVolumeSlider.value;
+            _originalMusicVolume = _musicVolumeSlider.value;
 
             // save settings
             Settings.instance.Save();

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using GallaLia.Host;
+using QuataNia.Core;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 using UnityEngine.UI;
@@ -20,7 +21,7 @@ namespace GallaLia.Tests
         /// Starts the game and registers the tests' level; the UI prefab also holds what the saved one would for these
         /// jobs: the marquee's Animator, a sprite per digit and gravity level, four key slots and the minimap's colours.
         /// </summary>
-        void Start()
+        void Start(Action<UIManager> prefab = null)
         {
             Game.Start(_data);
             Register();
@@ -41,6 +42,7 @@ namespace GallaLia.Tests
                     Gradient = Child(keys.gameObject, "Gradient " + i, typeof(RectTransform)).AddComponent<Image>(),
                 }).ToArray());
                 ui.MiniMap.Set("_playLayerColor", Color.white).Set("_outlineColor", new Color(0.5f, 0.5f, 0.5f, 1f));
+                prefab?.Invoke(ui);
             });
         }
 
@@ -101,6 +103,83 @@ namespace GallaLia.Tests
             Wait(0.1f);
             EngineHost.TouchTrigger(collider, Level.Player.GetComponent<Collider2D>());
             Wait(0.1f);
+        }
+
+        /// <summary>The options menu as saved: a list with its menu handler, sliders calling the sound view, selectable control rows (Jump first) in a scroll area, the dialog hidden.</summary>
+        static void OptionsParts(UIManager ui)
+        {
+            ((GameObject)Resources.Load("Audio Manager Prefab")).AddComponent<FMODUnity.StudioListener>(); // AudioManager reads it on its root
+            var options = GetField<UI.InGameOptions>(ui, "_optionsMenu");
+            var list = GetField<GameObject>(options, "_optionsList");
+            var sound = Child(list, "Sound", typeof(RectTransform)).AddComponent<Button>();
+            sound.onClick.AddPersistentListener(options, nameof(UI.InGameOptions.OnSoundOptionsButton));
+            list.AddComponent<MenuHandler>().Set("controls", new[] { sound.gameObject });
+            var view = GetField<Options.SoundOptions>(options, "_soundOptions");
+            foreach (var (field, handler) in new[] { ("musicVolumeSlider", nameof(view.OnMusicVolumeChange)), ("sfxVolumeSlider", nameof(view.OnSFXVolumeChange)) })
+                GetField<GameObject>(view, field).AddComponent<Slider>().onValueChanged.AddPersistentListener(view, handler);
+            var controls = GetField<Options.ControlOptions>(options, "_controlOptions");
+            var rows = GetField<ControlMapRow[]>(controls, "keyControlRows");
+            foreach (var row in rows) row.gameObject.AddComponent<Button>();
+            rows[0].ControlId = InputWrapper.ControlId.ButtonJump;
+            var scroll = GetField<ScrollRect>(controls, "keyControlScrollArea");
+            scroll.viewport = (RectTransform)Child(scroll.gameObject, "Viewport", typeof(RectTransform)).transform;
+            scroll.content = (RectTransform)Child(scroll.gameObject, "Content", typeof(RectTransform)).transform;
+            GetField<SaveDiscardDialog>(options, "_saveDiscardDialog").gameObject.SetActive(false);
+        }
+
+        static string JumpKey() => InputWrapper.Instance.GetButtonMapping(InputWrapper.ControlType.Keyboard, InputWrapper.ControlId.ButtonJump);
+
+        [Fact]
+        public void OptionsFromTheEscMenuAskBeforeLeavingADirtyViewDiscardRestoresSaveKeepsAndWritesAndCancelGoesBackPaused()
+        {
+            Start(OptionsParts);
+            Load();
+            AudioManager.GetMusicVolume(); // made by now in the game, by the first sound
+            Tap("ESC");
+            Level.UI.EscMenu.OnOptionsButton();
+            Wait(0.1f);
+            var options = GetField<UI.InGameOptions>(Level.UI, "_optionsMenu");
+            var list = GetField<GameObject>(options, "_optionsList");
+            var dialog = GetField<SaveDiscardDialog>(options, "_saveDiscardDialog");
+            var sound = GetField<Options.SoundOptions>(options, "_soundOptions");
+            Assert.True(list.activeInHierarchy);
+            Assert.False(Level.UI.EscMenu.gameObject.activeSelf);
+
+            var music = GetField<GameObject>(sound, "musicVolumeSlider").GetComponent<Slider>();
+            list.GetComponentInChildren<Button>().onClick.Invoke();
+            Wait(1f);
+            music.value = 0.3f;
+            Assert.Equal(0.3f, AudioManager.GetMusicVolume());
+            sound.OnGamepadClose();
+            Assert.True(dialog.gameObject.activeSelf);
+            dialog.OnSaveButton();
+            Assert.False(dialog.gameObject.activeSelf);
+            Assert.Equal(0.3f, AudioManager.GetMusicVolume());
+            Game.WaitForFile(System.IO.Path.Combine(_data, "settings.json"), text => text.Contains("0.3"));
+
+            list.GetComponentInChildren<Button>().onClick.Invoke();
+            Wait(1f);
+            sound.OnGamepadClose();
+            Assert.False(dialog.gameObject.activeSelf);
+            Assert.True(list.activeSelf);
+
+            var controls = GetField<Options.ControlOptions>(options, "_controlOptions");
+            options.OnControlOptionsButton();
+            Wait(1f);
+            controls.OnSubmitButton();
+            Tap("J");
+            Assert.Equal("J", JumpKey());
+            controls.OnGamepadClose();
+            Assert.True(dialog.gameObject.activeSelf);
+            dialog.OnDiscardButton();
+            Assert.Equal("Space", JumpKey());
+            Assert.False(dialog.gameObject.activeSelf);
+            Assert.True(list.activeSelf);
+
+            Tap("ESC");
+            Assert.True(Level.UI.EscMenu.gameObject.activeSelf);
+            Assert.False(options.gameObject.activeSelf);
+            Assert.Equal(0f, Time.timeScale);
         }
 
         [Fact]

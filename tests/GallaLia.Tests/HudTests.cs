@@ -19,7 +19,7 @@ namespace GallaLia.Tests
 
         /// <summary>
         /// Starts the game and registers the tests' level; the UI prefab also holds what the saved one would for these
-        /// jobs: the marquee's Animator, a sprite per digit and gravity level, four key slots, the health and grenade pickup
+        /// jobs: the marquee's Animator, four key slots, the health and grenade pickup
         /// images and the minimap's colours.
         /// </summary>
         void Start(Action<UIManager> prefab = null)
@@ -30,11 +30,6 @@ namespace GallaLia.Tests
             EngineHost.Prefab("parts", _ =>
             {
                 ui.marqueeController.gameObject.AddComponent<Animator>();
-                foreach (var (part, field) in new[] { ("_shipPartsDisplay", "_partCountDigits"), ("_gravityDisplay", "_levelSprites") })
-                {
-                    var sprites = GetField<Sprite[]>(GetField<Component>(ui.Hud, part), field);
-                    for (int i = 0; i < sprites.Length; i++) sprites[i] = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
-                }
                 var keys = GetField<KeyDisplay>(ui.Hud, "_keyDisplay");
                 keys.Set("_keyDisplays", Enumerable.Range(0, 4).Select(i => new KeyDisplay.KeyDisplayEntry
                 {
@@ -95,20 +90,19 @@ namespace GallaLia.Tests
         /// <summary>Builds a pickup in the level's objects and has the hero touch it.</summary>
         static void PickUp(PickupType type)
         {
-            Collider2D collider = null;
+            Item item = null;
             EngineHost.Build(() =>
             {
-                var item = Child(Gameplay.WorldObjectContainer.gameObject, type.ToString(), typeof(Animator), typeof(SpriteRenderer), typeof(BoxCollider2D));
-                collider = item.GetComponent<BoxCollider2D>();
-                collider.isTrigger = true;
-                item.AddComponent<Item>().Set("_itemType", type);
+                var go = Child(Gameplay.WorldObjectContainer.gameObject, type.ToString(), typeof(Animator), typeof(SpriteRenderer), typeof(BoxCollider2D));
+                go.GetComponent<BoxCollider2D>().isTrigger = true;
+                item = go.AddComponent<Item>().Set("_itemType", type);
             });
             Wait(0.1f);
-            EngineHost.TouchTrigger(collider, Level.Player.GetComponent<Collider2D>());
+            Touch(item);
             Wait(0.1f);
         }
 
-        /// <summary>The options menu as saved: a list with its menu handler, sliders calling the sound view, selectable control rows (Jump first) in a scroll area, the dialog hidden.</summary>
+        /// <summary>The options menu as saved: a list with its menu handler, sliders calling the sound view, selectable control rows (Jump first), the dialog hidden.</summary>
         static void OptionsParts(UIManager ui)
         {
             ((GameObject)Resources.Load("Audio Manager Prefab")).AddComponent<FMODUnity.StudioListener>(); // AudioManager reads it on its root
@@ -124,9 +118,6 @@ namespace GallaLia.Tests
             var rows = GetField<ControlMapRow[]>(controls, "keyControlRows");
             foreach (var row in rows) row.gameObject.AddComponent<Button>();
             rows[0].ControlId = InputWrapper.ControlId.ButtonJump;
-            var scroll = GetField<ScrollRect>(controls, "keyControlScrollArea");
-            scroll.viewport = (RectTransform)Child(scroll.gameObject, "Viewport", typeof(RectTransform)).transform;
-            scroll.content = (RectTransform)Child(scroll.gameObject, "Content", typeof(RectTransform)).transform;
             GetField<SaveDiscardDialog>(options, "_saveDiscardDialog").gameObject.SetActive(false);
         }
 

@@ -11,7 +11,7 @@ using static GallaLia.Tests.MenuTests;
 
 namespace GallaLia.Tests
 {
-    /// <summary>The HUD, the boss bar, the hurt marquee, the minimap and the map view in the tests' level.</summary>
+    /// <summary>The options hub, the HUD with the boss bar and the hurt marquee, the minimap and the map view in the tests' level.</summary>
     public class HudTests : IDisposable
     {
         readonly string _data = Game.NewDataFolder();
@@ -19,8 +19,7 @@ namespace GallaLia.Tests
 
         /// <summary>
         /// Starts the game and registers the tests' level; the UI prefab also holds what the saved one would for these
-        /// jobs: the marquee's Animator, four key slots, the health and grenade pickup
-        /// images and the minimap's colours.
+        /// jobs: the marquee's Animator, four key slots, the health and grenade pickup images and the minimap's colours.
         /// </summary>
         void Start(Action<UIManager> prefab = null)
         {

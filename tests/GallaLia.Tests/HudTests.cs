@@ -104,7 +104,6 @@ namespace GallaLia.Tests
         /// <summary>The options menu as saved: a list with its menu handler, sliders calling the sound view, selectable control rows (Jump first), the dialog hidden.</summary>
         static void OptionsParts(UIManager ui)
         {
-            ((GameObject)Resources.Load("Audio Manager Prefab")).AddComponent<FMODUnity.StudioListener>(); // AudioManager reads it on its root
             var options = GetField<UI.InGameOptions>(ui, "_optionsMenu");
             var list = GetField<GameObject>(options, "_optionsList");
             var sound = Child(list, "Sound", typeof(RectTransform)).AddComponent<Button>();

@@ -164,6 +164,7 @@ namespace GallaLia
                 {
                     targetPos = _originalLocalPosition;
                     PanReset = false;
+                    _netShakeOffset = Vector2.zero;
                 }
                 else
                 {

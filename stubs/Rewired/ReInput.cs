@@ -3,8 +3,9 @@
  * holds the input configuration (the players and the default controller maps by controller type
  * and map category); its Awake starts ReInput with it and its OnDestroy stops it. ReInput keeps the
  * players, the keyboard, the mouse and the connected joysticks, the controller last used, and
- * raises the connect and disconnect events. The host's part presses and releases elements with
- * SetElementState, and plugs joysticks in and out with ConnectJoystick and DisconnectJoystick.
+ * raises the connect and disconnect events. The host's part presses and releases elements, or sets
+ * an axis element anywhere within -1..1, with SetElementState, and plugs joysticks in and out with
+ * ConnectJoystick and DisconnectJoystick.
  */
 using System;
 using System.Collections.Generic;
@@ -59,6 +60,9 @@ namespace Rewired
 
         /// <summary>Host's part: presses (1) or releases (0) an element, from the next frame on.</summary>
         public static void SetElementState(Controller controller, string elementName, bool pressed) => controller.Set(elementName, pressed ? 1f : 0f);
+
+        /// <summary>Host's part: sets an axis element to a value within -1..1 (a stick pushed partway or to its negative side), from the next frame on.</summary>
+        public static void SetElementState(Controller controller, string elementName, float value) => controller.Set(elementName, Math.Clamp(value, -1f, 1f));
 
         public static Joystick ConnectJoystick(string name)
         {

@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Reflection;
+using GallaLia.Core;
 using GallaLia.Host;
 using Rewired;
 using UnityEngine;
@@ -38,6 +41,53 @@ namespace GallaLia.Tests
             Frames(2);
         }
 
+        /// <summary>The weapons bundle's bullet and its hit, and the scene's gameplay manager pooling them.</summary>
+        static void Weapons(Transform objects)
+        {
+            string root = AssetBundleManager.PREFAB_ASSET_ROOT + AssetBundleManager.WEAPON_ASSET_ROOT;
+            AssetRegistry.AddBundleAsset("weapons", root + "Bullet.prefab", EngineHost.Prefab("Bullet", go =>
+            {
+                go.layer = LayerMask.NameToLayer("Bullet");
+                go.AddComponent<BoxCollider2D>().isTrigger = true;
+                var bullet = go.AddComponent<BulletBehavior>();
+                (bullet.BulletName, bullet.BulletHitName, bullet.BulletSpeed) = ("Bullet", "Hit", 40f);
+                bullet.RigidBody = go.AddComponent<Rigidbody2D>();
+                bullet.RigidBody.bodyType = RigidbodyType2D.Kinematic;
+            }));
+            AssetRegistry.AddBundleAsset("weapons", root + "Hit.prefab", EngineHost.Prefab("Hit", go =>
+            {
+                go.AddComponent<Animator>();
+                var hit = go.AddComponent<BulletHitBehavior>();
+                hit.BulletHitName = "Hit";
+                hit.RigidBody = go.AddComponent<Rigidbody2D>();
+            }));
+            var specType = typeof(GameplayManager).GetNestedType("BulletPoolSpec", BindingFlags.NonPublic);
+            var specs = Array.CreateInstance(specType, 1);
+            specs.SetValue(Activator.CreateInstance(specType).Set("BulletPrefabName", "Bullet").Set("BulletHitPrefabName", "Hit").Set("Count", 8), 0);
+            objects.root.GetComponentInChildren<GameplayManager>().Set("_bulletPoolSpecs", specs);
+        }
+
+        static Enemy Enemy(Transform objects, Vector2 position)
+        {
+            var box = Box(objects, "Enemy", position, new Vector2(1f, 2f), "Monster");
+            box.gameObject.AddComponent<Animator>();
+            box.gameObject.AddComponent<Rigidbody2D>();
+            return box.gameObject.AddComponent<Enemy>();
+        }
+
+        static Collider2D Pickup(Transform objects, PickupType type, int value)
+        {
+            var box = Box(objects, type + " Pickup", new Vector2(0f, 0f), Vector2.one);
+            box.isTrigger = true;
+            box.gameObject.AddComponent<Animator>();
+            box.gameObject.AddComponent<Item>().Set("_itemType", type).Set("_value", value);
+            return box;
+        }
+
+        static void Touch(Collider2D other) => EngineHost.TouchTrigger(Level.Player.GetComponent<CapsuleCollider2D>(), other);
+
+        static BulletBehavior[] BulletsInFlight => UnityEngine.Object.FindObjectsOfType<BulletBehavior>().Where(b => b.gameObject.activeSelf).ToArray();
+
         static BoxCollider2D Box(Transform parent, string name, Vector2 center, Vector2 size, string layer = "Default")
         {
             var go = Level.Child(parent.gameObject, name);
@@ -53,10 +103,24 @@ namespace GallaLia.Tests
             for (int i = 0; i < n; i++) EngineHost.Step(1f / 60f);
         }
 
-        static void Key(string key, bool pressed, int frames = 2)
+        static void Key(string key, bool pressed, int frames = 2) => Set(ReInput.controllers.Keyboard, key, pressed, frames);
+
+        static void Mouse(bool pressed, int frames = 2, string button = "Left Mouse Button")
+            => Set(ReInput.players.GetPlayer(0).controllers.Controllers.First(c => c.type == ControllerType.Mouse), button, pressed, frames);
+
+        static void Set(Controller controller, string element, bool pressed, int frames)
         {
-            ReInput.SetElementState(ReInput.controllers.Keyboard, key, pressed);
+            ReInput.SetElementState(controller, element, pressed);
             Frames(frames);
+        }
+
+        /// <summary>Puts the mouse over a point of the world.</summary>
+        static void AimAt(Vector3 world)
+        {
+            var camera = GameObject.Find("Main Camera").GetComponent<Camera>();
+            var d = world - camera.transform.position;
+            Input.mousePosition = new Vector3((d.x / (camera.orthographicSize * camera.aspect) + 1f) / 2f * Screen.width, (d.y / camera.orthographicSize + 1f) / 2f * Screen.height, 0f);
+            Frames(2);
         }
 
         static Vector2 Velocity => Level.Player.GetComponent<Rigidbody2D>().velocity;
@@ -100,8 +164,7 @@ namespace GallaLia.Tests
             Key("Left Control", false);
             Assert.True(Level.Player.IsCrouching);
 
-            Input.mousePosition = new Vector3(100f, 540f, 0f);
-            Frames(2);
+            AimAt(Spawn + new Vector3(-3f, 1f, 0f));
             Assert.True(Level.Player.AimDir.x < 0f);
             Assert.True(Level.Player.GetComponent<SpriteRenderer>().flipX);
             var pad = ReInput.ConnectJoystick("Pad");
@@ -110,6 +173,62 @@ namespace GallaLia.Tests
             Frames(2);
             Assert.True(Level.Player.AimDir.x > 0f && Level.Player.AimDir.y > 0f);
             Assert.False(Level.Player.GetComponent<SpriteRenderer>().flipX);
+        }
+
+        [Fact]
+        public void GunsFireFromThePoolCycleWithTheirAmmoOnTheHudAndTheLaserDamagesWhileHeld()
+        {
+            Enemy enemy = null;
+            Collider2D rifle = null, shotgun = null, laser = null;
+            Enter(objects =>
+            {
+                Weapons(objects);
+                enemy = Enemy(objects, new Vector2(8f, 3.5f));
+                (rifle, shotgun, laser) = (Pickup(objects, PickupType.RIFLE, 3), Pickup(objects, PickupType.SHOTGUN, 2), Pickup(objects, PickupType.LASER, 0));
+            });
+            // The hero prefab's guns: where they hang, what they fire and how hard.
+            Level.Player.transform.Find("Gun Pivot").localPosition = new Vector3(0f, 1.5f, 0f);
+            foreach (var gun in Level.Player.Guns) { gun.Set("_bulletName", "Bullet").Damage = 1f; }
+            Level.Player.Guns[1].GetComponent<RifleBehaviour>().Set("_timeBetweenBullets", 0.1f);
+            Level.Player.Guns[2].GetComponent<ShotgunBehaviour>().Set("_bulletsPerShot", 3);
+            AimAt(enemy.transform.position);
+
+            Mouse(true, 1);
+            Mouse(false, 1);
+            var shot = Assert.Single(BulletsInFlight);
+            Assert.True(shot.RigidBody.velocity.x > 0f);
+            EngineHost.TouchTrigger(shot.GetComponent<Collider2D>(), enemy.GetComponent<Collider2D>());
+            Assert.Equal(enemy.MaxHealth - 1f, enemy.CurrentHealth);
+
+            Touch(rifle);
+            Touch(shotgun);
+            Touch(laser);
+            Key("R", true);
+            Key("R", false, 40);
+            Assert.Equal("Rifle", Level.Player.CurrentGun.GunName);
+            var ammo = Level.GetField<BulletDisplay>(Level.UI.Hud, "_bulletDisplay");
+            Assert.Equal(3, Level.GetField<int>(ammo, "_currentBullets"));
+            Assert.Empty(BulletsInFlight);
+            Mouse(true, 30);
+            Mouse(false);
+            Assert.Equal(0, Level.Player.CurrentGun.CurrentAmmo);
+            Assert.Equal(0, Level.GetField<int>(ammo, "_currentBullets"));
+            Assert.Equal(3, BulletsInFlight.Length);
+
+            Key("R", true);
+            Key("R", false, 20);
+            Assert.Equal("Shotgun", Level.Player.CurrentGun.GunName);
+            Mouse(true, 10);
+            Mouse(false);
+            Assert.Equal(1, Level.Player.CurrentGun.CurrentAmmo);
+            Assert.Equal(6, BulletsInFlight.Length);
+
+            Key("R", true);
+            Key("R", false, 20);
+            Assert.Equal("Laser", Level.Player.CurrentGun.GunName);
+            float health = enemy.CurrentHealth;
+            Mouse(true, 90);
+            Assert.True(enemy.CurrentHealth <= health - 1f);
         }
 
         /// <summary>The engine's physics step: the contacts the host reported stay, after the scripts' FixedUpdate, as Unity's simulation sends them.</summary>

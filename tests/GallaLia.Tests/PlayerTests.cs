@@ -67,6 +67,33 @@ namespace GallaLia.Tests
             objects.root.GetComponentInChildren<GameplayManager>().Set("_bulletPoolSpecs", specs);
         }
 
+        /// <summary>The hero prefab's guns: where they hang, their barrels' tips, what they fire and how hard.</summary>
+        static void Arm()
+        {
+            Level.Player.transform.Find("Gun Pivot").localPosition = new Vector3(0f, 1.5f, 0f);
+            foreach (var gun in Level.Player.Guns)
+            {
+                gun.Set("_bulletName", "Bullet").Damage = 1f;
+                gun.Barrel.transform.localPosition = new Vector3(1.2f, 0f, 0f);
+            }
+        }
+
+        /// <summary>The grenade that the weapons bundle holds, with its fuse, reach and damage.</summary>
+        static void Grenades(Transform objects)
+        {
+            AssetRegistry.AddBundleAsset("weapons", AssetBundleManager.PREFAB_ASSET_ROOT + AssetBundleManager.WORLD_OBJECT_ROOT + "Grenade.prefab", EngineHost.Prefab("Grenade", go =>
+            {
+                go.layer = LayerMask.NameToLayer("Bullet");
+                go.AddComponent<Rigidbody2D>();
+                go.AddComponent<CircleCollider2D>().radius = 0.25f;
+                go.AddComponent<Animator>();
+                go.AddComponent<SpriteRenderer>();
+                Level.Child(go, "Particles").AddComponent<ParticleSystem>();
+                go.AddComponent<GrenadeBehavior>().Set("_timer", 1f).Set("_radius", 3f).Set("_damage", 1f);
+            }));
+            objects.root.GetComponentInChildren<GameplayManager>().Set("_grenadePrefabName", "Grenade");
+        }
+
         static Enemy Enemy(Transform objects, Vector2 position)
         {
             var box = Box(objects, "Enemy", position, new Vector2(1f, 2f), "Monster");
@@ -186,9 +213,7 @@ namespace GallaLia.Tests
                 enemy = Enemy(objects, new Vector2(8f, 3.5f));
                 (rifle, shotgun, laser) = (Pickup(objects, PickupType.RIFLE, 3), Pickup(objects, PickupType.SHOTGUN, 2), Pickup(objects, PickupType.LASER, 0));
             });
-            // The hero prefab's guns: where they hang, what they fire and how hard.
-            Level.Player.transform.Find("Gun Pivot").localPosition = new Vector3(0f, 1.5f, 0f);
-            foreach (var gun in Level.Player.Guns) { gun.Set("_bulletName", "Bullet").Damage = 1f; }
+            Arm();
             Level.Player.Guns[1].GetComponent<RifleBehaviour>().Set("_timeBetweenBullets", 0.1f);
             Level.Player.Guns[2].GetComponent<ShotgunBehaviour>().Set("_bulletsPerShot", 3);
             AimAt(enemy.transform.position);
@@ -229,6 +254,48 @@ namespace GallaLia.Tests
             float health = enemy.CurrentHealth;
             Mouse(true, 90);
             Assert.True(enemy.CurrentHealth <= health - 1f);
+        }
+
+        [Fact]
+        public void GrenadesComeInPacksUpToTheMaximumAndAThrownOneExplodesOnWhatIsNear()
+        {
+            Enemy enemy = null;
+            Collider2D pack = null, second = null;
+            Enter(objects =>
+            {
+                Grenades(objects);
+                enemy = Enemy(objects, new Vector2(20f, 2f));
+                (pack, second) = (Pickup(objects, PickupType.GRENADE, 5), Pickup(objects, PickupType.GRENADE, 1));
+            });
+            Arm();
+            AimAt(Spawn + new Vector3(6f, 1.5f, 0f));
+            GameObject Thrown() => GameplayManager.instance.GetComponentsInChildren<GrenadeBehavior>().SingleOrDefault()?.gameObject;
+
+            Mouse(true, 1, "Right Mouse Button");
+            Mouse(false, 1, "Right Mouse Button");
+            Assert.Null(Thrown());
+
+            Touch(pack);
+            Touch(second);
+            Assert.Equal(GameState.instance.MaxGrenades, GameState.instance.Grenades);
+            Assert.False(Level.GetField<bool>(second.GetComponent<Item>(), "_pickedUp"));
+
+            Mouse(true, 1, "Right Mouse Button");
+            Mouse(false, 1, "Right Mouse Button");
+            var grenade = Thrown();
+            Assert.True(grenade.GetComponent<Rigidbody2D>().velocity.x > 0f);
+            Assert.Equal(GameState.instance.MaxGrenades - 1, GameState.instance.Grenades);
+            grenade.transform.position = enemy.transform.position + Vector3.left;
+            float health = GameState.instance.health;
+            Frames(60);
+            Assert.Equal(enemy.MaxHealth - 1f, enemy.CurrentHealth);
+            Assert.Equal(health, GameState.instance.health);
+            Level.AnimationEvent(grenade.GetComponent<GrenadeBehavior>(), "AnimationComplete");
+            Assert.Null(Thrown());
+
+            Mouse(true, 1, "Right Mouse Button");
+            Mouse(false, 62, "Right Mouse Button");
+            Assert.Equal(health - 1f, GameState.instance.health);
         }
 
         /// <summary>The engine's physics step: the contacts the host reported stay, after the scripts' FixedUpdate, as Unity's simulation sends them.</summary>

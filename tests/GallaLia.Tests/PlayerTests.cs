@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using GallaLia.Core;
 using GallaLia.Host;
 using Rewired;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace GallaLia.Tests
@@ -296,6 +298,71 @@ namespace GallaLia.Tests
             Mouse(true, 1, "Right Mouse Button");
             Mouse(false, 62, "Right Mouse Button");
             Assert.Equal(health - 1f, GameState.instance.health);
+        }
+
+        [Fact]
+        public void GravityChangesOnceUnlockedTheJetpackFliesOnFuelInZeroGravityAndBootsHoldToMetal()
+        {
+            Collider2D boots = null;
+            Enter(objects =>
+            {
+                Level.Child(objects.gameObject, "Gravity Unlock").AddComponent<GravityControlUnlock>().Set("_trigger", "Unlock Gravity");
+                Box(objects, "Metal Ceiling", new Vector2(Spawn.x, 14f), new Vector2(10f, 1f)).gameObject.AddComponent<MetalSurfaceBehavior>()
+                    .Set("_attractDirection", MetalSurfaceBehavior.AttractDirection.Below).Set("_range", 15f);
+                boots = Pickup(objects, PickupType.MAG_BOOTS, 1);
+            });
+            // The HUD's gravity gauge shows each level by its own sprite.
+            var gauge = Level.GetField<GravityDisplay>(Level.UI.Hud, "_gravityDisplay");
+            var sprites = Enumerable.Range(0, 4).Select(i => Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), Vector2.zero)).ToArray();
+            gauge.Set("_levelSprites", sprites);
+            void Gravity(string key) { Key(key, true); Key(key, false, 2); }
+            void Shows(GravityLevel level)
+            {
+                Assert.Equal(level, Level.Gameplay.currentGravityLevel);
+                Assert.Same(sprites[(int)level], Level.GetField<Image>(gauge, "_levelIndicator").sprite);
+            }
+            var warnings = Level.GetField<List<StatusDialog.StatusDialogMessage>>(Level.UI.WarningDialog, "_bodyText");
+            void Warns(string warning) => Assert.Equal(new[] { "ui/jetpack_fuel_" + warning }, warnings.Select(m => m.text));
+
+            Gravity("X");
+            Assert.Equal(GravityLevel.Normal, Level.Gameplay.currentGravityLevel);
+            TriggerSystem.instance.Trigger(null, null, "Unlock Gravity");
+            Gravity("X");
+            Shows(GravityLevel.High);
+            Assert.Equal(-9.81f * 2f, Physics2D.gravity.y, 4);
+            Gravity("Z");
+            Gravity("Z");
+            Shows(GravityLevel.Low);
+            Key("Space", true);
+            Assert.Equal(45f * 0.75f, Velocity.y, 4);
+            Key("Space", false);
+            Gravity("Z");
+            Shows(GravityLevel.Zero);
+            Assert.Equal(0f, Physics2D.gravity.y);
+
+            Key("D", true, 330);
+            Assert.Equal(GameState.instance.PlayerSpeed * 0.5f, Velocity.x, 4);
+            Assert.InRange(GameState.instance.JetpackFuel, 4f, 5f);
+            Warns("low");
+            Key("D", true, 180);
+            Warns("critical");
+            Key("D", true, 100);
+            Key("D", false);
+            Assert.Equal(0f, GameState.instance.JetpackFuel);
+            Warns("empty");
+            Gravity("X");
+            Frames(960);
+            Assert.Equal(GameState.instance.MaxJetpackFuel * Level.Gameplay.JetpackFuelReserve, GameState.instance.JetpackFuel, 4);
+
+            Key("B", true);
+            Key("B", false);
+            Assert.False(GameState.instance.EquippedMagBoots);
+            Touch(boots);
+            Key("B", true);
+            Key("B", false);
+            Assert.True(GameState.instance.EquippedMagBoots);
+            Assert.True(Level.Player.IsUpsideDown);
+            Assert.Equal(0f, Level.Player.PlayerGravity);
         }
 
         /// <summary>The engine's physics step: the contacts the host reported stay, after the scripts' FixedUpdate, as Unity's simulation sends them.</summary>

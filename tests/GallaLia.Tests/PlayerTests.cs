@@ -365,6 +365,41 @@ namespace GallaLia.Tests
             Assert.Equal(0f, Level.Player.PlayerGravity);
         }
 
+        [Fact]
+        public void HitsHurtAndKnockBackTheHeroAMonsterTouchLeavesHimInvincibleAndZeroHealthEndsTheGame()
+        {
+            Enter();
+            Level.Player.Set("_knockbackVelocity", 20f);
+            float health = GameState.instance.health;
+
+            Level.Player.TakeDamage(1f, (Vector2)Spawn + Vector2.left, DamageType.Bullet);
+            Level.Player.TakeDamage(1f, (Vector2)Spawn + Vector2.left, DamageType.Bullet);
+            Assert.Equal(health - 1f, GameState.instance.health);
+            Assert.Equal(new Vector2(20f, 20f), Velocity);
+            Assert.True(Level.Player.Hurting && HeroAnimator.GetBool("Hurt") && HeroAnimator.GetBool("IsKnockedBack"));
+            Level.AnimationEvent(Level.Player, "Recover");
+            Assert.False(Level.Player.Hurting);
+
+            Frames(60);
+            Level.Gameplay.MonsterTouch(0.5f, Spawn + Vector3.right);
+            Level.AnimationEvent(Level.Player, "Recover");
+            Frames(15);
+            Assert.True(Level.Player.IsInvincible);
+            Level.Gameplay.MonsterTouch(0.5f, Spawn + Vector3.right);
+            Assert.Equal(health - 1.5f, GameState.instance.health);
+            Frames(20);
+            Assert.False(Level.Player.IsInvincible);
+
+            Level.Player.TakeDamage(5f, (Vector2)Spawn + Vector2.right, DamageType.Bullet);
+            Assert.Equal(0f, GameState.instance.health);
+            Assert.True(Level.Player.IsDead);
+            Level.Player.GetComponent<Rigidbody2D>().velocity = Vector2.zero;
+            Key("D", true);
+            Assert.Equal(Vector2.zero, Velocity);
+            Level.AnimationEvent(Level.Player, "DeathAnimationComplete");
+            Assert.True(EngineHost.StepUntil(Level.UI.IsCommDialogVisible, 300));
+        }
+
         /// <summary>The engine's physics step: the contacts the host reported stay, after the scripts' FixedUpdate, as Unity's simulation sends them.</summary>
         class PhysicsContacts : MonoBehaviour
         {

@@ -400,6 +400,98 @@ namespace GallaLia.Tests
             Assert.True(EngineHost.StepUntil(Level.UI.IsCommDialogVisible, 300));
         }
 
+        [Fact]
+        public void PresentationFollowsTheHeroShakesAndSettlesSwitchesMusicPlaysCutscenesAndDrivesTheCosmetics()
+        {
+            GameObject Put(Transform objects, string name, Action<GameObject> build, params Type[] components)
+            {
+                var go = Level.Child(objects.gameObject, name, components);
+                build(go);
+                return go;
+            }
+            GameObject light = null, flasher = null, blinker = null, flicker = null, ambient = null, clouds = null;
+            Enter(objects =>
+            {
+                Put(objects, "Quake", go => go.AddComponent<ScreenShakeTrigger>().Set("_trigger", "Quake").Set("_strength", 1f).Set("_duration", 2f), typeof(Powered));
+                Put(objects, "Boss Music", go => go.AddComponent<MusicTrigger>().Set("_musicCategory", "Boss Music").Set("_triggerOnName", "Boss"), typeof(Powered));
+                Put(objects, "Cutscene", go => go.AddComponent<CutsceneTrigger>().Set("_trigger", "Cutscene").Set("_timelineBundle", "cutscenes").Set("_timeline", "Cutscenes/Arrival.prefab"));
+                Put(objects, "Cinematic", go => go.AddComponent<CinematicModeTrigger>().Set("_startTrigger", "Cinematic On").Set("_endTrigger", "Cinematic Off"));
+                light = Put(objects, "Light", go => go.AddComponent<PointLight>().Set("_animMode", 2), typeof(Light), typeof(Animator));
+                flasher = Put(objects, "Flasher", go => go.AddComponent<Flasher>().FlashAmount = 0.5f, typeof(SpriteRenderer));
+                blinker = Put(objects, "Blinker", go => go.AddComponent<GallaLia.UI.SimpleBlinker>()._blinkCanvas = go.GetComponent<CanvasGroup>(), typeof(CanvasGroup));
+                flicker = Put(objects, "Flicker", go => go.AddComponent<RandomizeImage>().RandomizeAlpha = true, typeof(Image));
+                ambient = Put(objects, "Ambient", go => go.AddComponent<AmbientColor>().AmbientLight = Color.red);
+                clouds = Put(objects, "Clouds", go =>
+                {
+                    for (int i = 0; i < 3; i++) Level.Child(go, "Cloud " + i, typeof(RectTransform)).AddComponent<Image>();
+                    go.AddComponent<CloudLayer>().Set("_segmentTime", 0.5f);
+                    ((RectTransform)go.transform).anchoredPosition = new Vector2(-100f, 0f);
+                }, typeof(RectTransform));
+            });
+            var track = ScriptableObject.CreateInstance<UnityEngine.Timeline.TrackAsset>();
+            track.name = "Player Track";
+            var timeline = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>().Set("_tracks", new List<UnityEngine.Timeline.TrackAsset> { track });
+            AssetRegistry.AddBundleAsset("cutscenes", AssetBundleManager.PREFAB_ASSET_ROOT + "Cutscenes/Arrival.prefab", EngineHost.Prefab("Arrival", go =>
+            {
+                go.AddComponent<UnityEngine.Playables.PlayableDirector>().playableAsset = timeline;
+                go.AddComponent<PlayTimeline>().HeroInScene = true;
+            }));
+            var layers = Level.GetField<MusicLayer[]>(((GameObject)Resources.Load("Audio Manager Prefab")).GetComponent<AudioManager>(), "musicLayers");
+            (layers[0].layerName, layers[1].layerName) = ("Game Music", "Boss Music");
+            AudioManager.StartMusic("Game Music");
+            layers = Level.GetField<MusicLayer[]>(UnityEngine.Object.FindObjectOfType<AudioManager>(), "musicLayers");
+            var view = Level.Player.transform.Find("Camera Anchor/Camera Transform");
+            Frames(100);
+
+            TriggerSystem.instance.Trigger(null, null, "Quake", "");
+            Frames(20);
+            Assert.NotEqual(Vector3.zero, view.localPosition);
+            Frames(60 * 6);
+            Assert.True(view.localPosition.magnitude < 0.1f, "the camera rests at " + view.localPosition);
+            AimAt(Spawn + new Vector3(6f, 1.5f, 0f));
+            Key("D", true, 30);
+            Key("D", false);
+            Assert.True(view.localPosition.x > 1f);
+
+            TriggerSystem.instance.Trigger(null, null, "Boss", "");
+            Assert.True(layers[1].IsPlaying);
+            Frames(120);
+            Assert.False(layers[0].IsPlaying);
+
+            TriggerSystem.instance.Trigger(null, null, "Cutscene", "");
+            TriggerSystem.instance.Trigger(null, null, "Cinematic On", "");
+            Frames(10);
+            var director = UnityEngine.Object.FindObjectOfType<UnityEngine.Playables.PlayableDirector>();
+            Assert.Equal(UnityEngine.Playables.PlayState.Playing, director.state);
+            Assert.Same(Level.Player.gameObject, Level.GetField<Dictionary<UnityEngine.Object, UnityEngine.Object>>(director, "_bindings")[track]);
+            Key("D", true);
+            Assert.True(Level.Player.RestrictMovement);
+            Assert.Equal(Vector2.zero, Velocity);
+            TriggerSystem.instance.Trigger(null, null, "Cinematic Off", "");
+            Frames(2);
+            Assert.Equal(GameState.instance.PlayerSpeed, Velocity.x);
+            Key("D", false);
+            ContextualAnimationManager.instance.ActivateAnimation(ContextualAnimationType.ENTER_VIA_DOOR);
+            Frames(2);
+            Assert.True(Level.Player.ContextualAnimationInProgress && HeroAnimator.GetBool("IsSaving"));
+            Frames(60 * 2);
+            Assert.False(Level.Player.ContextualAnimationInProgress || HeroAnimator.GetBool("IsSaving"));
+
+            Assert.Equal(2, light.GetComponent<Animator>().GetInteger("Mode"));
+            var block = new MaterialPropertyBlock();
+            flasher.GetComponent<SpriteRenderer>().GetPropertyBlock(block);
+            Assert.Equal(0.5f, Level.GetField<Dictionary<string, object>>(block, "values")["_FlashAmount"]);
+            Assert.InRange(blinker.GetComponent<CanvasGroup>().alpha, 0.01f, 1f);
+            Assert.NotEqual(1f, flicker.GetComponent<Image>().color.a);
+            Assert.Equal(Color.red, RenderSettings.ambientLight);
+            ambient.SetActive(false);
+            Assert.Equal(Color.white, RenderSettings.ambientLight);
+            Assert.Equal("Cloud 2", clouds.transform.GetChild(0).name);
+            var animator = new GameObject("Looping", typeof(Animator)).GetComponent<Animator>();
+            ScriptableObject.CreateInstance<SetRandomAnimationFrame>().OnStateEnter(animator, default, 0);
+            Assert.InRange(animator.GetCurrentAnimatorStateInfo(0).normalizedTime, 0f, 1f);
+        }
+
         /// <summary>The engine's physics step: the contacts the host reported stay, after the scripts' FixedUpdate, as Unity's simulation sends them.</summary>
         class PhysicsContacts : MonoBehaviour
         {

@@ -53,6 +53,7 @@ namespace UnityEngine
 
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => _ints[id] = value;
+        public int GetInteger(string name) => _ints.TryGetValue(StringToHash(name), out var v) ? v : 0;
 
         public void SetLayerWeight(int layerIndex, float weight) => _weights[layerIndex] = weight;
 

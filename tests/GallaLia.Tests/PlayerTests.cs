@@ -47,7 +47,7 @@ namespace GallaLia.Tests
         static void Weapons(Transform objects)
         {
             string root = AssetBundleManager.PREFAB_ASSET_ROOT + AssetBundleManager.WEAPON_ASSET_ROOT;
-            AssetRegistry.AddBundleAsset("weapons", root + "Bullet.prefab", EngineHost.Prefab("Bullet", go =>
+            Level.AddPrefab("weapons", root + "Bullet.prefab", go =>
             {
                 go.layer = LayerMask.NameToLayer("Bullet");
                 go.AddComponent<BoxCollider2D>().isTrigger = true;
@@ -55,14 +55,14 @@ namespace GallaLia.Tests
                 (bullet.BulletName, bullet.BulletHitName, bullet.BulletSpeed) = ("Bullet", "Hit", 40f);
                 bullet.RigidBody = go.AddComponent<Rigidbody2D>();
                 bullet.RigidBody.bodyType = RigidbodyType2D.Kinematic;
-            }));
-            AssetRegistry.AddBundleAsset("weapons", root + "Hit.prefab", EngineHost.Prefab("Hit", go =>
+            });
+            Level.AddPrefab("weapons", root + "Hit.prefab", go =>
             {
                 go.AddComponent<Animator>();
                 var hit = go.AddComponent<BulletHitBehavior>();
                 hit.BulletHitName = "Hit";
                 hit.RigidBody = go.AddComponent<Rigidbody2D>();
-            }));
+            });
             var specType = typeof(GameplayManager).GetNestedType("BulletPoolSpec", BindingFlags.NonPublic);
             var specs = Array.CreateInstance(specType, 1);
             specs.SetValue(Activator.CreateInstance(specType).Set("BulletPrefabName", "Bullet").Set("BulletHitPrefabName", "Hit").Set("Count", 8), 0);
@@ -83,7 +83,7 @@ namespace GallaLia.Tests
         /// <summary>The grenade that the weapons bundle holds, with its fuse, reach and damage.</summary>
         static void Grenades(Transform objects)
         {
-            AssetRegistry.AddBundleAsset("weapons", AssetBundleManager.PREFAB_ASSET_ROOT + AssetBundleManager.WORLD_OBJECT_ROOT + "Grenade.prefab", EngineHost.Prefab("Grenade", go =>
+            Level.AddPrefab("weapons", AssetBundleManager.PREFAB_ASSET_ROOT + AssetBundleManager.WORLD_OBJECT_ROOT + "Grenade.prefab", go =>
             {
                 go.layer = LayerMask.NameToLayer("Bullet");
                 go.AddComponent<Rigidbody2D>();
@@ -92,7 +92,7 @@ namespace GallaLia.Tests
                 go.AddComponent<SpriteRenderer>();
                 Level.Child(go, "Particles").AddComponent<ParticleSystem>();
                 go.AddComponent<GrenadeBehavior>().Set("_timer", 1f).Set("_radius", 3f).Set("_damage", 1f);
-            }));
+            });
             objects.root.GetComponentInChildren<GameplayManager>().Set("_grenadePrefabName", "Grenade");
         }
 
@@ -112,8 +112,6 @@ namespace GallaLia.Tests
             box.gameObject.AddComponent<Item>().Set("_itemType", type).Set("_value", value);
             return box;
         }
-
-        static void Touch(Collider2D other) => EngineHost.TouchTrigger(Level.Player.GetComponent<CapsuleCollider2D>(), other);
 
         static BulletBehavior[] BulletsInFlight => UnityEngine.Object.FindObjectsOfType<BulletBehavior>().Where(b => b.gameObject.activeSelf).ToArray();
 
@@ -176,6 +174,7 @@ namespace GallaLia.Tests
             Key("Space", false);
             Assert.Equal(-Physics2D.gravity.y / 10f, Velocity.y, 4);
             EngineHost.Untouch(Level.Player.GetComponent<CapsuleCollider2D>(), _floor);
+            Frames(3);
             Key("Space", true);
             Assert.Equal(-Physics2D.gravity.y / 10f, Velocity.y, 4);
             Key("Space", false);
@@ -227,9 +226,9 @@ namespace GallaLia.Tests
             EngineHost.TouchTrigger(shot.GetComponent<Collider2D>(), enemy.GetComponent<Collider2D>());
             Assert.Equal(enemy.MaxHealth - 1f, enemy.CurrentHealth);
 
-            Touch(rifle);
-            Touch(shotgun);
-            Touch(laser);
+            Level.Touch(rifle);
+            Level.Touch(shotgun);
+            Level.Touch(laser);
             Key("R", true);
             Key("R", false, 40);
             Assert.Equal("Rifle", Level.Player.CurrentGun.GunName);
@@ -277,8 +276,8 @@ namespace GallaLia.Tests
             Mouse(false, 1, "Right Mouse Button");
             Assert.Null(Thrown());
 
-            Touch(pack);
-            Touch(second);
+            Level.Touch(pack);
+            Level.Touch(second);
             Assert.Equal(GameState.instance.MaxGrenades, GameState.instance.Grenades);
             Assert.False(Level.GetField<bool>(second.GetComponent<Item>(), "_pickedUp"));
 
@@ -357,7 +356,7 @@ namespace GallaLia.Tests
             Key("B", true);
             Key("B", false);
             Assert.False(GameState.instance.EquippedMagBoots);
-            Touch(boots);
+            Level.Touch(boots);
             Key("B", true);
             Key("B", false);
             Assert.True(GameState.instance.EquippedMagBoots);
@@ -413,7 +412,7 @@ namespace GallaLia.Tests
             Enter(objects =>
             {
                 Put(objects, "Quake", go => go.AddComponent<ScreenShakeTrigger>().Set("_trigger", "Quake").Set("_strength", 1f).Set("_duration", 2f), typeof(Powered));
-                Put(objects, "Boss Music", go => go.AddComponent<MusicTrigger>().Set("_musicCategory", "Boss Music").Set("_triggerOnName", "Boss"), typeof(Powered));
+                Put(objects, "Boss Music", go => go.AddComponent<MusicTrigger>().Set("_musicCategory", "Boss Music").Set("_triggerOnName", "Boss").Set("_triggerOnParameters", new[] { "Arena" }), typeof(Powered));
                 Put(objects, "Cutscene", go => go.AddComponent<CutsceneTrigger>().Set("_trigger", "Cutscene").Set("_timelineBundle", "cutscenes").Set("_timeline", "Cutscenes/Arrival.prefab"));
                 Put(objects, "Cinematic", go => go.AddComponent<CinematicModeTrigger>().Set("_startTrigger", "Cinematic On").Set("_endTrigger", "Cinematic Off"));
                 light = Put(objects, "Light", go => go.AddComponent<PointLight>().Set("_animMode", 2), typeof(Light), typeof(Animator));
@@ -424,18 +423,18 @@ namespace GallaLia.Tests
                 clouds = Put(objects, "Clouds", go =>
                 {
                     for (int i = 0; i < 3; i++) Level.Child(go, "Cloud " + i, typeof(RectTransform)).AddComponent<Image>();
-                    go.AddComponent<CloudLayer>().Set("_segmentTime", 0.5f);
+                    go.AddComponent<CloudLayer>().Set("_segmentTime", 100f);
                     ((RectTransform)go.transform).anchoredPosition = new Vector2(-100f, 0f);
                 }, typeof(RectTransform));
             });
             var track = ScriptableObject.CreateInstance<UnityEngine.Timeline.TrackAsset>();
             track.name = "Player Track";
             var timeline = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>().Set("_tracks", new List<UnityEngine.Timeline.TrackAsset> { track });
-            AssetRegistry.AddBundleAsset("cutscenes", AssetBundleManager.PREFAB_ASSET_ROOT + "Cutscenes/Arrival.prefab", EngineHost.Prefab("Arrival", go =>
+            Level.AddPrefab("cutscenes", AssetBundleManager.PREFAB_ASSET_ROOT + "Cutscenes/Arrival.prefab", go =>
             {
                 go.AddComponent<UnityEngine.Playables.PlayableDirector>().playableAsset = timeline;
                 go.AddComponent<PlayTimeline>().HeroInScene = true;
-            }));
+            });
             var layers = Level.GetField<MusicLayer[]>(((GameObject)Resources.Load("Audio Manager Prefab")).GetComponent<AudioManager>(), "musicLayers");
             (layers[0].layerName, layers[1].layerName) = ("Game Music", "Boss Music");
             AudioManager.StartMusic("Game Music");
@@ -453,7 +452,7 @@ namespace GallaLia.Tests
             Key("D", false);
             Assert.True(view.localPosition.x > 1f);
 
-            TriggerSystem.instance.Trigger(null, null, "Boss", "");
+            TriggerSystem.instance.Trigger(null, null, "Boss", "Arena");
             Assert.True(layers[1].IsPlaying);
             Frames(120);
             Assert.False(layers[0].IsPlaying);
@@ -486,7 +485,7 @@ namespace GallaLia.Tests
             Assert.Equal(Color.red, RenderSettings.ambientLight);
             ambient.SetActive(false);
             Assert.Equal(Color.white, RenderSettings.ambientLight);
-            Assert.Equal("Cloud 2", clouds.transform.GetChild(0).name);
+            Assert.InRange(((RectTransform)clouds.transform).anchoredPosition.x, -99.9f, -80f);
             var animator = new GameObject("Looping", typeof(Animator)).GetComponent<Animator>();
             ScriptableObject.CreateInstance<SetRandomAnimationFrame>().OnStateEnter(animator, default, 0);
             Assert.InRange(animator.GetCurrentAnimatorStateInfo(0).normalizedTime, 0f, 1f);

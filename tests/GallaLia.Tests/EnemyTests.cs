@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using GallaLia.Host;
+using UnityEngine;
+using Xunit;
+using static GallaLia.Tests.Level;
+
+namespace GallaLia.Tests
+{
+    /// <summary>
+    /// The enemy, bullet, pickup and block prefabs as their bundles would hold them, the arena level that
+    /// holds a test's world objects, and the host's part around them (time, contacts, animation events).
+    /// </summary>
+    static class Foes
+    {
+        public const string Arena = "Armory", Bullet = "Enemy Rifle", Drop = "Health Small";
+        static Sprite _pixel;
+        static Sprite Pixel => _pixel ??= Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f), 1f);
+        public static int Monster => LayerMask.NameToLayer("Monster");
+        public static int Wall => LayerMask.NameToLayer("Environmental");
+
+        /// <summary>Starts the game, registers the tests' level and the bundles of this file, and loads an arena holding objects.</summary>
+        public static void Enter(string data, Action<Transform> objects)
+        {
+            Game.Start(data);
+            Register();
+            foreach (var (type, prefab) in new[] { (EnemyType.MidTier, MidTier()), (EnemyType.Squishy, Squishy()), (EnemyType.Flyer, Flyer()),
+                (EnemyType.Heavy, Heavy()), (EnemyType.Boss1, Boss1()), (EnemyType.Queen, Queen()) })
+            {
+                var info = EnemyTypeInfo.Enemies[type];
+                AssetRegistry.AddBundleAsset(info.AssetBundle, "Assets/Prefabs/World Objects/Enemies/" + info.Prefab + ".prefab", prefab);
+            }
+            AssetRegistry.AddBundleAsset("weapons", "Assets/Prefabs/World Objects/Weapons/" + Bullet + ".prefab", BulletPrefab());
+            AssetRegistry.AddBundleAsset("weapons", "Assets/Prefabs/World Objects/Weapons/Enemy Hit.prefab", EngineHost.Prefab("Enemy Hit", go =>
+                go.AddComponent<BulletHitBehavior>().Set("BulletHitName", "Enemy Hit").Set("RigidBody", go.AddComponent<Rigidbody2D>()).gameObject.AddComponent<Animator>()));
+            AssetRegistry.AddBundleAsset("pickups", "Assets/Prefabs/World Objects/Pickups/" + Drop + ".prefab", EngineHost.Prefab(Drop, go =>
+            {
+                go.AddComponent<Animator>();
+                go.AddComponent<SpriteRenderer>().sprite = Pixel;
+                go.AddComponent<BoxCollider2D>().isTrigger = true;
+                go.AddComponent<Item>().Set("_itemType", PickupType.HEALTH);
+            }));
+            AssetRegistry.AddBundleAsset("world-objects", "Assets/Prefabs/World Objects/RetractableBlock.prefab", EngineHost.Prefab("RetractableBlock", go =>
+            {
+                go.layer = Wall;
+                go.AddComponent<Animator>();
+                go.AddComponent<RetractableBlock>().Set("_powered", go.GetComponent<Powered>().Set("_hasPower", false))
+                    .Set("_collider", go.AddComponent<BoxCollider2D>());
+            }));
+            AddLevel(Arena, container =>
+            {
+                Spawner(container, "Spawn", SpawnPosition, "", true);
+                var spec = typeof(GameplayManager).GetNestedType("BulletPoolSpec", BindingFlags.NonPublic);
+                var specs = Array.CreateInstance(spec, 1);
+                specs.SetValue(Activator.CreateInstance(spec).Set("BulletPrefabName", Bullet).Set("BulletHitPrefabName", "Enemy Hit").Set("Count", 60), 0);
+                container.root.GetComponentInChildren<GameplayManager>().Set("_bulletPoolSpecs", specs);
+                objects(container);
+            });
+            Load(Arena);
+        }
+
+        public static void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds; t += 1f / 60f) EngineHost.Step(1f / 60f);
+        }
+
+        public static GameObject Child(GameObject parent, string name, float x = 0f, float y = 0f)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.transform.localPosition = new Vector3(x, y, 0f);
+            return go;
+        }
+
+        /// <summary>A world object of the level at a position, on a layer, with a body and a 1x1 box.</summary>
+        public static GameObject Thing(Transform objects, string name, float x, float y, int layer, RigidbodyType2D body = RigidbodyType2D.Dynamic)
+        {
+            var go = Child(objects.gameObject, name, x, y);
+            go.layer = layer;
+            go.AddComponent<Rigidbody2D>().bodyType = body;
+            go.AddComponent<BoxCollider2D>();
+            go.AddComponent<SpriteRenderer>().sprite = Pixel;
+            go.AddComponent<Animator>();
+            return go;
+        }
+
+        public static EnemySpawner Spawns(Transform objects, EnemyType type, float x, float y, int limit = 1, string trigger = "")
+        {
+            var go = Child(objects.gameObject, type + " Spawner", x, y);
+            return go.AddComponent<EnemySpawner>().Set("_enemyType", type).Set("_spawnLimit", limit).Set("_trigger", trigger);
+        }
+
+        public static T[] Live<T>() where T : Component => UnityEngine.Object.FindObjectsOfType<T>();
+
+        /// <summary>What every enemy prefab holds: body, animator, sprite, a collider and Enemy, on the Monster layer.</summary>
+        public static Enemy Body(GameObject go, EnemyType type, float health)
+        {
+            go.layer = Monster;
+            go.tag = "MONSTER";
+            if (go.GetComponent<Rigidbody2D>() == null) go.AddComponent<Rigidbody2D>();
+            if (go.GetComponent<Animator>() == null) go.AddComponent<Animator>();
+            if (go.GetComponent<SpriteRenderer>() == null) go.AddComponent<SpriteRenderer>().sprite = Pixel;
+            if (go.GetComponent<Collider2D>() == null) go.AddComponent<BoxCollider2D>();
+            return go.AddComponent<Enemy>().Set("_type", type).Set("_health", health).Set("_damage", 0.5f).Set("_speed", 2f)
+                .Set("_nearbyRange", 15f).Set("_attackRange", 10f).Set("_meleeRange", 3f);
+        }
+
+        static GameObject BulletPrefab() => EngineHost.Prefab(Bullet, go =>
+        {
+            go.layer = LayerMask.NameToLayer("Bullet");
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.AddComponent<BulletBehavior>().Set("BulletName", Bullet).Set("BulletHitName", "Enemy Hit").Set("BulletSpeed", 10f)
+                .Set("RigidBody", go.AddComponent<Rigidbody2D>()).Set("Sprite", go.AddComponent<SpriteRenderer>());
+        });
+
+        static GameObject MidTier() => EngineHost.Prefab("Mid-Tier", go =>
+        {
+            Body(go, EnemyType.MidTier, 4f);
+            var shell = Child(go, "Shell");
+            var gun = EngineHost.Prefab("Enemy Gun", g =>
+            {
+                g.AddComponent<SpriteRenderer>().sprite = Pixel;
+                g.AddComponent<EnemyGunBehavior>().Set("_gunBarrel", Child(g, "Barrel", 0.5f).transform).Set("_bulletName", Bullet)
+                    .Set("_clipSize", 10).Set("_bulletsPerShot", 1).Set("_timeBetweenShots", 1f);
+            });
+            go.AddComponent<MidTierBrain>().Set("_shell", shell).Set("_headPivot", Child(shell, "Head Pivot", 0f, 0.5f))
+                .Set("_gunPivot", Child(shell, "Gun Pivot", 0f, 0.25f)).Set("_gunPrefab", gun.GetComponent<EnemyGunBehavior>());
+        });
+
+        static GameObject Squishy() => EngineHost.Prefab("Squishy", go =>
+        {
+            Body(go, EnemyType.Squishy, 4f);
+            go.AddComponent<SquishyBrain>().Set("_launchAnchor", Child(go, "Launch Anchor", 0f, 0.5f).transform).Set("_bulletName", Bullet);
+        });
+
+        static GameObject Flyer() => EngineHost.Prefab("Flyer", go =>
+        {
+            go.AddComponent<CircleCollider2D>();
+            Body(go, EnemyType.Flyer, 2f)._healthMeter = Child(go, "Health Meter", 0f, 1f).AddComponent<EnemyHealthMeter>();
+            go.AddComponent<FlyBrain>().Set("_flyerAttackRange", 2f);
+        });
+
+        static GameObject Heavy() => EngineHost.Prefab("Heavy", go =>
+        {
+            Body(go, EnemyType.Heavy, 8f);
+            go.AddComponent<HeavyBrain>().Set("_eye", Child(go, "Eye", 0f, 1f).transform).Set("_gunBarrel", Child(go, "Barrel", 1f, 1f).transform)
+                .Set("_bulletName", Bullet).Set("_reflectedShotName", Bullet);
+        });
+
+        static GameObject Boss1() => EngineHost.Prefab("Boss1", go =>
+        {
+            Body(go, EnemyType.Boss1, 100f);
+            go.AddComponent<SpriteToParticlesAsset.SpriteToParticles>().enabled = false;
+            go.AddComponent<SpriteToParticlesAsset.EffectorExplode>();
+            var pack = Child(go, "Battery Pack", -1f, 1f);
+            pack.AddComponent<BoxCollider2D>();
+            var shield = Child(go, "Shield");
+            shield.AddComponent<SpriteRenderer>();
+            go.AddComponent<Boss1Brain>().Set("_eye", Child(go, "Eye", 0.5f, 1f).transform).Set("_gunBarrel", Child(go, "Barrel", 1f, 0.5f).transform)
+                .Set("_shoulderGunBarrel", Child(go, "Shoulder Barrel", 0f, 2f).transform).Set("_healthMeter", Child(go, "Health Meter").transform)
+                .Set("_batteryPack", pack.AddComponent<Boss1BatteryPack>()).Set("_battery", pack.GetComponent<Animator>())
+                .Set("_shieldAnimator", shield.AddComponent<Animator>()).Set("_shoulderGunAnimator", Child(go, "Shoulder Gun").AddComponent<Animator>())
+                .Set("_bulletName", Bullet).Set("_shoulderBulletName", Bullet).Set("_maxBatteryHealth", 10f).Set("_minimumShotsPerAttack", 1)
+                .Set("_maxRecoverTime", 1f).Set("_maxRoarTime", 2f).Set("_maxSquishyEnemies", 1).Set("_monsterSpeedMultiplier", 2f)
+                .Set("_monsterTurnInterval", 1f).Set("_maxShoulderGunShootInterval", 0.5f).Set("_explodeTime", 0.5f)
+                .Set("_spawnChildren", new[] { new Boss1Brain.SpawnedChildSpec { Type = EnemyType.Squishy, SpawnOffset = new Vector2(2f, 0f) } });
+        });
+
+        static GameObject Queen() => EngineHost.Prefab("Queen", go =>
+        {
+            Body(go, EnemyType.Queen, 100f);
+            var beam = Child(go, "Beam").AddComponent<LineRenderer>();
+            Child(Child(go, "Camera Anchor"), "Camera Transform");
+            go.AddComponent<QueenBrain>().Set("_healthMeter", Child(go, "Health Meter").transform).Set("_eye", Child(go, "Eye", 0f, 2f).transform)
+                .Set("_beamSource", Child(go, "Beam Source", 0f, 2f).transform).Set("_orbSource", new[] { Child(go, "Crown", 0f, 3f).transform })
+                .Set("_beamLine", beam).Set("_beamHit", Child(go, "Beam Hit")).Set("_orbProjectileName", Bullet).Set("_monsterSpeedMultiplier", 1f);
+        });
+    }
+
+    public class EnemyTests : IDisposable
+    {
+        readonly string _data = Game.NewDataFolder();
+        readonly List<string> _fired = new List<string>();
+        public void Dispose() => Game.Stop(_data);
+
+        void Listen(params string[] triggers)
+        {
+            foreach (var trigger in triggers)
+                TriggerSystem.instance.RegisterTriggerHandler(trigger, (actor, source, name, data) => _fired.Add(name));
+        }
+
+        static GameStats Stats => GameState.instance.Stats;
+
+        [Fact]
+        public void AnExplosiveBoxTouchedBlowsAfterItsDelayBreakingWhatIsInRangeAndAFallingBoxSmashesASquishy()
+        {
+            GameObject bomb = null, near = null, far = null, glass = null, metal = null, crate = null;
+            Foes.Enter(_data, objects =>
+            {
+                bomb = Foes.Thing(objects, "Explosive Box", 6f, 2f, Foes.Monster);
+                Foes.Body(bomb, EnemyType.Undefined, 1f);
+                bomb.AddComponent<BoxExplosiveBehavior>().Set("_damageStrength", 4f).Set("_damageRadius", 5f).Set("_fullDamageRadius", 1f)
+                    .Set("_explodeTime", 1f).Set("LayersToAffect", (LayerMask)(1 << Foes.Monster | 1 << Foes.Wall));
+                (near, far) = (Box(objects, 8f), Box(objects, 14f));
+                glass = WeakWall(objects, 6f, 5f, WeakWallBehavior.MaterialType.Glass, 1f);
+                metal = WeakWall(objects, 9.5f, 2f, WeakWallBehavior.MaterialType.Metal, 5f);
+                Foes.Spawns(objects, EnemyType.Squishy, -10f, 2f).Set("_spawnOnStart", true);
+                crate = Foes.Thing(objects, "Box", -10f, 3f, Foes.Wall);
+                crate.AddComponent<BoxBehavior>().Set("_rbody", crate.GetComponent<Rigidbody2D>()).Set("_damage", 1f).Set("_velThreshold", 1f);
+            });
+            var hero = Level.Player.GetComponent<Collider2D>();
+
+            EngineHost.Collide(hero, bomb.GetComponent<Collider2D>(), new Vector2(5.5f, 2f), Vector2.left);
+            Foes.Run(0.5f);
+            EngineHost.Untouch(hero, bomb.GetComponent<Collider2D>());
+            EngineHost.Collide(hero, bomb.GetComponent<Collider2D>(), new Vector2(5.5f, 2f), Vector2.left);
+            Foes.Run(0.4f);
+            Assert.False(near.GetComponent<Enemy>().IsDead);
+            Foes.Run(0.2f);
+
+            Assert.True(near.GetComponent<Enemy>().IsDead);
+            Assert.False(far.GetComponent<Enemy>().IsDead);
+            Assert.True(glass.GetComponent<WeakWallBehavior>().Health <= 0f);
+            Assert.False(glass.GetComponent<Collider2D>().enabled);
+            Assert.Equal(1, Stats.StatValueInt(GameStatId.NumBrokenWindows));
+            var wall = metal.GetComponent<WeakWallBehavior>();
+            Assert.InRange(wall.Health, 1f, 4.9f);
+            Foes.Run(1f);
+            Assert.True(wall.Health >= 5f);
+
+            var squishy = Foes.Live<SquishyBrain>().Single().GetComponent<Enemy>();
+            crate.GetComponent<Rigidbody2D>().velocity = new Vector2(0f, -5f);
+            EngineHost.Collide(crate.GetComponent<Collider2D>(), squishy.GetComponent<Collider2D>(), new Vector2(-10f, 2.5f), Vector2.up);
+
+            Assert.True(squishy.IsDead);
+            Assert.Equal(1, Stats.StatValueInt(GameStatId.SmashedSquishyWithBox));
+        }
+
+        static GameObject Box(Transform objects, float x)
+        {
+            var box = Foes.Thing(objects, "Crate", x, 2f, Foes.Monster);
+            box.tag = "BOX";
+            Foes.Body(box, EnemyType.Undefined, 1f);
+            box.AddComponent<BoxBreakableBehavior>();
+            return box;
+        }
+
+        static GameObject WeakWall(Transform objects, float x, float y, WeakWallBehavior.MaterialType material, float health)
+        {
+            var wall = Foes.Thing(objects, material + " Wall", x, y, Foes.Wall, RigidbodyType2D.Static);
+            wall.tag = "WEAK_WALL";
+            wall.AddComponent<WeakWallBehavior>().Set("_material", material).Set("_health", health).Set("_healthRegainRate", 0.1f)
+                .Set("_glow", Foes.Child(wall, "Glow").AddComponent<SpriteRenderer>()).Set("_glassParticle", Foes.Child(wall, "Shards").AddComponent<ParticleSystem>());
+            return wall;
+        }
+    }
+}

@@ -61,10 +61,17 @@ namespace GallaLia.Tests
             Load(Arena);
         }
 
-        public static void Run(float seconds)
+        /// <summary>Runs frames for the given game time, doing the host's part (animation events, contacts) each frame.</summary>
+        public static void Run(float seconds, Action host = null)
         {
-            for (float t = 0f; t < seconds; t += 1f / 60f) EngineHost.Step(1f / 60f);
+            for (float t = 0f; t < seconds; t += 1f / 60f)
+            {
+                EngineHost.Step(1f / 60f);
+                host?.Invoke();
+            }
         }
+
+        public static void Fire(string trigger, object data = null) => TriggerSystem.instance.Trigger(null, null, trigger, data);
 
         public static GameObject Child(GameObject parent, string name, float x = 0f, float y = 0f)
         {
@@ -238,13 +245,76 @@ namespace GallaLia.Tests
             Assert.Equal(1, Stats.StatValueInt(GameStatId.SmashedSquishyWithBox));
         }
 
-        static GameObject Box(Transform objects, float x)
+        static GameObject Box(Transform objects, float x, float y = 2f, float health = 1f)
         {
-            var box = Foes.Thing(objects, "Crate", x, 2f, Foes.Monster);
+            var box = Foes.Thing(objects, "Crate", x, y, Foes.Monster);
             box.tag = "BOX";
-            Foes.Body(box, EnemyType.Undefined, 1f);
+            box.GetComponent<BoxCollider2D>().size = new Vector2(0.8f, 0.8f);
+            Foes.Body(box, EnemyType.Undefined, health);
             box.AddComponent<BoxBreakableBehavior>();
             return box;
+        }
+
+        [Fact]
+        public void ABridgeExtendsPastNothingButAMonsterInItsWayAGroundLaserStopsAtTheFirstWallAndAGridLayerToggles()
+        {
+            GameObject blocker = null, front = null, behind = null, laser = null, additive = null;
+            Foes.Enter(_data, objects =>
+            {
+                var bridge = Foes.Child(objects.gameObject, "Bridge", 10f, 6f).AddComponent<ExtendingBridge>().Set("_isMagneticSurface", false).Set("_numberOfBlocks", 3);
+                bridge.GetComponent<Powered>().Set("_hasPower", false).Set("_enableTrigger", "Bridge On").Set("_disableTrigger", "Bridge Off");
+                blocker = Box(objects, 12f, 6f, 10f);
+                laser = Foes.Child(objects.gameObject, "Ground Laser", 4f, -3f);
+                laser.AddComponent<LineRenderer>();
+                laser.AddComponent<SpriteRenderer>();
+                laser.AddComponent<GroundLaserBehavior>().Set("_laserReceiver", Foes.Child(objects.gameObject, "Receiver").AddComponent<SpriteRenderer>().gameObject)
+                    .GetComponent<Powered>().Set("_hasPower", false).Set("_enableTrigger", "Laser On").Set("_disableTrigger", "Laser Off");
+                (front, behind) = (Box(objects, 7f, -3f, 10f), Box(objects, 12f, -3f, 10f));
+                Foes.Thing(objects, "Wall", 10f, -3f, Foes.Wall, RigidbodyType2D.Static);
+                additive = Foes.Child(objects.parent.gameObject, "Additive");
+                Foes.Child(objects.gameObject, "Layer Toggle").AddComponent<Scripting.GridLayerToggle>()
+                    .Set("_disableTrigger", new Scripting.GridLayerToggle.TriggerSpec { TriggerName = "Layer Off" })
+                    .Set("_enableTrigger", new Scripting.GridLayerToggle.TriggerSpec { TriggerName = "Layer On", TriggerParameter = "A" });
+            });
+            var blocks = Foes.Live<RetractableBlock>().OrderBy(b => b.BlockIndex).ToArray();
+            Action clips = () =>
+            {
+                foreach (var block in blocks)
+                    if (block.GetComponent<Animator>().GetBool("Extended") != block.Extended)
+                        AnimationEvent(block, block.Extended ? "AnimRetractComplete" : "AnimExtendComplete");
+            };
+
+            Foes.Fire("Bridge On");
+            Foes.Run(1f, clips);
+            Assert.Equal(new[] { true, true, false }, blocks.Select(b => b.Extended && b.GetComponent<Collider2D>().enabled));
+            Assert.True(blocker.GetComponent<Enemy>().CurrentHealth < 10f);
+            blocker.transform.position += Vector3.up * 3f;
+            Foes.Run(0.5f, clips);
+            Assert.All(blocks, b => Assert.True(b.Extended));
+            Assert.Equal(new Vector3(12f, 6f, 0f), blocks[2].transform.position);
+            Foes.Fire("Bridge Off");
+            Foes.Run(1f, clips);
+            Assert.All(blocks, b => Assert.False(b.Extended || b.GetComponent<Collider2D>().enabled));
+
+            Foes.Fire("Laser On");
+            Foes.Run(1f);
+            var beam = laser.GetComponent<LineRenderer>();
+            Assert.True(beam.enabled);
+            Assert.Equal(new Vector3(9.5f, -3f, 0f), beam.GetPosition(1));
+            float hurt = front.GetComponent<Enemy>().CurrentHealth;
+            Assert.True(hurt < 10f);
+            Assert.Equal(10f, behind.GetComponent<Enemy>().CurrentHealth);
+            Foes.Fire("Laser Off");
+            Foes.Run(1f);
+            Assert.False(beam.enabled);
+            Assert.Equal(hurt, front.GetComponent<Enemy>().CurrentHealth);
+
+            Foes.Fire("Layer Off");
+            Assert.False(additive.activeSelf);
+            Foes.Fire("Layer On", "B");
+            Assert.False(additive.activeSelf);
+            Foes.Fire("Layer On", "A");
+            Assert.True(additive.activeSelf);
         }
 
         static GameObject WeakWall(Transform objects, float x, float y, WeakWallBehavior.MaterialType material, float health)

@@ -245,6 +245,34 @@ namespace GallaLia.Tests
             Assert.Equal(1, Stats.StatValueInt(GameStatId.SmashedSquishyWithBox));
         }
 
+        [Fact]
+        public void ASpawnerMakesMidTiersUpToItsLimitOneShootsTheHeroAndOneKilledCountsFiresItsTriggerAndDropsItsPickup()
+        {
+            EnemySpawner spawner = null;
+            Foes.Enter(_data, objects => spawner = Foes.Spawns(objects, EnemyType.MidTier, -2f, 2f, 2, "More Mids")
+                .Set("_dropPrefabPaths", new[] { Foes.Drop }).Set("_enemyDeathTrigger", "Mid Down"));
+            Listen("Mid Down");
+            Foes.Fire("More Mids");
+            Foes.Fire("More Mids");
+
+            var mids = Foes.Live<MidTierBrain>().Select(b => b.GetComponent<Enemy>()).ToArray();
+            Assert.Equal(2, mids.Length);
+            Assert.All(mids, m => Assert.Equal(spawner.name, m.SpawnerName));
+            Assert.True(EngineHost.StepUntil(() => Foes.Live<BulletBehavior>().Length > 0, 120), "no mid-tier fired");
+            var shot = Foes.Live<BulletBehavior>()[0];
+            shot.transform.position = Level.Player.transform.position;
+            EngineHost.TouchTrigger(shot.GetComponent<Collider2D>(), Level.Player.GetComponent<Collider2D>());
+            Assert.Equal(2.5f, GameState.instance.health);
+
+            mids[0].TakeDamage(10f, Vector2.zero, DamageType.Bullet);
+            Assert.Equal(1, Stats.StatValueInt(GameStatId.EnemiesKilled));
+            AnimationEvent(mids[0], "DeathAnimationComplete");
+            Foes.Run(0.2f);
+            Assert.True(mids[0] == null && mids[1] != null);
+            Assert.Equal(new[] { "Mid Down" }, _fired);
+            Assert.Equal(Foes.Drop + "(Clone)", Foes.Live<Item>().Single().name);
+        }
+
         static GameObject Box(Transform objects, float x, float y = 2f, float health = 1f)
         {
             var box = Foes.Thing(objects, "Crate", x, y, Foes.Monster);

@@ -169,7 +169,7 @@ namespace GallaLia.Tests
                 .Set("_shoulderGunBarrel", Child(go, "Shoulder Barrel", 0f, 2f).transform).Set("_healthMeter", Child(go, "Health Meter").transform)
                 .Set("_batteryPack", pack.AddComponent<Boss1BatteryPack>()).Set("_battery", pack.GetComponent<Animator>())
                 .Set("_shieldAnimator", shield.AddComponent<Animator>()).Set("_shoulderGunAnimator", Child(go, "Shoulder Gun").AddComponent<Animator>())
-                .Set("_bulletName", Bullet).Set("_shoulderBulletName", Bullet).Set("_maxBatteryHealth", 10f).Set("_minimumShotsPerAttack", 1)
+                .Set("_bulletName", Bullet).Set("_shoulderBulletName", Bullet).Set("_maxBatteryHealth", 10f).Set("_gunEnergy", 3f).Set("_minimumShotsPerAttack", 1)
                 .Set("_maxRecoverTime", 1f).Set("_maxRoarTime", 2f).Set("_maxSquishyEnemies", 1).Set("_monsterSpeedMultiplier", 2f)
                 .Set("_monsterTurnInterval", 1f).Set("_maxShoulderGunShootInterval", 0.5f).Set("_explodeTime", 0.5f)
                 .Set("_spawnChildren", new[] { new Boss1Brain.SpawnedChildSpec { Type = EnemyType.Squishy, SpawnOffset = new Vector2(2f, 0f) } });
@@ -271,6 +271,48 @@ namespace GallaLia.Tests
             Assert.True(mids[0] == null && mids[1] != null);
             Assert.Equal(new[] { "Mid Down" }, _fired);
             Assert.Equal(Foes.Drop + "(Clone)", Foes.Live<Item>().Single().name);
+        }
+
+        [Fact]
+        public void TheFirstBossIsShieldedByItsBatteryPackUntilTheLaserBreaksItGoesThroughItsPhasesAndItsDeathSetsBeatFirstBoss()
+        {
+            Foes.Enter(_data, objects => Foes.Spawns(objects, EnemyType.Boss1, 12f, 2f));
+            var boss = Foes.Live<Boss1Brain>().Single().GetComponent<Enemy>();
+            var pack = boss.GetComponentInChildren<Boss1BatteryPack>();
+            Action<float> hit = damage => pack.TakeDamage(damage, 0f, pack.transform.position, DamageType.Bullet);
+            Action expose = () =>
+            {
+                pack.TakeDamage(0.5f, 5f, pack.transform.position, DamageType.Laser);
+                Foes.Run(1.5f);
+            };
+            Foes.Run(0.5f);
+
+            hit(26f);
+            Foes.Run(0.5f);
+            Assert.Equal(100f, boss.CurrentHealth);
+            expose();
+            Assert.True(pack.Destroyed && pack.GetComponent<Animator>().GetBool("Destroyed"));
+            hit(26f);
+            Foes.Run(0.1f);
+            Assert.Equal(74f, boss.CurrentHealth);
+            Assert.False(pack.Destroyed);
+            Assert.True(boss.GetComponent<Animator>().GetBool("IsRecharging"));
+            expose();
+            hit(25f);
+            Foes.Run(0.1f);
+            Assert.Equal(4f, boss.MonsterSpeed);
+            expose();
+            hit(25f);
+            Foes.Run(0.1f);
+            Assert.False(pack.Destroyed);
+            Assert.False(Stats.StatIsSet(GameStatId.BeatFirstBoss));
+            expose();
+            hit(30f);
+            Foes.Run(0.1f);
+
+            Assert.True(boss.IsDead);
+            AnimationEvent(boss, "DeathAnimationComplete");
+            Assert.True(Stats.StatIsSet(GameStatId.BeatFirstBoss));
         }
 
         static GameObject Box(Transform objects, float x, float y = 2f, float health = 1f)

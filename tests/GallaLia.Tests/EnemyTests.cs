@@ -315,6 +315,32 @@ namespace GallaLia.Tests
             Assert.True(Stats.StatIsSet(GameStatId.BeatFirstBoss));
         }
 
+        [Fact]
+        public void TheQueenSleepsUntilWokenFiresHerPhaseTriggersInTurnAsHerHealthFallsAndHerDeathSetsBeatQueen()
+        {
+            Foes.Enter(_data, objects =>
+            {
+                Foes.Spawns(objects, EnemyType.Queen, 10f, 2f);
+                Foes.Child(objects.gameObject, "Anchor", 14f, 2f).AddComponent<TargetAnchor>().AnchorGroup = "Queen Anchor Phase 1";
+            });
+            var queen = Foes.Live<QueenBrain>().Single().GetComponent<Enemy>();
+            Listen("END QUEEN PHASE 1", "BEGIN QUEEN PHASE 2", "END QUEEN PHASE 2", "BEGIN QUEEN PHASE 3");
+            Foes.Run(1f);
+            Assert.Equal(Vector2.zero, queen.GetComponent<Rigidbody2D>().velocity);
+
+            Foes.Fire("WAKE UP QUEEN PHASE 1");
+            Foes.Run(0.05f);
+            Assert.Equal(new Vector2(2f, 0f), queen.GetComponent<Rigidbody2D>().velocity);
+            queen.TakeDamage(51f, Vector2.zero, DamageType.Bullet);
+            Foes.Run(1f);
+            Assert.Equal(new[] { "END QUEEN PHASE 1", "BEGIN QUEEN PHASE 2", "END QUEEN PHASE 2", "BEGIN QUEEN PHASE 3" }, _fired);
+
+            queen.TakeDamage(49f, Vector2.zero, DamageType.Bullet);
+            Assert.False(Stats.StatIsSet(GameStatId.BeatQueen));
+            AnimationEvent(queen, "DeathAnimationComplete");
+            Assert.True(Stats.StatIsSet(GameStatId.BeatQueen));
+        }
+
         static GameObject Box(Transform objects, float x, float y = 2f, float health = 1f)
         {
             var box = Foes.Thing(objects, "Crate", x, y, Foes.Monster);

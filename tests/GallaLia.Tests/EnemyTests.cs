@@ -341,6 +341,41 @@ namespace GallaLia.Tests
             Assert.True(Stats.StatIsSet(GameStatId.BeatQueen));
         }
 
+        [Fact]
+        public void EachRegularTypeSpawnsFromItsOwnBundleAndABlackHoleOpensOneWaveOfSquishiesAtATime()
+        {
+            BlackHoleSpawnBehavior hole = null;
+            Foes.Enter(_data, objects =>
+            {
+                foreach (var (type, x) in new[] { (EnemyType.Flyer, -6f), (EnemyType.Squishy, -8f), (EnemyType.Heavy, -10f) })
+                    Foes.Spawns(objects, type, x, 8f);
+                var go = Foes.Child(objects.gameObject, "Black Hole", 20f, 2f);
+                go.AddComponent<Animator>();
+                hole = go.AddComponent<BlackHoleSpawnBehavior>().Set("_spawnAnchor", go.transform).Set("_trigger", "Open").Set("_waveSize", 2);
+            });
+            Assert.Equal(new[] { EnemyType.Flyer, EnemyType.Squishy, EnemyType.Heavy },
+                new Component[] { Foes.Live<FlyBrain>().Single(), Foes.Live<SquishyBrain>().Single(), Foes.Live<HeavyBrain>().Single() }.Select(b => b.GetComponent<Enemy>().Type));
+            var portal = hole.GetComponent<Animator>();
+            Action clips = () =>
+            {
+                if (!portal.GetBool("Spawn")) return;
+                portal.ResetTrigger("Spawn");
+                AnimationEvent(hole, "BeginSpawnEnemy");
+            };
+            Func<int> wave = () => Foes.Live<Enemy>().Count(e => e.SpawnerName == hole.name && e.Type == EnemyType.Squishy);
+
+            Foes.Fire("Open");
+            Foes.Run(0.1f, clips);
+            Assert.True(portal.GetBool("Awake"));
+            Foes.Fire("Open");
+            Foes.Run(1f, clips);
+            Assert.Equal(2, wave());
+            Assert.True(portal.GetBool("Sleep"));
+            Foes.Fire("Open");
+            Foes.Run(1f, clips);
+            Assert.Equal(4, wave());
+        }
+
         static GameObject Box(Transform objects, float x, float y = 2f, float health = 1f)
         {
             var box = Foes.Thing(objects, "Crate", x, y, Foes.Monster);

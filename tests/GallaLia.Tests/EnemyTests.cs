@@ -138,8 +138,8 @@ namespace GallaLia.Tests
 
         static GameObject Squishy() => EngineHost.Prefab("Squishy", go =>
         {
-            Body(go, EnemyType.Squishy, 4f);
-            go.AddComponent<SquishyBrain>().Set("_launchAnchor", Child(go, "Launch Anchor", 0f, 0.5f).transform).Set("_bulletName", Bullet);
+            Body(go, EnemyType.Squishy, 4f).Set("_footCollider", go.GetComponent<Collider2D>());
+            go.AddComponent<SquishyBrain>().Set("_shotCharge", 1.5f).Set("_launchAnchor", Child(go, "Launch Anchor", 0f, 0.5f).transform).Set("_bulletName", Bullet);
         });
 
         static GameObject Flyer() => EngineHost.Prefab("Flyer", go =>
@@ -153,7 +153,7 @@ namespace GallaLia.Tests
         {
             Body(go, EnemyType.Heavy, 8f);
             go.AddComponent<HeavyBrain>().Set("_eye", Child(go, "Eye", 0f, 1f).transform).Set("_gunBarrel", Child(go, "Barrel", 1f, 1f).transform)
-                .Set("_bulletName", Bullet).Set("_reflectedShotName", Bullet);
+                .Set("_bulletName", Bullet).Set("_reflectedShotName", Bullet).Set("_gunEnergy", 3f);
         });
 
         static GameObject Boss1() => EngineHost.Prefab("Boss1", go =>
@@ -374,6 +374,52 @@ namespace GallaLia.Tests
             Foes.Fire("Open");
             Foes.Run(1f, clips);
             Assert.Equal(4, wave());
+        }
+
+        [Fact]
+        public void ASquishyAHeavyAndAFlyerEachReachTheirAttackAndTheirBlowHurtsTheHero()
+        {
+            GameObject floor = null;
+            Foes.Enter(_data, objects =>
+            {
+                floor = Foes.Thing(objects, "Floor", 0f, 0f, Foes.Wall, RigidbodyType2D.Static);
+                floor.GetComponent<BoxCollider2D>().size = new Vector2(40f, 1f);
+                Foes.Spawns(objects, EnemyType.Squishy, -2f, 1f);
+                Foes.Spawns(objects, EnemyType.Heavy, -4f, 2f);
+                Foes.Spawns(objects, EnemyType.Flyer, 4f, 4f);
+            });
+            var squishy = Foes.Live<SquishyBrain>().Single();
+            var (heavy, flyer) = (Foes.Live<HeavyBrain>().Single(), Foes.Live<FlyBrain>().Single());
+            EngineHost.Collide(squishy.GetComponent<Collider2D>(), floor.GetComponent<Collider2D>(), new Vector2(-2f, 0.5f), Vector2.up);
+            Action ground = EngineHost.StayTouching;
+
+            Hurts(() => Attack(squishy, "Fire", "FireWindUpComplete", ground), ground);
+            Attack(heavy, "Aim", "Attacking_AimComplete", ground);
+            Hurts(() => Attack(heavy, "Fire", "Attacking_FireLaunchProjectile", ground), ground);
+            Hurts(() => Attack(flyer, "Attack", "AttackWindUpComplete", ground), ground);
+            Assert.Equal(1.5f, GameState.instance.health);
+        }
+
+        /// <summary>Waits for the brain to set its attack animation going (the animator takes the trigger) and sends the clip's event.</summary>
+        static void Attack(Component brain, string parameter, string clipEvent, Action host)
+        {
+            var animator = brain.GetComponent<Animator>();
+            Assert.True(EngineHost.StepUntil(() => { host(); return animator.GetBool(parameter); }, 180), brain.name + " did not attack");
+            animator.ResetTrigger(parameter);
+            AnimationEvent(brain, clipEvent);
+        }
+
+        /// <summary>The blow takes half a point from the hero, its shot (if any) delivered to him; then he recovers and is open to hits again.</summary>
+        static void Hurts(Action blow, Action host)
+        {
+            float health = GameState.instance.health;
+            blow();
+            var shot = Foes.Live<BulletBehavior>().FirstOrDefault(b => !b.IsExploded);
+            if (shot != null) EngineHost.TouchTrigger(shot.GetComponent<Collider2D>(), Level.Player.GetComponent<Collider2D>());
+            Assert.Equal(health - 0.5f, GameState.instance.health);
+            AnimationEvent(Level.Player, "Recover");
+            Foes.Run(0.3f, host);
+            Assert.True(EngineHost.StepUntil(() => { host(); return !Level.Player.IsInvincible; }), "the hero stays invincible");
         }
 
         static GameObject Box(Transform objects, float x, float y = 2f, float health = 1f)

@@ -26,29 +26,26 @@ namespace GallaLia.Tests
         {
             Game.Start(data);
             Register();
-            foreach (var (type, prefab) in new[] { (EnemyType.MidTier, MidTier()), (EnemyType.Squishy, Squishy()), (EnemyType.Flyer, Flyer()),
-                (EnemyType.Heavy, Heavy()), (EnemyType.Boss1, Boss1()), (EnemyType.Queen, Queen()) })
-            {
-                var info = EnemyTypeInfo.Enemies[type];
-                AssetRegistry.AddBundleAsset(info.AssetBundle, "Assets/Prefabs/World Objects/Enemies/" + info.Prefab + ".prefab", prefab);
-            }
-            AssetRegistry.AddBundleAsset("weapons", "Assets/Prefabs/World Objects/Weapons/" + Bullet + ".prefab", BulletPrefab());
-            AssetRegistry.AddBundleAsset("weapons", "Assets/Prefabs/World Objects/Weapons/Enemy Hit.prefab", EngineHost.Prefab("Enemy Hit", go =>
-                go.AddComponent<BulletHitBehavior>().Set("BulletHitName", "Enemy Hit").Set("RigidBody", go.AddComponent<Rigidbody2D>()).gameObject.AddComponent<Animator>()));
-            AssetRegistry.AddBundleAsset("pickups", "Assets/Prefabs/World Objects/Pickups/" + Drop + ".prefab", EngineHost.Prefab(Drop, go =>
+            foreach (var (type, build) in new (EnemyType, Action<GameObject>)[] { (EnemyType.MidTier, MidTier), (EnemyType.Squishy, Squishy),
+                (EnemyType.Flyer, Flyer), (EnemyType.Heavy, Heavy), (EnemyType.Boss1, Boss1), (EnemyType.Queen, Queen) })
+                AddPrefab(EnemyTypeInfo.Enemies[type].AssetBundle, "Assets/Prefabs/World Objects/Enemies/" + EnemyTypeInfo.Enemies[type].Prefab + ".prefab", build);
+            AddPrefab("weapons", "Assets/Prefabs/World Objects/Weapons/" + Bullet + ".prefab", BulletPrefab);
+            AddPrefab("weapons", "Assets/Prefabs/World Objects/Weapons/Enemy Hit.prefab", go =>
+                go.AddComponent<BulletHitBehavior>().Set("BulletHitName", "Enemy Hit").Set("RigidBody", go.AddComponent<Rigidbody2D>()).gameObject.AddComponent<Animator>());
+            AddPrefab("pickups", "Assets/Prefabs/World Objects/Pickups/" + Drop + ".prefab", go =>
             {
                 go.AddComponent<Animator>();
                 go.AddComponent<SpriteRenderer>().sprite = Pixel;
                 go.AddComponent<BoxCollider2D>().isTrigger = true;
                 go.AddComponent<Item>().Set("_itemType", PickupType.HEALTH);
-            }));
-            AssetRegistry.AddBundleAsset("world-objects", "Assets/Prefabs/World Objects/RetractableBlock.prefab", EngineHost.Prefab("RetractableBlock", go =>
+            });
+            AddPrefab("world-objects", "Assets/Prefabs/World Objects/RetractableBlock.prefab", go =>
             {
                 go.layer = Wall;
                 go.AddComponent<Animator>();
                 go.AddComponent<RetractableBlock>().Set("_powered", go.GetComponent<Powered>().Set("_hasPower", false))
                     .Set("_collider", go.AddComponent<BoxCollider2D>());
-            }));
+            });
             AddLevel(Arena, container =>
             {
                 Spawner(container, "Spawn", SpawnPosition, "", true);
@@ -114,15 +111,15 @@ namespace GallaLia.Tests
                 .Set("_nearbyRange", 15f).Set("_attackRange", 10f).Set("_meleeRange", 3f);
         }
 
-        static GameObject BulletPrefab() => EngineHost.Prefab(Bullet, go =>
+        static void BulletPrefab(GameObject go)
         {
             go.layer = LayerMask.NameToLayer("Bullet");
             go.AddComponent<CircleCollider2D>().isTrigger = true;
             go.AddComponent<BulletBehavior>().Set("BulletName", Bullet).Set("BulletHitName", "Enemy Hit").Set("BulletSpeed", 10f)
                 .Set("RigidBody", go.AddComponent<Rigidbody2D>()).Set("Sprite", go.AddComponent<SpriteRenderer>());
-        });
+        }
 
-        static GameObject MidTier() => EngineHost.Prefab("Mid-Tier", go =>
+        static void MidTier(GameObject go)
         {
             Body(go, EnemyType.MidTier, 4f);
             var shell = Child(go, "Shell");
@@ -134,29 +131,29 @@ namespace GallaLia.Tests
             });
             go.AddComponent<MidTierBrain>().Set("_shell", shell).Set("_headPivot", Child(shell, "Head Pivot", 0f, 0.5f))
                 .Set("_gunPivot", Child(shell, "Gun Pivot", 0f, 0.25f)).Set("_gunPrefab", gun.GetComponent<EnemyGunBehavior>());
-        });
+        }
 
-        static GameObject Squishy() => EngineHost.Prefab("Squishy", go =>
+        static void Squishy(GameObject go)
         {
             Body(go, EnemyType.Squishy, 4f).Set("_footCollider", go.GetComponent<Collider2D>());
             go.AddComponent<SquishyBrain>().Set("_shotCharge", 1.5f).Set("_launchAnchor", Child(go, "Launch Anchor", 0f, 0.5f).transform).Set("_bulletName", Bullet);
-        });
+        }
 
-        static GameObject Flyer() => EngineHost.Prefab("Flyer", go =>
+        static void Flyer(GameObject go)
         {
             go.AddComponent<CircleCollider2D>();
             Body(go, EnemyType.Flyer, 2f)._healthMeter = Child(go, "Health Meter", 0f, 1f).AddComponent<EnemyHealthMeter>();
             go.AddComponent<FlyBrain>().Set("_flyerAttackRange", 2f);
-        });
+        }
 
-        static GameObject Heavy() => EngineHost.Prefab("Heavy", go =>
+        static void Heavy(GameObject go)
         {
             Body(go, EnemyType.Heavy, 8f);
             go.AddComponent<HeavyBrain>().Set("_eye", Child(go, "Eye", 0f, 1f).transform).Set("_gunBarrel", Child(go, "Barrel", 1f, 1f).transform)
                 .Set("_bulletName", Bullet).Set("_reflectedShotName", Bullet).Set("_gunEnergy", 3f);
-        });
+        }
 
-        static GameObject Boss1() => EngineHost.Prefab("Boss1", go =>
+        static void Boss1(GameObject go)
         {
             Body(go, EnemyType.Boss1, 100f);
             go.AddComponent<SpriteToParticlesAsset.SpriteToParticles>().enabled = false;
@@ -173,9 +170,9 @@ namespace GallaLia.Tests
                 .Set("_maxRecoverTime", 1f).Set("_maxRoarTime", 2f).Set("_maxSquishyEnemies", 1).Set("_monsterSpeedMultiplier", 2f)
                 .Set("_monsterTurnInterval", 1f).Set("_maxShoulderGunShootInterval", 0.5f).Set("_explodeTime", 0.5f)
                 .Set("_spawnChildren", new[] { new Boss1Brain.SpawnedChildSpec { Type = EnemyType.Squishy, SpawnOffset = new Vector2(2f, 0f) } });
-        });
+        }
 
-        static GameObject Queen() => EngineHost.Prefab("Queen", go =>
+        static void Queen(GameObject go)
         {
             Body(go, EnemyType.Queen, 100f);
             var beam = Child(go, "Beam").AddComponent<LineRenderer>();
@@ -183,7 +180,7 @@ namespace GallaLia.Tests
             go.AddComponent<QueenBrain>().Set("_healthMeter", Child(go, "Health Meter").transform).Set("_eye", Child(go, "Eye", 0f, 2f).transform)
                 .Set("_beamSource", Child(go, "Beam Source", 0f, 2f).transform).Set("_orbSource", new[] { Child(go, "Crown", 0f, 3f).transform })
                 .Set("_beamLine", beam).Set("_beamHit", Child(go, "Beam Hit")).Set("_orbProjectileName", Bullet).Set("_monsterSpeedMultiplier", 1f);
-        });
+        }
     }
 
     public class EnemyTests : IDisposable

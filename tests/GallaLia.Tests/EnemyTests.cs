@@ -313,6 +313,23 @@ namespace GallaLia.Tests
         }
 
         [Fact]
+        public void TheFirstBossFiresItsMainGunAtTheHeroUntilItsEnergyIsSpentThenRoarsOutASquishy()
+        {
+            Foes.Enter(_data, objects => Foes.Spawns(objects, EnemyType.Boss1, 12f, 2f));
+            var boss = Foes.Live<Boss1Brain>().Single();
+
+            Hurts(() => Attack(boss, "Fire", "Attack_FireLaunchProjectile", () => { }), () => { });
+            Hurts(() => Attack(boss, "Fire", "Attack_FireLaunchProjectile", () => { }), () => { });
+            Assert.True(EngineHost.StepUntil(() => boss.GetComponent<Animator>().GetBool("IsRoaring"), 180), "the boss did not roar");
+            Assert.Empty(Foes.Live<SquishyBrain>());
+            AnimationEvent(boss, "Roar_SpawnSquishies");
+
+            var squishy = Foes.Live<SquishyBrain>().Single().GetComponent<Enemy>();
+            Assert.Equal("Squishy", squishy.SourcePrefab.name);
+            Assert.False(boss.GetComponent<Animator>().GetBool("IsRoaring"));
+        }
+
+        [Fact]
         public void TheQueenSleepsUntilWokenFiresHerPhaseTriggersInTurnAsHerHealthFallsAndHerDeathSetsBeatQueen()
         {
             Foes.Enter(_data, objects =>

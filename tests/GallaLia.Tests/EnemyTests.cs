@@ -179,7 +179,7 @@ namespace GallaLia.Tests
             Child(Child(go, "Camera Anchor"), "Camera Transform");
             go.AddComponent<QueenBrain>().Set("_healthMeter", Child(go, "Health Meter").transform).Set("_eye", Child(go, "Eye", 0f, 2f).transform)
                 .Set("_beamSource", Child(go, "Beam Source", 0f, 2f).transform).Set("_orbSource", new[] { Child(go, "Crown", 0f, 3f).transform })
-                .Set("_beamLine", beam).Set("_beamHit", Child(go, "Beam Hit")).Set("_orbProjectileName", Bullet).Set("_monsterSpeedMultiplier", 1f);
+                .Set("_beamLine", beam).Set("_beamHit", Child(go, "Beam Hit")).Set("_orbProjectileName", Bullet).Set("_scytheDamage", 0.5f);
         }
     }
 
@@ -434,6 +434,25 @@ namespace GallaLia.Tests
             AnimationEvent(Level.Player, "Recover");
             Foes.Run(0.3f, host);
             Assert.True(EngineHost.StepUntil(() => { host(); return !Level.Player.IsInvincible; }), "the hero stays invincible");
+        }
+
+        [Fact]
+        public void TheQueenWokenSlashesTheHeroInHerReachThenFiresOrbsFromHerCrown()
+        {
+            Foes.Enter(_data, objects => Foes.Spawns(objects, EnemyType.Queen, 6f, 2f));
+            var queen = Foes.Live<QueenBrain>().Single();
+            Action host = () => { };
+
+            Hurts(() =>
+            {
+                Foes.Fire("WAKE UP QUEEN PHASE 1");
+                EngineHost.StepUntil(() => GameState.instance.health < 3f, 120);
+            }, host);
+            Hurts(() =>
+            {
+                Attack(queen, "Crown Intro", "CombatAnimationCallback", host);
+                EngineHost.StepUntil(() => Foes.Live<BulletBehavior>().Length > 0, 10);
+            }, host);
         }
 
         static GameObject Box(Transform objects, float x, float y = 2f, float health = 1f)

@@ -107,8 +107,7 @@ namespace GallaLia.Tests
             if (go.GetComponent<Animator>() == null) go.AddComponent<Animator>();
             if (go.GetComponent<SpriteRenderer>() == null) go.AddComponent<SpriteRenderer>().sprite = Pixel;
             if (go.GetComponent<Collider2D>() == null) go.AddComponent<BoxCollider2D>();
-            return go.AddComponent<Enemy>().Set("_type", type).Set("_health", health).Set("_damage", 0.5f).Set("_speed", 2f)
-                .Set("_nearbyRange", 15f).Set("_attackRange", 10f).Set("_meleeRange", 3f);
+            return go.AddComponent<Enemy>().Set("_type", type).Set("_health", health);
         }
 
         static void BulletPrefab(GameObject go)

@@ -197,16 +197,17 @@ namespace GallaLia.Tests
         static GameStats Stats => GameState.instance.Stats;
 
         [Fact]
-        public void AnExplosiveBoxTouchedBlowsAfterItsDelayBreakingWhatIsInRangeAndAFallingBoxSmashesASquishy()
+        public void AnExplosiveBoxTouchedBlowsAfterItsDelayBreakingWhatIsInRangeAndInSightAndAFallingBoxSmashesASquishy()
         {
-            GameObject bomb = null, near = null, far = null, glass = null, metal = null, crate = null;
+            GameObject bomb = null, near = null, far = null, covered = null, glass = null, metal = null, crate = null;
             Foes.Enter(_data, objects =>
             {
                 bomb = Foes.Thing(objects, "Explosive Box", 6f, 2f, Foes.Monster);
                 Foes.Body(bomb, EnemyType.Undefined, 1f);
                 bomb.AddComponent<BoxExplosiveBehavior>().Set("_damageStrength", 4f).Set("_damageRadius", 5f).Set("_fullDamageRadius", 1f)
                     .Set("_explodeTime", 1f).Set("LayersToAffect", (LayerMask)(1 << Foes.Monster | 1 << Foes.Wall));
-                (near, far) = (Box(objects, 8f), Box(objects, 14f));
+                (near, far, covered) = (Box(objects, 8f), Box(objects, 14f), Box(objects, 6f, -0.5f));
+                Foes.Thing(objects, "Wall", 6f, 0.8f, Foes.Wall, RigidbodyType2D.Static);
                 glass = WeakWall(objects, 6f, 5f, WeakWallBehavior.MaterialType.Glass, 1f);
                 metal = WeakWall(objects, 9.5f, 2f, WeakWallBehavior.MaterialType.Metal, 5f);
                 Foes.Spawns(objects, EnemyType.Squishy, -10f, 2f).Set("_spawnOnStart", true);
@@ -224,7 +225,7 @@ namespace GallaLia.Tests
             Foes.Run(0.2f);
 
             Assert.True(near.GetComponent<Enemy>().IsDead);
-            Assert.False(far.GetComponent<Enemy>().IsDead);
+            Assert.False(far.GetComponent<Enemy>().IsDead || covered.GetComponent<Enemy>().IsDead);
             Assert.True(glass.GetComponent<WeakWallBehavior>().Health <= 0f);
             Assert.False(glass.GetComponent<Collider2D>().enabled);
             Assert.Equal(1, Stats.StatValueInt(GameStatId.NumBrokenWindows));

@@ -166,8 +166,7 @@ namespace GallaLia.Tests
                 .Set("_batteryPack", pack.AddComponent<Boss1BatteryPack>()).Set("_battery", pack.GetComponent<Animator>())
                 .Set("_shieldAnimator", shield.AddComponent<Animator>()).Set("_shoulderGunAnimator", Child(go, "Shoulder Gun").AddComponent<Animator>())
                 .Set("_bulletName", Bullet).Set("_shoulderBulletName", Bullet).Set("_maxBatteryHealth", 10f).Set("_gunEnergy", 3f).Set("_minimumShotsPerAttack", 1)
-                .Set("_maxRecoverTime", 1f).Set("_maxRoarTime", 2f).Set("_maxSquishyEnemies", 1).Set("_monsterSpeedMultiplier", 2f)
-                .Set("_monsterTurnInterval", 1f).Set("_maxShoulderGunShootInterval", 0.5f).Set("_explodeTime", 0.5f)
+                .Set("_maxRecoverTime", 1f).Set("_maxSquishyEnemies", 1).Set("_monsterSpeedMultiplier", 2f)
                 .Set("_spawnChildren", new[] { new Boss1Brain.SpawnedChildSpec { Type = EnemyType.Squishy, SpawnOffset = new Vector2(2f, 0f) } });
         }
 

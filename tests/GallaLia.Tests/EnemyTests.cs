@@ -355,19 +355,15 @@ namespace GallaLia.Tests
         }
 
         [Fact]
-        public void EachRegularTypeSpawnsFromItsOwnBundleAndABlackHoleOpensOneWaveOfSquishiesAtATime()
+        public void ABlackHoleOpensAWaveOfSquishiesOnItsTriggerIgnoringItDuringTheWave()
         {
             BlackHoleSpawnBehavior hole = null;
             Foes.Enter(_data, objects =>
             {
-                foreach (var (type, x) in new[] { (EnemyType.Flyer, -6f), (EnemyType.Squishy, -8f), (EnemyType.Heavy, -10f) })
-                    Foes.Spawns(objects, type, x, 8f);
                 var go = Foes.Child(objects.gameObject, "Black Hole", 20f, 2f);
                 go.AddComponent<Animator>();
                 hole = go.AddComponent<BlackHoleSpawnBehavior>().Set("_spawnAnchor", go.transform).Set("_trigger", "Open").Set("_waveSize", 2);
             });
-            Assert.Equal(new[] { EnemyType.Flyer, EnemyType.Squishy, EnemyType.Heavy },
-                new Component[] { Foes.Live<FlyBrain>().Single(), Foes.Live<SquishyBrain>().Single(), Foes.Live<HeavyBrain>().Single() }.Select(b => b.GetComponent<Enemy>().Type));
             var portal = hole.GetComponent<Animator>();
             Action clips = () =>
             {

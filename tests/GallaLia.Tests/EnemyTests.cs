@@ -209,7 +209,7 @@ namespace GallaLia.Tests
                 Foes.Thing(objects, "Wall", 6f, 0.8f, Foes.Wall, RigidbodyType2D.Static);
                 glass = WeakWall(objects, 6f, 5f, WeakWallBehavior.MaterialType.Glass, 1f);
                 metal = WeakWall(objects, 9.5f, 2f, WeakWallBehavior.MaterialType.Metal, 5f);
-                Foes.Spawns(objects, EnemyType.Squishy, -10f, 2f).Set("_spawnOnStart", true);
+                Foes.Spawns(objects, EnemyType.Squishy, -10f, 2f);
                 crate = Foes.Thing(objects, "Box", -10f, 3f, Foes.Wall);
                 crate.AddComponent<BoxBehavior>().Set("_rbody", crate.GetComponent<Rigidbody2D>()).Set("_damage", 1f).Set("_velThreshold", 1f);
             });

@@ -19,7 +19,7 @@ namespace GallaLia.Tests
 
         /// <summary>
         /// Starts the game and registers the tests' level; the UI prefab also holds what the saved one would for these
-        /// jobs: the marquee's Animator, four key slots, the health and grenade pickup images and the minimap's colours.
+        /// jobs: the health and grenade pickup images and the minimap's colours.
         /// </summary>
         void Start(Action<UIManager> prefab = null)
         {
@@ -28,14 +28,6 @@ namespace GallaLia.Tests
             var ui = ((GameObject)Resources.Load("UI")).GetComponent<UIManager>();
             EngineHost.Prefab("parts", _ =>
             {
-                ui.marqueeController.gameObject.AddComponent<Animator>();
-                var keys = GetField<KeyDisplay>(ui.Hud, "_keyDisplay");
-                keys.Set("_keyDisplays", Enumerable.Range(0, 4).Select(i => new KeyDisplay.KeyDisplayEntry
-                {
-                    Anchor = (RectTransform)Child(keys.gameObject, "Key " + i, typeof(RectTransform)).transform,
-                    ColorSprite = Child(keys.gameObject, "Color " + i, typeof(RectTransform)).AddComponent<Image>(),
-                    Gradient = Child(keys.gameObject, "Gradient " + i, typeof(RectTransform)).AddComponent<Image>(),
-                }).ToArray());
                 ui.Hud.Set("_pickupInfo", new[] { PickupType.HEALTH, PickupType.GRENADE }.Select(t => new Hud.PickupInfo
                     { PickupType = t, Small = true, TargetAnchor = (RectTransform)ui.Hud.transform, Sprite = GetField<Sprite>(ui.Hud, "_healthSmallSprite") }).ToArray());
                 ui.MiniMap.Set("_playLayerColor", Color.white).Set("_outlineColor", new Color(0.5f, 0.5f, 0.5f, 1f));

@@ -112,7 +112,7 @@ namespace GallaLia.Tests
                 items.Last().AddComponent<SuitUpgrade>();
             }, Enum.GetNames(typeof(PickupType)).SelectMany(t => new[] { "Pick Up " + t, "Pick Up " + t + " Full" }).Append("Pick Up 1 SHIP_PART").ToArray());
             GameState.instance.JetpackFuel = 5;
-            var keys = KeyHud();
+            var keys = Level.GetField<KeyDisplay.KeyDisplayEntry[]>(Level.GetField<KeyDisplay>(Level.UI.Hud, "_keyDisplay"), "_keyDisplays");
 
             foreach (var item in items) Enter(item);
 
@@ -236,8 +236,6 @@ namespace GallaLia.Tests
             });
             var lockCollider = door.GetComponentInChildren<LockBehavior>().gameObject;
             var doorway = Level.GetField<Collider2D>(door, "_activationCollider").gameObject;
-            KeyHud();
-            Level.GetField<GameObject>(Level.UI, "_lockedDoorNotification").AddComponent<Animator>();
             var status = Level.GetField<List<StatusDialog.StatusDialogMessage>>(Level.GetField<StatusDialog>(Level.UI, "_statusDialog"), "_bodyText");
 
             Enter(lockCollider);
@@ -478,20 +476,6 @@ namespace GallaLia.Tests
         {
             Set(key, true);
             Set(key, false);
-        }
-
-        /// <summary>The HUD's key slots, as the UI prefab holds them.</summary>
-        static KeyDisplay.KeyDisplayEntry[] KeyHud()
-        {
-            var display = Level.GetField<KeyDisplay>(Level.UI.Hud, "_keyDisplay");
-            var keys = StaticGameData.KeyColors.Select((c, i) => new KeyDisplay.KeyDisplayEntry
-            {
-                Anchor = (RectTransform)Level.Child(display.gameObject, "Key " + i).transform,
-                ColorSprite = Level.Child(display.gameObject, "Color " + i).AddComponent<UnityEngine.UI.Image>(),
-                Gradient = Level.Child(display.gameObject, "Gradient " + i).AddComponent<UnityEngine.UI.Image>(),
-            }).ToArray();
-            display.Set("_keyDisplays", keys);
-            return keys;
         }
 
         static bool Opening(DoorBehavior door) => door.GetComponent<Animator>().GetBool("Opening");

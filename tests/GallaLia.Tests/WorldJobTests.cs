@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using GallaLia.Host;
 using GallaLia.Scripting;
-using Rewired;
 using UnityEngine;
 using Xunit;
 
@@ -30,12 +29,12 @@ namespace GallaLia.Tests
             var prompt = Level.GetField<GameObject>(Level.UI, "_interactOptionInstance");
             Assert.True(prompt.activeSelf);
             Assert.Same(lever.GetComponent<Interactable>(), Level.Player.Interactable);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Equal(new[] { "Door Open on" }, _fired);
 
             Leave(lever);
             Assert.False(prompt.activeSelf);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Single(_fired);
         }
 
@@ -51,12 +50,12 @@ namespace GallaLia.Tests
             }, "Pressed");
 
             Enter(button);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Null(Level.Player.Interactable);
             Assert.Empty(_fired);
 
             TriggerSystem.instance.Trigger(null, null, "Power");
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Equal(new[] { "Pressed" }, _fired);
         }
 
@@ -73,7 +72,7 @@ namespace GallaLia.Tests
             var prompt = Level.GetField<GameObject>(Level.UI, "_interactOptionInstance");
             Assert.True(prompt.activeSelf);
             Assert.Same(anchor.transform, prompt.transform.parent);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.True(a.GetComponent<Animator>().GetBool("On"));
         }
 
@@ -174,12 +173,12 @@ namespace GallaLia.Tests
             state.JetpackFuel = 2;
 
             Enter(recharge);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Equal((3f, 2, 10f), (state.health, state.Grenades, state.JetpackFuel));
             Leave(recharge);
 
             Enter(upgrade);
-            Tap("E");
+            MenuTests.Tap("E");
             var menu = Level.UI.UpgradeMenu;
             Assert.True(menu.gameObject.activeSelf);
             Assert.Equal(0f, Time.timeScale);
@@ -204,7 +203,7 @@ namespace GallaLia.Tests
             var state = GameState.instance;
             state.health = 1;
             Enter(recharge);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Equal(1f, state.health);
 
             var menu = Level.UI.UpgradeMenu;
@@ -212,7 +211,7 @@ namespace GallaLia.Tests
             Enter(upgrade);
             foreach (var pick in new Action[] { () => menu.OnClose(), () => menu.OnUpgrade(2), () => menu.OnUpgrade(3) })
             {
-                Tap("E");
+                MenuTests.Tap("E");
                 Assert.True(menu.gameObject.activeSelf);
                 pick();
                 EngineHost.StepUntil(() => false, 30);
@@ -407,7 +406,7 @@ namespace GallaLia.Tests
             Assert.Equal(new[] { true, false }, doors.Select(Opening));
 
             Enter(call);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Equal(new[] { false, false }, doors.Select(Opening));
             Assert.True(EngineHost.StepUntil(() => _fired.Count > 0, 120));
 
@@ -429,19 +428,18 @@ namespace GallaLia.Tests
                 LiftSwitch(o, 2);
             }, "Lift at 0", "Lift at 1", "Lift at 2");
             Enter(here);
-            Tap("E");
+            MenuTests.Tap("E");
             Assert.Null(Level.Player.Interactable);
             Leave(here);
 
             Enter(lift.gameObject);
-            Tap("E");
+            MenuTests.Tap("E");
             var menu = Level.Player.overheadMenu;
             Assert.True(menu.gameObject.activeSelf);
             Assert.Equal(new[] { false, true, true, false, false }, menu.options.Select(m => m.activeSelf));
             Assert.Empty(_fired);
 
-            Set("W", true);
-            Set("W", false);
+            MenuTests.Tap("W");
             Assert.True(EngineHost.StepUntil(() => _fired.Count > 0, 120));
             Assert.Equal(new[] { "Lift at 2" }, _fired);
             Assert.Equal(20f, lift.transform.position.y, 3);
@@ -465,18 +463,6 @@ namespace GallaLia.Tests
 
         static void Enter(GameObject thing) => EngineHost.TouchTrigger(Level.Player.GetComponent<CapsuleCollider2D>(), thing.GetComponent<Collider2D>());
         static void Leave(GameObject thing) => EngineHost.Untouch(Level.Player.GetComponent<CapsuleCollider2D>(), thing.GetComponent<Collider2D>());
-
-        static void Set(string key, bool pressed)
-        {
-            ReInput.SetElementState(ReInput.controllers.Keyboard, key, pressed);
-            EngineHost.Step(1f / 60f);
-        }
-
-        static void Tap(string key)
-        {
-            Set(key, true);
-            Set(key, false);
-        }
 
         static bool Opening(DoorBehavior door) => door.GetComponent<Animator>().GetBool("Opening");
 

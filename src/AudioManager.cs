@@ -515,7 +515,7 @@ public class AudioManager : MonoBehaviour
             {
                 EventInstance loopingSfx = RuntimeManager.CreateInstance(toPlay);
                 RuntimeManager.AttachInstanceToGameObject(loopingSfx, sourceObj.transform, sourceObj.GetComponent<Rigidbody2D>());
-                loopingSfx.setVolume(SfxVolume);
+                loopingSfx.setVolume(volume);
                 
                 _loopingSounds[ret] = loopingSfx;
                 
@@ -530,9 +530,13 @@ public class AudioManager : MonoBehaviour
         {
             // Note there's no 'sourceObj' for one shots; FMOD API doesn't seem to accept that at the moment
             // for _PlayOneShot.
-            RuntimeManager.PlayOneShot(toPlay, sourceObj.transform.position);
+            EventInstance oneShot = RuntimeManager.CreateInstance(toPlay);
+            oneShot.set3DAttributes(RuntimeUtils.To3DAttributes(sourceObj.transform.position));
+            oneShot.setVolume(volume);
+            oneShot.start();
+            oneShot.release();
         }
 
-        return ret;
+        return ret < SFX_CHANNELS ? ret : -1;
     }
 }

@@ -24,6 +24,7 @@ public class CloudLayer : MonoBehaviour
     int _lastChildIndex;
 
     RectTransform _rectTransform;
+    bool _started;
 
     void Awake()
     {
@@ -45,7 +46,16 @@ public class CloudLayer : MonoBehaviour
 
     void Start()
     {
+        _started = true;
         RunSegment();
+    }
+
+    void OnEnable()
+    {
+        if (_started)
+        {
+            RunSegment();
+        }
     }
 
     void OnDisable()

@@ -1,6 +1,6 @@
 /*
  * Opens a portal and releases a wave of one enemy type whenever a named trigger fires. Start loads
- * the enemy prefab asynchronously, and only the load callback registers the trigger handler.
+ * the enemy prefab asynchronously, and the load callback first registers the trigger handler.
  * OnTrigger starts the SpawnWave coroutine, which drives the Animator and waits on the shared
  * _isSpawning counter. BeginSpawnEnemy creates each enemy and lowers that counter, and that is
  * what lets the coroutine move on to the next enemy. Save and Restore turn the spawn settings into
@@ -135,12 +135,19 @@ namespace GallaLia {
             }
         }
 
+        private void OnEnable() {
+            if (_trigger.Length > 0 && _enemyPrefab != null) {
+                TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
+            }
+        }
+
         private void OnDisable() {
             // Mirrors the registration in OnEnemyPrefabLoaded, so a disabled spawner stops
             // receiving this trigger.
             if (_trigger.Length > 0) {
                 TriggerSystem.instance.RemoveTriggerHandler(_trigger, OnTrigger);
             }
+            _isSpawning = 0;
         }
 
         private void OnEnemyPrefabLoaded(GameObject prefabObject) {
@@ -154,7 +161,7 @@ namespace GallaLia {
             }
 
             // Set up trigger callback
-            if (_trigger.Length > 0) {
+            if (_trigger.Length > 0 && _enemyPrefab != null && isActiveAndEnabled) {
                 // Because registration happens here rather than in Start, a trigger cannot start a
                 // wave before the prefab request has completed.
                 TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);

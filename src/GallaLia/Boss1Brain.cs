@@ -1049,7 +1049,7 @@ namespace GallaLia {
                 }
 
                 // Recover energy while shooting shoulder rockets
-                Brain._gunEnergy += Brain._energyRate * Time.deltaTime;
+                Brain._gunEnergy = Mathf.Min(Brain._maxGunEnergy, Brain._gunEnergy + Brain._energyRate * Time.deltaTime);
 
                 ShoulderGunShootTimer -= deltaTime;
                 if (ShoulderGunShootTimer <= 0.0f)

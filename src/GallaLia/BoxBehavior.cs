@@ -69,12 +69,12 @@ namespace GallaLia
         void Update()
         {
             if (!_levelReady) return;
-            if (!_canFloat || _fixedPosition) return;
             if (GameplayManager.instance.IsLevelLoading) return;
             if (!GameplayManager.instance.PlayerExists) return;
 
             var toPlayer = GameplayManager.instance.Player.FootPosition - (Vector2) transform.position;
             _distanceToHeroSq = toPlayer.sqrMagnitude;
+            if (!_canFloat || _fixedPosition) return;
             var gravityDisabled = Mathf.Abs(Physics2D.gravity.y) < Mathf.Epsilon;
             if(_hadGravity && gravityDisabled)
             {
@@ -90,7 +90,7 @@ namespace GallaLia
                 GameState.instance.EquippedMagBoots)
             {
                 var force = toPlayer.normalized * DEFAULT_ATTRACT_FORCE;
-                _rbody.AddForce(force);
+                _rbody.AddForce(force * (Time.deltaTime / Time.fixedDeltaTime));
             }
 
         }
@@ -134,6 +134,7 @@ namespace GallaLia
                         }
                     }
                     c.gameObject.SendMessage("TakeDamage", new DamageEventData { damageAmount = 10f, sourcePosition = transform.position, damageType = DamageType.Explosion }, SendMessageOptions.DontRequireReceiver);
+                    break;
                 }
             }
             

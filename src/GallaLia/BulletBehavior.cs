@@ -105,6 +105,7 @@ namespace GallaLia
 
             RigidBody.constraints = RigidbodyConstraints2D.None;
             BulletHitCreated = false;
+            _decayTime = 0;
             gameObject.SetActive(false);
             GameplayManager.instance.BulletPool.ReturnBullet(this);
         }

@@ -300,6 +300,8 @@ namespace GallaLia
                 return;
 
             var hit = GameplayManager.instance.BulletPool.GetHit(BulletHitName);
+            if (hit == null)
+                return;
             hit.gameObject.SetActive(true);
             hit.transform.position = transform.position;
             hit.GetComponent<Animator>().SetTrigger(hit.BulletHitName);
@@ -312,6 +314,8 @@ namespace GallaLia
             if (!BulletHitCreated)
             {
                 var hit = GameplayManager.instance.BulletPool.GetHit("Disperse");
+                if (hit == null)
+                    return;
                 hit.gameObject.SetActive(true);
                 hit.transform.position = transform.position;
                 hit.GetComponent<Animator>().SetTrigger(hit.BulletHitName);

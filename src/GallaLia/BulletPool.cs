@@ -38,6 +38,7 @@ namespace GallaLia
             if (_bulletContainer != null)
             {
                 GameObject.Destroy(_bulletContainer.gameObject);
+                _bulletContainer = null;
             }
         }
 
@@ -177,6 +178,11 @@ namespace GallaLia
         {
             if (_bulletHits.ContainsKey(bhName))
             {
+                if (_bulletHits[bhName].Count == 0)
+                {
+                    Debug.LogError("Bullet hit was null; consider expanding hit pool");
+                    return null;
+                }
                 return _bulletHits[bhName].Pop();
             }
             else

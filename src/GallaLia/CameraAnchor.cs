@@ -6,10 +6,12 @@ namespace GallaLia
     {
         [SerializeField] private string _startTrigger;
         [SerializeField] private string _endTrigger;
+        private bool _started;
         
         // Start is called before the first frame update
         void Start()
         {
+            _started = true;
             if (_startTrigger.Length > 0)
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_startTrigger, OnTriggerAttractCamera);
@@ -17,6 +19,14 @@ namespace GallaLia
             if (_endTrigger.Length > 0)
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_endTrigger, OnTriggerReleaseCamera);
+            }
+        }
+
+        private void OnEnable()
+        {
+            if (_started)
+            {
+                Start();
             }
         }
 

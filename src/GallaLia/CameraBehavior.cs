@@ -110,7 +110,7 @@ namespace GallaLia
                     Vector3 targetPos;
                     if (sqDist < Mathf.Epsilon)
                     {
-                        targetPos = _fixedCameraTarget; // refix
+                        targetPos = _originalLocalPosition; // refix
                     }
                     else
                     {
@@ -169,6 +169,8 @@ namespace GallaLia
                 else
                 {
                     var step = _resetSpeedScale * Time.deltaTime * posDiff.normalized * (Vector2)_cameraSpeedScale;
+                    if (step.sqrMagnitude > sqDist)
+                        step = posDiff;
                     targetPos = _cameraT.localPosition + (Vector3)step;
                 }
 

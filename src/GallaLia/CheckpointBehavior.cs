@@ -51,12 +51,14 @@ namespace GallaLia
 		private bool _interactionWanted = false;
 		private Interactable _interactable = null;
 		private bool _levelReady = false;
+		private int _glassSortingOrder;
 
 		// Start is called before the first frame update
 		void Start()
 		{
 			_anim = GetComponent<Animator>();
 			_interactable = GetComponent<Interactable>();
+			_glassSortingOrder = _glassRenderer.sortingOrder;
 
             _interactable.activate.AddListener(ActivateForActor);
 			_interactable.deactivate.AddListener(DeactivateForActor);
@@ -178,6 +180,7 @@ namespace GallaLia
 			}
 
 			GameplayManager.instance.UI.HideSavingOverlay();
+			_glassRenderer.sortingOrder = _glassSortingOrder;
 
 			// The trigger fires only after the overlay is hidden, and only when a trigger name is
 			// set.

@@ -40,7 +40,7 @@ namespace GallaLia
                     weakWall.TakeDamage(environmentDamage, hitPosition, damageType);
                 }
             }
-            else if (target.CompareTag("MONSTER_CHILD"))
+            else if (canHitEnemy && target.CompareTag("MONSTER_CHILD"))
             {
                 ChildHitboxBehavior parent = target.GetComponent<ChildHitboxBehavior>();
                 if (parent != null)

@@ -79,7 +79,7 @@ namespace GallaLia
             LeanTween.move(_player.gameObject, target, LerpDuration);
             yield return new WaitForSeconds(Mathf.Max(LerpDuration, animationInfo.animationLength));
             _player.Unfreeze();
-            _playerAnimator.SetLayerWeight(5, 1);
+            _playerAnimator.SetLayerWeight(5, 0);
             _playerAnimator.SetBool("IsSaving", false);
             IsSaving = false;
             _player.ContextualAnimationInProgress = false;
@@ -97,7 +97,7 @@ namespace GallaLia
             _player.FreezeInPlace();
             yield return new WaitForSeconds(Mathf.Max(animationInfo.animationLength));
             _player.Unfreeze();
-            _playerAnimator.SetLayerWeight(5, 1);
+            _playerAnimator.SetLayerWeight(5, 0);
             _playerAnimator.SetBool("IsSaving", false);
             IsSaving = false;
             _player.ContextualAnimationInProgress = false;
@@ -109,7 +109,7 @@ namespace GallaLia
             _playerAnimator.SetLayerWeight(5, 1);
             _playerAnimator.SetBool("IsSaving", true);
             yield return new WaitForSeconds(Mathf.Max(animationInfo.animationLength));
-            _playerAnimator.SetLayerWeight(5, 1);
+            _playerAnimator.SetLayerWeight(5, 0);
             _playerAnimator.SetBool("IsSaving", false);
             yield return new WaitForSeconds(1);
             _player.ContextualAnimationInProgress = false;

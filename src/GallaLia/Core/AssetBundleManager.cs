@@ -364,7 +364,7 @@ namespace GallaLia.Core
                     return true;
                 }
 
-                return true;
+                return false;
             }
 
             public void Reset()
@@ -440,7 +440,7 @@ namespace GallaLia.Core
         /// </summary>
         public void LoadPrefabAsset(String bundle, String path, Action<GameObject> callback)
         {
-            if (_assetRefCounts.TryGetValue(bundle, out var refCounts) && refCounts.TryGetValue(path, out var reference) && reference.Asset != null)
+            if (_assetRefCounts.TryGetValue(bundle, out var refCounts) && refCounts.TryGetValue(PREFAB_ASSET_ROOT + path, out var reference) && reference.Asset != null)
             {
                 reference.RefCount++;
                 callback(reference.Asset);

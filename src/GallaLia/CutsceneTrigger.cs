@@ -15,6 +15,8 @@ namespace GallaLia {
         [Tooltip("Timeline name")]
         private string _timeline;
         
+        private bool _started;
+
         // Start is called before the first frame update
         void Start()
         {
@@ -22,11 +24,20 @@ namespace GallaLia {
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
             }
+            _started = true;
+        }
+
+        private void OnEnable()
+        {
+            if (_started && !string.IsNullOrEmpty(_trigger) && !string.IsNullOrEmpty(_timeline) && !string.IsNullOrEmpty(_timelineBundle))
+            {
+                TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
+            }
         }
 
         private void OnDisable()
         {
-            if (string.IsNullOrEmpty(_trigger) && !string.IsNullOrEmpty(_timeline) && !string.IsNullOrEmpty(_timelineBundle))
+            if (string.IsNullOrEmpty(_trigger) || string.IsNullOrEmpty(_timeline) || string.IsNullOrEmpty(_timelineBundle))
                 return;
 
             TriggerSystem.instance.RemoveTriggerHandler(_trigger, OnTrigger);

@@ -34,6 +34,7 @@ namespace GallaLia {
         private Powered _powered;
         public bool _triggered = false;
         private float _delayRemaining = -1;
+        private bool _started = false;
 
         void Awake()
         {
@@ -47,11 +48,20 @@ namespace GallaLia {
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_inputTriggerName, OnReceiveTrigger);
             }
+            _started = true;
 
             // Resume a delay that was pending when saved
             if (_triggered && _delayRemaining > 0)
             {
                 StartCoroutine(SendTriggerOnDelay());
+            }
+        }
+
+        private void OnEnable()
+        {
+            if (_started && !string.IsNullOrEmpty(_inputTriggerName))
+            {
+                TriggerSystem.instance.RegisterTriggerHandler(_inputTriggerName, OnReceiveTrigger);
             }
         }
 
@@ -80,6 +90,10 @@ namespace GallaLia {
                 {
 
                     _triggered = true;
+                    if (_delayRemaining > 0)
+                    {
+                        StopAllCoroutines();
+                    }
                     _delayRemaining = _triggerDelay;
                     StartCoroutine(SendTriggerOnDelay());
                 }

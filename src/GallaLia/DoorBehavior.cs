@@ -100,6 +100,7 @@ namespace GallaLia
         /// </summary>
         private int _colliderCount = 0;
         private bool _isAtElevatorFloor = false;
+        private bool _started = false;
 
         public bool StartsOpen { get { return _startOpen; } }
         public string ElevatorName { get { return _elevatorName; } }
@@ -186,7 +187,7 @@ namespace GallaLia
 		public void PostRestore()
 		{
 			// Since startOpen is based on the state of the key we can now set it here in post-restore
-			if (_lockBehavior.KeyIndex != 0)
+			if (_lockBehavior != null && _lockBehavior.KeyIndex != 0)
 			{
 				// A nonzero KeyIndex means the door has a keyed lock. If that key has been used in
 				// this level, the door counts as starting open, whatever value was saved.
@@ -353,6 +354,35 @@ namespace GallaLia
 				TriggerSystem.instance.RegisterTriggerHandler(_toggleTrigger, OnToggleTrigger);
 			}
 
+			UpdatePowered();
+			_started = true;
+		}
+
+		private void OnEnable()
+		{
+			// Start registers on first enable; later enables restore what OnDisable removed.
+			if (!_started)
+			{
+				return;
+			}
+
+			if (!string.IsNullOrEmpty(_openTrigger))
+			{
+				TriggerSystem.instance.RegisterTriggerHandler(_openTrigger, OnOpenTrigger);
+			}
+
+			if (!string.IsNullOrEmpty(_closeTrigger))
+			{
+				TriggerSystem.instance.RegisterTriggerHandler(_closeTrigger, OnCloseTrigger);
+			}
+
+			if (!string.IsNullOrEmpty(_toggleTrigger))
+			{
+				TriggerSystem.instance.RegisterTriggerHandler(_toggleTrigger, OnToggleTrigger);
+			}
+
+			_powered.PowerApplied.AddListener(PowerApplied);
+			_powered.PowerRemoved.AddListener(PowerRemoved);
 			UpdatePowered();
 		}
 

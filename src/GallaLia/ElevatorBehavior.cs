@@ -149,6 +149,8 @@ namespace GallaLia
                         if (enemy != null && enemy.Type == EnemyType.MidTier)
                             GameState.instance.Stats.IncrementStat(GameStatId.SmashDridWithElevator);
                     }
+
+                    break;
                 }
             }
         }
@@ -167,6 +169,7 @@ namespace GallaLia
                 if (point.point.y < transform.position.y && _rb.velocity.y < -0.01)
                 {
                     c.gameObject.SendMessage("TakeDamage", new DamageEventData {damageAmount = 100f, sourcePosition = point.point, damageType = DamageType.Crushing}, SendMessageOptions.DontRequireReceiver);
+                    break;
                 }
             }
         }

@@ -539,7 +539,7 @@ namespace GallaLia
         {
             if (!_levelReady) return;
             if (IsDead) return;
-            if(_onGround && _rbody.IsAwake() && Time.time - _footContactLastDetected > GroundDepartureDelay)
+            if(_isMobile && _onGround && _rbody.IsAwake() && Time.time - _footContactLastDetected > GroundDepartureDelay)
             {
                 _onGround = false;
             }
@@ -557,6 +557,7 @@ namespace GallaLia
         #endregion
         private bool CheckShouldSimulate()
         {
+            if (!_isMobile) return true;
             var shouldSimulate = _rbody.simulated;
             if(shouldSimulate && !AlwaysSimulate)
             {
@@ -578,12 +579,13 @@ namespace GallaLia
         public void FaceTarget(Vector3 target)
         {
             if (Face == null) return;
-            Face(target - transform.position);
-            if (target.x < -0.1)
+            var offset = target - transform.position;
+            Face(offset);
+            if (offset.x < -0.1)
             {
                 _isFacingLeft = true;
             }
-            else if (target.x > 0.1)
+            else if (offset.x > 0.1)
             {
                 _isFacingLeft = false;
             }
@@ -726,6 +728,10 @@ namespace GallaLia
                 }
                 if (CurrentHealth <= 0)
                 {
+                    if (!RespawnAfterDeath && SpawnId > 0)
+                    {
+                        GameState.instance.AddEnemy(SceneManager.instance.CurrentLevel, SpawnId);
+                    }
                     Die();
                 }
                 else
@@ -845,7 +851,7 @@ namespace GallaLia
                 if (_isMoving) _isMoving = false;
             }
 
-            updateMovement(false);
+            updateMovement?.Invoke(false);
         }
 
         public void SlowDown()

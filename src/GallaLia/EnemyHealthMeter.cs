@@ -53,7 +53,7 @@ namespace GallaLia {
         countsBefore += _counterRows[i].transform.childCount;
       }
       for (int i = 0; i < _counters.Length; i++) {
-        _counters[i].gameObject.SetActive(i < _counters.Length);
+        _counters[i].gameObject.SetActive(i < _maxHealth);
       }
       if (_isBoss) {
         GameplayManager.instance.UI.UpdateBossHealth(_health, _maxHealth);
@@ -64,7 +64,8 @@ namespace GallaLia {
     /// Visually changes the meter per the health.
     /// </summary>
     private void UpdateHealth() {
-      int healthLevel = Mathf.Clamp(Mathf.CeilToInt(_counters.Length * (_health / _maxHealth)), 0, _counters.Length);
+      int shown = Mathf.Min(_counters.Length, Mathf.CeilToInt(_maxHealth));
+      int healthLevel = Mathf.Clamp(Mathf.CeilToInt(shown * (_health / _maxHealth)), 0, shown);
 
       int i = 0;
       while (i < healthLevel) {

@@ -70,8 +70,8 @@ namespace GallaLia
         bool _spawnOnStart = true;
 
         /// <summary>
-        /// Both counters are raised in DoSpawnMonster and lowered in SpawnedCreatureDied. Save and
-        /// Restore persist them so the limits hold across a reload.
+        /// Both counters are raised in DoSpawnMonster; the active count is lowered in
+        /// SpawnedCreatureDied. Save and Restore persist them so the limits hold across a reload.
         /// </summary>
         [Header("Observable Properties")]
         [SerializeField]
@@ -168,13 +168,17 @@ namespace GallaLia
                 string posString = " @ " + Mathf.FloorToInt(transform.position.x) + "," + Mathf.FloorToInt(transform.position.y);
                 if (!gameObject.name.EndsWith(posString))
                 {
+                    if (_selfTrigger)
+                    {
+                        RemoveTriggerHandlers();
+                    }
+
                     gameObject.name += posString;
 
                     // Handlers are removed and registered again so that the self-trigger
                     // registration, which uses the object name, picks up the renamed value.
                     if (_selfTrigger)
                     {
-                        RemoveTriggerHandlers();
                         RegisterTriggerHandlers();
                     }
                 }
@@ -231,8 +235,8 @@ namespace GallaLia
         }
 
         /// <summary>
-        /// Self-trigger removal uses the current object name. A timer with its own TriggerName was
-        /// registered under that name instead.
+        /// Self-trigger removal uses the timer's TriggerName, falling back to the current object
+        /// name, as registration does.
         /// </summary>
         void RemoveTriggerHandlers()
         {
@@ -243,7 +247,13 @@ namespace GallaLia
 
             if (_selfTrigger)
             {
-                TriggerSystem.instance.RemoveTriggerHandler(gameObject.name, OnTriggerSpawn);
+                TriggerTimer timer = GetComponent<TriggerTimer>();
+                string triggerName = timer != null ? timer.TriggerName : null;
+                if (string.IsNullOrEmpty(triggerName))
+                {
+                    triggerName = gameObject.name;
+                }
+                TriggerSystem.instance.RemoveTriggerHandler(triggerName, OnTriggerSpawn);
             }
         }
 
@@ -287,6 +297,14 @@ namespace GallaLia
             }
         }
 
+        void OnEnable()
+        {
+            if (_levelReady)
+            {
+                RegisterTriggerHandlers();
+            }
+        }
+
         void OnDisable()
         {
             RemoveTriggerHandlers();
@@ -294,21 +312,16 @@ namespace GallaLia
 
         /// <summary>
         /// Subscribed to each spawned enemy in DoSpawnMonster and PostRestore, and unsubscribed
-        /// here so the handler fires once per enemy. The counters are only lowered when an Animator
-        /// is present.
+        /// here so the handler fires once per enemy. Only the active count is lowered.
         /// </summary>
         void SpawnedCreatureDied(Enemy deadEnemy)
         {
             deadEnemy.Died -= SpawnedCreatureDied;
-            if(_animator != null)
-            {
-                _spawnCount--;
-                _activeSpawnCount--;
-            }
+            _activeSpawnCount--;
 
-            // The all-dead trigger fires when the active count equals _spawnLimit after the
+            // The all-dead trigger fires when the active count reaches zero after the
             // decrement. It is skipped when no trigger name is set.
-            if(_activeSpawnCount == _spawnLimit && !string.IsNullOrEmpty(_creaturesDeadTrigger))
+            if(_activeSpawnCount == 0 && !string.IsNullOrEmpty(_creaturesDeadTrigger))
             {
                 TriggerSystem.instance.Trigger(null, gameObject, _creaturesDeadTrigger, _creaturesDeadTriggerParameter);
             }

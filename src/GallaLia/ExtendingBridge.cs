@@ -84,6 +84,11 @@ namespace GallaLia
                 _powered.PowerApplied.AddListener(OnExtend);
                 _powered.PowerRemoved.AddListener(OnRetract);
             }
+
+            if (_extendRetractRoutine == null && (_isExtended && _numExtendedBlocks != _numberOfBlocks || !_isExtended && _numExtendedBlocks > 0))
+            {
+                _extendRetractRoutine = StartCoroutine(ExtendRetractBridge());
+            }
         }
 
         private void OnDisable()
@@ -92,6 +97,12 @@ namespace GallaLia
             {
                 _powered.PowerApplied.RemoveListener(OnExtend);
                 _powered.PowerRemoved.RemoveListener(OnRetract);
+            }
+
+            if (_extendRetractRoutine != null)
+            {
+                StopCoroutine(_extendRetractRoutine);
+                _extendRetractRoutine = null;
             }
         }
 
@@ -207,7 +218,7 @@ namespace GallaLia
                 {
                     _blocks[i] = temp[i];
                 }
-                startIndex = numActive;
+                startIndex = 0;
             }
             else
             {
@@ -219,6 +230,10 @@ namespace GallaLia
 
             for (int i = startIndex; i < _numberOfBlocks; ++i)
             {
+                if (_blocks[i] != null)
+                {
+                    continue;
+                }
                 _blocks[i] = Instantiate(_blockPrefab, position, transform.rotation, transform.parent);
                 _blocks[i].name = string.Format("{0}: block {1}", name, i);
 
@@ -331,6 +346,8 @@ namespace GallaLia
                     if (_blocks[_numExtendedBlocks] == null)
                     {
                         Debug.LogFormat("Block is null");
+                        yield return new WaitForSeconds(_blockDelay);
+                        continue;
                     }
 
                     bool extended = _blocks[_numExtendedBlocks].GetComponent<RetractableBlock>().TryExtend();
@@ -345,6 +362,13 @@ namespace GallaLia
                     if (_numExtendedBlocks <= 0)
                     {
                         break;
+                    }
+
+                    if (_blocks[_numExtendedBlocks - 1] == null)
+                    {
+                        Debug.LogFormat("Block is null");
+                        yield return new WaitForSeconds(_blockDelay);
+                        continue;
                     }
 
                     bool retracted = _blocks[_numExtendedBlocks - 1].GetComponent<RetractableBlock>().TryRetract();

@@ -108,7 +108,7 @@ namespace GallaLia
 		Vector2 _vecToHeroHead;
 		float _curEnvDetectionTime;
 		Vector2 environmentVel;
-		float _attackCoolDown;
+		float _attackCoolDown = _maxAttackCooldown;
 		bool _coolingDown;
 		bool _isAttacking;
 		Vector2 _avoidObstructionDirection;
@@ -794,7 +794,7 @@ namespace GallaLia
 		void StunnedFall_End()
 		{
 			_animator.ResetTrigger("Idle");
-			MoveInDirection(Vector2.up, 0, 0, 0);
+			_rbody.velocity = Vector2.zero;
 		}
 
 		void StunnedGround_Begin()

@@ -25,9 +25,20 @@ namespace GallaLia
         [SerializeField]
         private string _outputParameter = "";
 
+		private bool _started;
+
 		private void Start()
 		{
 			if (!string.IsNullOrEmpty(_inputTrigger))
+			{
+				TriggerSystem.instance.RegisterTriggerHandler(_inputTrigger, OnTrigger);
+			}
+			_started = true;
+		}
+
+		private void OnEnable()
+		{
+			if (_started && !string.IsNullOrEmpty(_inputTrigger))
 			{
 				TriggerSystem.instance.RegisterTriggerHandler(_inputTrigger, OnTrigger);
 			}

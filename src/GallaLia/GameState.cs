@@ -259,6 +259,7 @@ namespace GallaLia
             GravityControlLevels[1] = true;
             GravityControlLevels[2] = false;
             GravityControlLevels[3]= false;
+            GravityControlEnabled = true;
             MaxGrenades = DEFAULT_MAX_GRENADES;
             PlayerSpeed = DEFAULT_PLAYER_SPEED;
             MaxRifleAmmo = DEFAULT_MAX_RIFLEAMMO;

@@ -2382,6 +2382,10 @@ namespace GallaLia
             {
                 AudioManager.PlaySFX(GravityOffSoundEvent, 1);
                 _moving0G = false;
+                if (_jetpackSoundId != -1)
+                {
+                    AudioManager.StopLoopingSFX(this.Player.JetpackSoundEvent, _jetpackSoundId);
+                }
                 _jetpackSoundId = AudioManager.PlayLoopingSFX(this.Player.JetpackSoundEvent);
             }
             else
@@ -2391,6 +2395,7 @@ namespace GallaLia
                     _moving0G = false;
                 }
                 AudioManager.StopLoopingSFX(this.Player.JetpackSoundEvent, _jetpackSoundId);
+                _jetpackSoundId = -1;
                 AudioManager.PlaySFX(GravityOnSoundEvent, 1);
 
                 // Clear out fuel information state

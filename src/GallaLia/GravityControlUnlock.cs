@@ -35,6 +35,7 @@ namespace GallaLia
         }
 
         private bool _hasTriggered;
+        private bool _started;
 
         // Use this for initialization
         void Start()
@@ -44,6 +45,16 @@ namespace GallaLia
                 TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
             }
             _hasTriggered = false;
+            _started = true;
+        }
+
+        private void OnEnable()
+        {
+            if (!_started || _trigger == null) return;
+            if (_trigger.Length > 0)
+            {
+                TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
+            }
         }
 
         private void OnDisable()

@@ -68,7 +68,7 @@ namespace GallaLia
 
         private void DetonateGrenade()
         {
-            GameplayManager.instance.CameraControl.CameraShake(.2f, 1f);
+            GameplayManager.instance.CameraControl.CameraShake(ShakePower, ShakeDuration);
             GetComponent<Animator>().SetTrigger("Green Explosion");
             GetComponent<Rigidbody2D>().constraints = RigidbodyConstraints2D.FreezeAll;
             ExplodeAndDamage();

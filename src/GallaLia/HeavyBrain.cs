@@ -176,7 +176,7 @@ namespace GallaLia
             // in zero-g, still pull the body down with the default gravity
             if (Mathf.Abs(Physics2D.gravity.y) < Mathf.Epsilon)
             {
-                _rbody.AddForce(GameplayManager.instance.DefaultGravity);
+                _rbody.AddForce(GameplayManager.instance.DefaultGravity * (deltaTime / Time.fixedDeltaTime));
             }
 
             Behave(deltaTime);
@@ -291,7 +291,9 @@ namespace GallaLia
                 if (_timeSinceLastSawHero < CHASE_TENACITY_TIME)
                 {
                     var vectorToHero = (Vector2)(_enemy.HeroPosition - transform.position);
-                    var isFacing     = Vector3.Dot(_enemy.Eye.transform.right, vectorToHero.normalized) >= 0f;
+                    var eyeRight     = (Vector2)_enemy.Eye.transform.right;
+                    if (_isFacingLeft) eyeRight.x = -eyeRight.x;
+                    var isFacing     = Vector2.Dot(eyeRight, vectorToHero.normalized) >= 0f;
                     if (!isFacing)
                     {
                         _enemy.FaceHero();
@@ -637,7 +639,7 @@ namespace GallaLia
 
                 float rand = (1.0f - (_enemy.CurrentHealth / _enemy.MaxHealth)) * 5 + 3;
                 
-                float angleSep = 60 / (rand - 1);
+                float angleSep = 60f / ((int)rand - 1);
                 float curAngle = -30;
 
                 for (int i=0; i<(int)rand; i++)

@@ -12,26 +12,28 @@ namespace GallaLia {
 
         // Use this for initialization
         void Start() {
-            _target = GameplayManager.instance.Player.transform;
             _speed = GetComponent<BulletBehavior>().BulletSpeed;
             _rbody = GetComponent<Rigidbody2D>();
+            if (GameplayManager.instance == null || GameplayManager.instance.Player == null) { return; }
+            _target = GameplayManager.instance.Player.transform;
             GetStartingRotation();
         }
 
         void GetStartingRotation() {
             if (_target.position.x < transform.position.x) {
                 transform.eulerAngles = new Vector3(
-                    transform.rotation.x, transform.rotation.y, 90f
+                    transform.eulerAngles.x, transform.eulerAngles.y, 90f
                 );
             } else {
                 transform.eulerAngles = new Vector3(
-                    transform.rotation.x, transform.rotation.y, 270f
+                    transform.eulerAngles.x, transform.eulerAngles.y, 270f
                 );
             }
         }
         void FixedUpdate() {
             if (GameplayManager.instance == null) { return; }
             if (GameplayManager.instance.Player == null) { return; }
+            if (_target == null) { _target = GameplayManager.instance.Player.transform; }
             Vector2 direction = (Vector2)_target.position - _rbody.position;
             direction.y += 1;
             direction.Normalize();

@@ -141,7 +141,7 @@ namespace GallaLia {
       _heatMeterDisplay.CurrentGun = gunName;
       _heatMeterDisplay.SetMaxHeat(maxHeat);
       _heatMeterDisplay.Overheated = overheated;
-      _heatMeterDisplay.gameObject.SetActive(false);
+      Heat = currentHeat;
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ namespace GallaLia {
     /// </summary>
     public void SetWeapon(string gunName, int currentAmmo, int capacity) {
       _weaponIconAnimator.SetTrigger(gunName);
-      ShowBulletDisplay(gunName, currentAmmo, MaxAmmo);
+      ShowBulletDisplay(gunName, currentAmmo, capacity);
       _bulletDisplay.CurrentGun = gunName;
       MaxAmmo = capacity;
       Bullets = currentAmmo;

@@ -14,6 +14,7 @@ namespace GallaLia
         //Interactable has a collection of functions, each sorted by Interaction direction
         private readonly InteractEvent[] interact = new InteractEvent[(int)InteractionDirection.Count];
         private readonly List<InteractionDirection> interactOptions = new List<InteractionDirection>((int)InteractionDirection.Count);
+        private readonly List<UnityAction<GameObject, InteractionDirection>>[] interactCalls = new List<UnityAction<GameObject, InteractionDirection>>[(int)InteractionDirection.Count];
 
         // the objects that are eligible for activating this interactable
         private readonly List<GameObject> _eligibleActors = new List<GameObject>();
@@ -69,6 +70,9 @@ namespace GallaLia
                 interact[(int)dir] = evt;
             }
             evt.AddListener(call);
+            if (interactCalls[(int)dir] == null)
+                interactCalls[(int)dir] = new List<UnityAction<GameObject, InteractionDirection>>();
+            interactCalls[(int)dir].Add(call);
             if (!interactOptions.Contains(dir))
                 interactOptions.Add(dir);
         }
@@ -80,7 +84,8 @@ namespace GallaLia
             {
                 evt.RemoveListener(call);
             }
-            if (interactOptions.Contains(dir))
+            interactCalls[(int)dir]?.RemoveAll(c => c == call);
+            if (interactOptions.Contains(dir) && (interactCalls[(int)dir] == null || interactCalls[(int)dir].Count == 0))
                 interactOptions.Remove(dir);
         }
 

@@ -133,6 +133,10 @@ namespace GallaLia
                     triggerAugment = _value.ToString();
                     break;
                 case PickupType.RIFLE_AMMO:
+                    if (!player.Guns.Any(g => g.GunName.Equals("Rifle") && g.Obtained))
+                    {
+                        return;
+                    }
                     foreach (var gun in player.Guns)
                     {
                         if (gun.GunName.Equals("Rifle"))
@@ -151,6 +155,10 @@ namespace GallaLia
                     }
                     break;
                 case PickupType.SHOTGUN_AMMO:
+                    if (!player.Guns.Any(g => g.GunName.Equals("Shotgun") && g.Obtained))
+                    {
+                        return;
+                    }
                     foreach (var gun in player.Guns)
                     {
                         if (gun.GunName.Equals("Shotgun"))

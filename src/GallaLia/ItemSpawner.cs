@@ -39,6 +39,7 @@ namespace GallaLia
         private readonly Collider2D[]           _colliderBuffer = new Collider2D[ColliderBufferSize];
         private bool                            _hasSpawnedItem;
         private int                             _itemCount;
+        private bool                            _started;
 
         public bool                             ItemPresent { get { return _itemCount > 0; } }
 
@@ -64,10 +65,19 @@ namespace GallaLia
         private void Start()
         {
             BasicPropertySetUp();
+            _started = true;
 
             if (_spawnOnStart && !_hasSpawnedItem)
             {
                 SpawnItem();
+            }
+        }
+
+        private void OnEnable()
+        {
+            if (_started && !string.IsNullOrEmpty(_trigger))
+            {
+                TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTriggerSpawn);
             }
         }
 

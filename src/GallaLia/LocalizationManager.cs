@@ -159,7 +159,7 @@ namespace GallaLia
                 "V", "W", "X", "Y", "Z",
                 "0", "1", "2", "3", "4", "5", "6", "7", "8", "9",
                 "=", "[", "]", "\\", ";", "'", ",", ".", "+", "-", "*", "/", "-",
-                "F1", "F2", "F3", "F4", "F5", "F6", "F&", "F8", "F9", "F10", "F11", "F12"
+                "F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8", "F9", "F10", "F11", "F12"
             };
 
         public static readonly ControllerSpriteMap KeyboardOverrides = new ControllerSpriteMap()
@@ -1547,12 +1547,12 @@ namespace GallaLia
                         {
                             if ( controlName.StartsWith("Right ", StringComparison.InvariantCulture) && !controlName.Contains("Mouse") )
                             {
-                                return GetSimpleText("ui", "RightKey").Replace("{sprite}", replacementText);
+                                return GetSimpleText("ui", "RightKey").Replace("{sprite}", GetKeyboardControlSprite(controlName));
                             }
 
                             if ( controlName.StartsWith("Left ", StringComparison.InvariantCulture) && !controlName.Contains("Mouse") )
                             {
-                                return GetSimpleText("ui", "LeftKey").Replace("{sprite}", replacementText);
+                                return GetSimpleText("ui", "LeftKey").Replace("{sprite}", GetKeyboardControlSprite(controlName));
                             }
                         }
                     }
@@ -1801,7 +1801,11 @@ namespace GallaLia
                 return "NOT INITIALIZED";
             }
 
-            text = _lookup.LookupString(_platformName, textKey.ToUpper());
+            text = _lookup.LookupString(_platformName, (textCategory + "/" + textKey).ToUpper());
+            if ( text == null )
+            {
+                text = _lookup.LookupString(_platformName, textKey.ToUpper());
+            }
             if ( text == null )
             {
                 text = GetTextFile(textCategory + "/" + textKey);

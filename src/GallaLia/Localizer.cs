@@ -100,7 +100,7 @@ namespace GallaLia
 			{
 				StartCoroutine(WaitForInitialization());
 			}
-			else
+			else if(_started)
 			{
 				UpdateLocalization();
 			}

@@ -55,6 +55,7 @@ public class LockBehavior : MonoBehaviour, ISavedComponent {
 
 	private float _lastDenied = 0;
 	private bool _isShowingDeniedMessage = false;
+	private bool _started = false;
 
 	public int SaveVersion {
 		get { return 1; }
@@ -74,6 +75,20 @@ public class LockBehavior : MonoBehaviour, ISavedComponent {
 
 	// Use this for initialization
 	void Start () {
+		if (_toggleTrigger.Length > 0) {
+			TriggerSystem.instance.RegisterTriggerHandler(_toggleTrigger, OnTriggerLockToggle);
+		}
+		if (_lockTrigger.Length > 0) {
+			TriggerSystem.instance.RegisterTriggerHandler(_lockTrigger, OnTriggerLock);
+		}
+		if (_unlockTrigger.Length > 0) {
+			TriggerSystem.instance.RegisterTriggerHandler(_unlockTrigger, OnTriggerUnlock);
+		}
+		_started = true;
+	}
+
+	private void OnEnable () {
+		if (!_started) { return; }
 		if (_toggleTrigger.Length > 0) {
 			TriggerSystem.instance.RegisterTriggerHandler(_toggleTrigger, OnTriggerLockToggle);
 		}

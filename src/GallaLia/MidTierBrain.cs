@@ -507,7 +507,7 @@ public class MidTierBrain : MonoBehaviour, ISavedComponent {
         // Keep approaching the hero
         _enemy.leftZone = false;
         _gun.EnableRotation = false;
-        _enemy.MoveInDirection (_enemy.VecToHero.x, _enemy.VecToHero.y, RUN_MULTIPLIER, RUN_ZEROG_MULTIPLIER, RUN_HIG_MULTIPLIER);
+        _enemy.MoveInDirection (-distance.x, -distance.y, RUN_MULTIPLIER, RUN_ZEROG_MULTIPLIER, RUN_HIG_MULTIPLIER);
         return BehaviorState.ApproachHero;
     }
 

@@ -24,14 +24,21 @@ namespace GallaLia
 
         private Powered _powered;
         private bool _isActivated;
+        private bool _started;
 
         void Awake()
         {
             _powered = GetComponent<Powered>();
         }
 
+        private void OnEnable()
+        {
+            if (_started && !string.IsNullOrEmpty(_triggerOnName)) Start();
+        }
+
         private void Start()
         {
+            _started = true;
             // Toggle behaviour
             if (string.IsNullOrEmpty(_triggerOffName) || _triggerOffName == _triggerOnName)
             {

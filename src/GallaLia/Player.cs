@@ -672,7 +672,10 @@ namespace GallaLia
                     // If was in the air, do landing stuff
                     _isOnGround = checkedGroundState;
                     _animator.SetBool("On Ground", checkedGroundState);
-                    AudioManager.PlaySFX(_jumpLandingSound);
+                    if (checkedGroundState)
+                    {
+                        AudioManager.PlaySFX(_jumpLandingSound);
+                    }
                     _leftGroundTime = 0.0f;
                 }
                 else if (!checkedGroundState)
@@ -1703,6 +1706,7 @@ namespace GallaLia
                 {
                     _currentGun.StopFiring();
                 }
+                _currentGun.GetComponent<SpriteRenderer>().enabled = false;
                 _currentGun.MakeCurrent(false);
             }
 

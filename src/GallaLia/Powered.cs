@@ -27,6 +27,8 @@ namespace GallaLia
 
         public bool HasPower { get { return _hasPower; } }
 
+        private bool _started;
+
         [System.Serializable]
         public class PowerEvent : UnityEvent<GameObject, GameObject, string> {}
 
@@ -45,6 +47,12 @@ namespace GallaLia
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_disableTrigger, OnTriggerPowerOff);
             }
+            _started = true;
+        }
+
+        private void OnEnable()
+        {
+            if (_started) Start();
         }
 
         private void OnDisable()

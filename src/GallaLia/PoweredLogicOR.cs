@@ -26,6 +26,7 @@ namespace GallaLia
         private Dictionary<string, int> _disableTriggerSpecLookup = new Dictionary<string, int>();
         private Dictionary<string, int> _toggleTriggerSpecLookup = new Dictionary<string, int>();
         private int _enabledCount;
+        private bool _started;
 
 
         [Header("Output Triggers")]
@@ -73,6 +74,28 @@ namespace GallaLia
                     TriggerSystem.instance.RegisterTriggerHandler( _inputs[i].ToggleTriggerName, OnToggleTrigger );
 				}
 				if (_inputs[i].StartsEnabled) { ++_enabledCount; }
+			}
+            _started = true;
+        }
+
+
+        private void OnEnable()
+        {
+            if (!_started) { return; }
+			for (int i=0; i<_inputs.Length; ++i)
+			{
+				if( !string.IsNullOrEmpty( _inputs[i].EnableTriggerName ) )
+				{
+                    TriggerSystem.instance.RegisterTriggerHandler( _inputs[i].EnableTriggerName, OnEnableTrigger );
+				}
+				if( !string.IsNullOrEmpty( _inputs[i].DisableTriggerName ) )
+				{
+                    TriggerSystem.instance.RegisterTriggerHandler( _inputs[i].DisableTriggerName, OnDisableTrigger );
+				}
+				if( !string.IsNullOrEmpty( _inputs[i].ToggleTriggerName ) )
+				{
+                    TriggerSystem.instance.RegisterTriggerHandler( _inputs[i].ToggleTriggerName, OnToggleTrigger );
+				}
 			}
         }
 

@@ -18,9 +18,22 @@ namespace GallaLia
         [SerializeField] private string _requiredLevel = "";
 
 
+        private bool _started;
+
+
         private void Start()
         {
+            _started = true;
             if( !string.IsNullOrEmpty( _inputTrigger ) )
+            {
+                TriggerSystem.instance.RegisterTriggerHandler( _inputTrigger, OnTrigger );
+            }
+        }
+
+
+        private void OnEnable()
+        {
+            if( _started && !string.IsNullOrEmpty( _inputTrigger ) )
             {
                 TriggerSystem.instance.RegisterTriggerHandler( _inputTrigger, OnTrigger );
             }

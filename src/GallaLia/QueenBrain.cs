@@ -493,13 +493,13 @@ namespace GallaLia {
                             if (closeToPlayer) {
                                 return BehaviorState.ScytheAttack;
                             }
-                            else if (Brain.HasBeamCharge) {
+                            else if (Brain._energy >= Brain._phase3BeamEnergyRequired) {
                                 return BehaviorState.MoveToBeamPosition;
                             }
                             return BehaviorState.MoveToAnchor;
                         }
                     case BehaviorState.ScytheAttack: {
-                            if (Brain.HasBeamCharge) {
+                            if (Brain._energy >= Brain._phase3BeamEnergyRequired) {
                                 return BehaviorState.MoveToBeamPosition;
                             }
                             else if (Brain._orbEnergy >= 1.0f) {
@@ -703,7 +703,9 @@ namespace GallaLia {
                 if (_scytheAttackHitTime > 0) {
                     _scytheAttackHitTime -= deltaTime;
                     if(_scytheAttackHitTime <= 0) {
-                        GameplayManager.instance.PlayerReceivesDamage(Brain._scytheDamage, false, Brain.transform.position, DamageType.Melee);
+                        if (Brain._enemy.RangeToPlayerSq < Brain._enemy.MeleeRangeSq) {
+                            GameplayManager.instance.PlayerReceivesDamage(Brain._scytheDamage, false, Brain.transform.position, DamageType.Melee);
+                        }
                         Brain._animator.ResetTrigger(_isScytheAttackLeft ? "L Slash" : "R Slash");
                         base.Update(deltaTime);
                         return State;
@@ -754,7 +756,9 @@ namespace GallaLia {
                 if (_scytheAttackHitTime > 0) {
                     _scytheAttackHitTime -= deltaTime;
                     if (_scytheAttackHitTime <= 0) {
-                        GameplayManager.instance.PlayerReceivesDamage(Brain._scytheDamage, false, Brain.transform.position, DamageType.Melee);
+                        if (Brain._enemy.RangeToPlayerSq < Brain._enemy.MeleeRangeSq) {
+                            GameplayManager.instance.PlayerReceivesDamage(Brain._scytheDamage, false, Brain.transform.position, DamageType.Melee);
+                        }
                         Brain._animator.ResetTrigger(_isScytheAttackLeft ? "L Slash" : "R Slash");
                         base.Update(deltaTime);
                         return State;
@@ -846,7 +850,7 @@ namespace GallaLia {
 
                                 Brain._animator.SetBool("Beam Charge up", false);
                                 Brain._beamHit.SetActive(true);
-                                UpdateBeamHit(_beamEndPos, Vector3.zero);
+                                UpdateBeamHit(_beamHitPoint, Vector3.zero);
                                 break;
                             }
                         case BeamState.Expand: {
@@ -974,19 +978,21 @@ namespace GallaLia {
                         _beamHitTarget = null;
                         Ray2D missRay = new Ray2D(Brain._beamLine.transform.position, beamDirection);
                         _beamHitPoint = missRay.GetPoint(MAX_RANGE);
-                        _beamEndPos.Set(missRay.GetPoint(MAX_RANGE).x, missRay.GetPoint(MAX_RANGE).y, 0);
+                        var localMissPoint = Brain._beamLine.transform.worldToLocalMatrix.MultiplyPoint(_beamHitPoint);
+                        _beamEndPos.Set(localMissPoint.x, localMissPoint.y, 0);
                     }
                 }
                 else {
                     _beamHitTarget = null;
                     Ray2D missRay = new Ray2D(Brain._beamLine.transform.position, beamDirection);
                     _beamHitPoint = missRay.GetPoint(MAX_RANGE);
-                    _beamEndPos.Set(missRay.GetPoint(MAX_RANGE).x, missRay.GetPoint(MAX_RANGE).y, 0);
+                    var localMissPoint = Brain._beamLine.transform.worldToLocalMatrix.MultiplyPoint(_beamHitPoint);
+                    _beamEndPos.Set(localMissPoint.x, localMissPoint.y, 0);
                 }
 
                 Brain._beamLine.SetPosition(1, _beamEndPos);
 
-                UpdateBeamHit(_beamEndPos, beamHitNormal);
+                UpdateBeamHit(_beamHitPoint, beamHitNormal);
             }
 
             private void FireBeam() {
@@ -1547,7 +1553,9 @@ namespace GallaLia {
 
             public BehaviorState Update(float deltaTime) {
                 if (Brain._behaviorTime > 0.5f) {
-                    GameplayManager.instance.PlayerReceivesDamage(Brain._scytheDamage, false, Brain.transform.position, DamageType.Melee);
+                    if (Brain._enemy.RangeToPlayerSq < Brain._enemy.MeleeRangeSq) {
+                        GameplayManager.instance.PlayerReceivesDamage(Brain._scytheDamage, false, Brain.transform.position, DamageType.Melee);
+                    }
                     return BehaviorState.Rethink;
                 }
 
@@ -1782,7 +1790,7 @@ namespace GallaLia {
             _isMovingBackwards = false;
 
             _animator.SetBool("Forward", false);
-            _animator.SetBool("Backward", false);
+            _animator.SetBool("Backwards", false);
 
             _enemy.IgnoreZeroG = true;
 
@@ -1837,7 +1845,7 @@ namespace GallaLia {
         #region update
         private void UpdateBehavior(float deltaTime) {
             if( Mathf.Abs(Physics2D.gravity.y) < Mathf.Epsilon ) {
-                _rbody.AddForce(GameplayManager.instance.DefaultGravity);
+                _rbody.AddForce(GameplayManager.instance.DefaultGravity * (deltaTime / Time.fixedDeltaTime));
             }
 
             Behave(deltaTime);

@@ -57,6 +57,10 @@ namespace GallaLia
             {
                 _startTime = 0.0f;
                 Shoot();
+                if(_timeBetweenBullets < 0)
+                {
+                    _fire = false;
+                }
             }
 
             // Jump out of fire-ing cycle if too much time lapses
@@ -76,7 +80,7 @@ namespace GallaLia
         {
             if(_gun.CurrentAmmo < 1)
             {
-                AudioManager.PlaySFX(_gun.emptySoundEvent, 1.0f);
+                return;
             }
 
             _fire = true;

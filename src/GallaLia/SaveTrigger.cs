@@ -9,9 +9,20 @@ namespace GallaLia
         [Header("Instance Parameters")]
         [SerializeField] private string _triggerName = "";
 
+        private bool _started;
+
         private void Start()
         {
             if( !string.IsNullOrEmpty( _triggerName ) )
+            {
+                TriggerSystem.instance.RegisterTriggerHandler( _triggerName, OnTrigger );
+            }
+            _started = true;
+        }
+
+        private void OnEnable()
+        {
+            if( _started && !string.IsNullOrEmpty( _triggerName ) )
             {
                 TriggerSystem.instance.RegisterTriggerHandler( _triggerName, OnTrigger );
             }

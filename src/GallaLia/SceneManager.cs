@@ -284,7 +284,7 @@ namespace GallaLia
 				var unloadOperation = UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(_loadedLevelName);
 				if (unloadOperation != null)
 				{
-					unloadOperation.allowSceneActivation = false;
+					unloadOperation.allowSceneActivation = true;
 					yield return unloadOperation;
 					unloadOperation.allowSceneActivation = true;
 				}

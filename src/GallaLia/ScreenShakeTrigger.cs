@@ -23,6 +23,7 @@ namespace GallaLia
 
         private Powered _powered;
         private bool _hasShaken;
+        private bool _started;
 
         private void Awake()
         {
@@ -31,6 +32,17 @@ namespace GallaLia
 
         private void Start()
         {
+            _started = true;
+            if( _trigger.Length > 0 )
+            {
+                TriggerSystem.instance.RegisterTriggerHandler( _trigger, OnTrigger );
+            }
+        }
+
+        private void OnEnable()
+        {
+            if( !_started || _trigger == null ) { return; }
+
             if( _trigger.Length > 0 )
             {
                 TriggerSystem.instance.RegisterTriggerHandler( _trigger, OnTrigger );

@@ -16,9 +16,20 @@ namespace GallaLia
         [SerializeField] private string _outputTrigger = "";
         [SerializeField] private string _outputParameter = "";
 
+        private bool _started;
+
         private void Start()
         {
+            _started = true;
             if( !string.IsNullOrEmpty( _inputTrigger ) )
+            {
+                TriggerSystem.instance.RegisterTriggerHandler( _inputTrigger, OnTrigger );
+            }
+        }
+
+        private void OnEnable()
+        {
+            if( _started && !string.IsNullOrEmpty( _inputTrigger ) )
             {
                 TriggerSystem.instance.RegisterTriggerHandler( _inputTrigger, OnTrigger );
             }

@@ -93,11 +93,6 @@ namespace GallaLia
 
         public void BeginWeaponFire()
         {
-            if(_gun.CurrentAmmo < 1)
-            {
-                AudioManager.PlaySFX(_gun.emptySoundEvent, 1.0f);
-            }
-
             if(_remainingDelay <= 0.0f)
             {
                 _fire = true;
@@ -118,12 +113,12 @@ namespace GallaLia
             if (distanceSquared < 0.09f)
             {
                 // Direction is invalid
+                _fire = false;
                 return;
             }
 
             if(_gun.CurrentAmmo < 1)
             {
-                AudioManager.PlaySFX(_gun.emptySoundEvent, 1.0f);
                 _fire = false;
                 return;
             }

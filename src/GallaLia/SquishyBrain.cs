@@ -985,7 +985,7 @@ namespace GallaLia
                         }
                     }, 0f, 1f, 0.1f).setOnComplete(() =>
                     {
-                        if (hideShield)
+                        if (hideShield && _shieldCurrentCharge <= 0.0f)
                         {
                             _shield.SetActive(false);
                         }

@@ -20,6 +20,8 @@ namespace GallaLia
         
         private int _numTriggers;
         private bool _isShowing;
+        private bool _started;
+        private string[] _shownText;
 
         [Header("Audio")]
         [EventRef]
@@ -35,6 +37,12 @@ namespace GallaLia
             {
                 TriggerSystem.instance.RegisterTriggerHandler( _hideTrigger, OnHideTrigger );
             }
+            _started = true;
+        }
+
+        private void OnEnable()
+        {
+            if( _started ) { Start(); }
         }
 
         private void OnDisable()
@@ -52,7 +60,7 @@ namespace GallaLia
             && GameplayManager.instance.UI != null 
             && GameplayManager.instance.UI.gameObject != null )
             {
-                GameplayManager.instance.UI.RemoveStatusMessage( _dialogText );
+                GameplayManager.instance.UI.RemoveStatusMessage( _shownText );
             }
         }
 
@@ -95,11 +103,13 @@ namespace GallaLia
             {
                 if( _dialogControllerText.Length > 0 )
                 {
+                    _shownText = _dialogControllerText;
                     GameplayManager.instance.UI.ShowStatusDialog( _dialogControllerText, OnMessageDone );
                     return;
                 }
             }
 
+            _shownText = _dialogText;
             GameplayManager.instance.UI.ShowStatusDialog( _dialogText, OnMessageDone );
         }
 
@@ -112,7 +122,7 @@ namespace GallaLia
         {
             if( _isShowing )
             {
-                GameplayManager.instance.UI.RemoveStatusMessage( _dialogText );
+                GameplayManager.instance.UI.RemoveStatusMessage( _shownText );
                 _isShowing = false;
             }
         }

@@ -230,7 +230,7 @@ namespace GallaLia
 			_triggerParameter = parsed.P;
 			_oneShot = parsed.O;
 			_fired = parsed.F;
-			if (version > 1)
+			if (version >= 1)
 			{
 				_workingTime = parsed.W;
 			}

@@ -37,6 +37,7 @@ namespace GallaLia
 
 		private Powered _powered;
 		public bool _triggered;
+		private bool _started;
 		
 		[System.Serializable]
 		private class SavedData
@@ -73,7 +74,16 @@ namespace GallaLia
 			}
 			if (_decrementTrigger.Length > 0)
 				TriggerSystem.instance.RegisterTriggerHandler(_decrementTrigger, OnDecrementTrigger);
-		
+			_started = true;
+		}
+
+		private void OnEnable() {
+			if (!_started)
+				return;
+			if (_incrementTrigger.Length > 0)
+				TriggerSystem.instance.RegisterTriggerHandler(_incrementTrigger, OnIncrementTrigger);
+			if (_decrementTrigger.Length > 0)
+				TriggerSystem.instance.RegisterTriggerHandler(_decrementTrigger, OnDecrementTrigger);
 		}
 
 		private void OnDisable() {

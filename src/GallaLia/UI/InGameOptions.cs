@@ -322,8 +322,8 @@ namespace GallaLia.UI
         {
             _soundOptions.gameObject.SetActive(false);
             _languageOptions.gameObject.SetActive(false);
-            _controlOptions.gameObject.SetActive(false);
-            _optionsList.SetActive(true);
+            _controlOptions.gameObject.SetActive(true);
+            _optionsList.SetActive(false);
         }
     }
 }

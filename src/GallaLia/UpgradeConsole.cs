@@ -81,7 +81,6 @@ namespace GallaLia {
         }
 
         private void DeactivateForActor(GameObject actor) {
-            if (!_powered.HasPower) { return; }
             if (actor.CompareTag("Player")) {
                 _interactable.BecomeInactive(actor);
             }

@@ -27,7 +27,17 @@ namespace GallaLia {
 
         private bool _triggered = false;
 
+        private bool _started = false;
+
         private void Start() {
+            _started = true;
+            if (_trigger.Length > 0) {
+                TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
+            }
+        }
+
+        private void OnEnable() {
+            if (!_started || _trigger == null) { return; }
             if (_trigger.Length > 0) {
                 TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
             }

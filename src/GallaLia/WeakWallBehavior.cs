@@ -187,7 +187,7 @@ namespace GallaLia {
             }
 
             if (_health > 0 && Time.time - _lastDamageTime > _healthRegenDelay) {
-                _health += _healthRegainRate;
+                _health = Mathf.Min(_health + _healthRegainRate, _maxHealth);
             }
         }
 

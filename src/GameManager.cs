@@ -6,6 +6,11 @@ public class GameManager : MonoBehaviour
 	
 	protected void Awake ()
 	{
+		if (instance != null && instance != this)
+		{
+			Destroy (gameObject);
+			return;
+		}
 		instance = this;
 		DontDestroyOnLoad (gameObject);
 	}

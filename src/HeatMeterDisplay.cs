@@ -115,7 +115,9 @@ public class HeatMeterDisplay : MonoBehaviour {
 		while (_overheated)
 		{
 			BlinkerIndex++;
-			_meterImage.color = BlinkerIndex % 2 == 0 ? _pistolMeterOverheatedColor : _pistolMeterOverheatedAltColor;
+			if (_gunName == "Pistol") {
+				_meterImage.color = BlinkerIndex % 2 == 0 ? _pistolMeterOverheatedColor : _pistolMeterOverheatedAltColor;
+			}
 			if (_meter <= 1f){
 				BlinkerIndex = 0;
 			}

@@ -71,8 +71,8 @@ public class MusicLayer : MonoBehaviour
 				if (crossfadePlayback == PLAYBACK_STATE.PLAYING)
 				{
 					float offset = (crossFadeTime - crossFadeElapsed) / crossFadeTime;
-					SetSourceVolume(activeMusicEvent, value * (1.0f - offset));
-					SetSourceVolume(crossFadeMusicEvent, value * offset);
+					SetSourceVolume(activeMusicEvent, value * offset);
+					SetSourceVolume(crossFadeMusicEvent, value * (1.0f - offset));
 				}
 				else
 				{
@@ -241,7 +241,7 @@ public class MusicLayer : MonoBehaviour
 					currentTrack = nextTrack;
 					if (swapTrack)
 					{
-						LoadAndPlay(musicTracks[nextTrack], activeMusicSource);
+						StartCoroutine(LoadAndPlay(musicTracks[nextTrack], activeMusicSource));
 					}
 					else
 					{
@@ -288,7 +288,7 @@ public class MusicLayer : MonoBehaviour
 			}
 
 			// Stop requests tell the event to fade out. Once the fade out is done, we use the STOPPED state to know to go to the next track.
-			if ((activePlayback == PLAYBACK_STATE.STOPPING || musicFader < Mathf.Epsilon) && musicTracks.Length > 1)
+			if ((activePlayback == PLAYBACK_STATE.STOPPED || musicFader < Mathf.Epsilon) && musicTracks.Length > 1)
 			{
 				// Loop back to the start if we're done with the current track.
 				int nextTrack = currentTrack + 1;
@@ -303,9 +303,15 @@ public class MusicLayer : MonoBehaviour
 					currentTrack = nextTrack;
 					if (forceCreateEvent)
 					{
+						playingEvent.stop( FMOD.Studio.STOP_MODE.IMMEDIATE );
+						playingEvent.release();
 						playingEvent = CreateEventInstance( nextEvent );
 						playingEvent.setParameterByName( "Music Fader", 0 );
 						playingEvent.start();
+						activeMusicEvent = playingEvent;
+						_activeFmodTrack = nextEvent;
+						crossFadeElapsed = 0.0f;
+						_musicState = MusicState.FadingIn;
 					}
 					else
 					{
@@ -342,6 +348,7 @@ public class MusicLayer : MonoBehaviour
 		if( activeMusicEvent.isValid() )
 		{
 			activeMusicEvent.stop( FMOD.Studio.STOP_MODE.ALLOWFADEOUT );
+			activeMusicEvent.release();
 			// Swap the two crossfade music events
 			EventInstance oldEvent = activeMusicEvent;
 			activeMusicEvent = crossFadeMusicEvent;
@@ -369,13 +376,13 @@ public class MusicLayer : MonoBehaviour
 		// Out with the Old.
 		if( activeMusicEvent.isValid() )
 		{
-			activeMusicEvent.setParameterByName( "Music Fader", 1.0f - fadeRatio );
+			activeMusicEvent.setParameterByName( "Music Fader", fadeRatio );
 		}
 
 		// In with the New.
 		if( crossFadeMusicEvent.isValid() )
 		{
-			crossFadeMusicEvent.setParameterByName( "Music Fader", fadeRatio );
+			crossFadeMusicEvent.setParameterByName( "Music Fader", 1.0f - fadeRatio );
 		}
 	}
 
@@ -484,6 +491,7 @@ public class MusicLayer : MonoBehaviour
 		if (!string.IsNullOrEmpty(fmodEvent))
 		{
 			_musicState = MusicState.FadingIn;
+			crossFadeElapsed = 0.0f;
 			activeMusicEvent = CreateEventInstance(fmodEvent);
 			activeMusicEvent.setParameterByName( "Music Fader", 0.0f );
 			activeMusicEvent.start();
@@ -563,6 +571,7 @@ public class MusicLayer : MonoBehaviour
 			return;
 		}
 		source.stop( STOP_MODE.ALLOWFADEOUT );
+		source.release();
 	}
 
 	private void ChangeMusic(MusicTrackInfo track, bool crossfade)
@@ -656,6 +665,7 @@ public class MusicLayer : MonoBehaviour
 				{
 					// If we're already fading out, stop the fadeout source since we're going to need to play back the new track.
 					crossFadeEvent.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+					crossFadeEvent.release();
 					crossFadeEvent = CreateEventInstance(audioClipName);
 					crossFadeEvent.setParameterByName( "Music Fader", 0 );
 					crossFadeEvent.start();
@@ -667,6 +677,7 @@ public class MusicLayer : MonoBehaviour
 			else
 			{
 				oldEvent.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+				oldEvent.release();
 				oldEvent = CreateEventInstance(audioClipName);
 				oldEvent.setParameterByName( "Music Fader", 0 );
 				oldEvent.start();

@@ -70,6 +70,7 @@ namespace QuataNia.Core
         /// LoadState.
         /// </summary>
         private FileUtils.ILoadPromise _stateLoadPromise;
+        private Task _saveTask = Task.CompletedTask;
 
         private AchievementTracker()
         {
@@ -169,12 +170,11 @@ namespace QuataNia.Core
         public void SaveState(Action done)
         {
             // done runs on the worker thread after the write, and any exception it throws is only
-            // logged. If serialising or writing throws, the OnlyOnFaulted continuation still calls
-            // done.
-            Task.Run(() =>
+            // logged. If writing throws, the OnlyOnFaulted continuation still calls done.
+            var stateStr = JsonUtility.ToJson(_state);
+            var data = Encoding.UTF8.GetBytes(stateStr);
+            _saveTask = _saveTask.ContinueWith(_ =>
                 {
-                    var stateStr = JsonUtility.ToJson(_state);
-                    var data = Encoding.UTF8.GetBytes(stateStr);
                     FileUtils.WriteFileData(_achievementsPath, data);
                     try
                     {
@@ -184,7 +184,7 @@ namespace QuataNia.Core
                     {
                         Debug.LogException(e);
                     }
-                })
+                }, TaskScheduler.Default)
                 .ContinueWith(task => done?.Invoke(), TaskContinuationOptions.OnlyOnFaulted);
         }
 

@@ -260,6 +260,8 @@ namespace QuataNia.Core.UI
                 // To avoid a double registration, check if our controls were already registered
                 if (_controlsRegistered || _activeOnStart)
                 {
+                    // The set was popped in OnDisable, so it is not on the stack until pushed again
+                    _controlsRegistered = false;
                     // Wait until the game has finished initializing to register our input handler
                     StartCoroutine(WaitForInitialization());
                 }
@@ -282,8 +284,11 @@ namespace QuataNia.Core.UI
             // InputWrapper before the app reports ready.
             yield return new WaitUntil(() => { return AppManager.IsReady; });
 
-            InputWrapper.Instance.PushHandlerSet(_controlHandlers);
-            _controlsRegistered = true;
+            if (!_controlsRegistered)
+            {
+                InputWrapper.Instance.PushHandlerSet(_controlHandlers);
+                _controlsRegistered = true;
+            }
         }
 
         void OnDisable()

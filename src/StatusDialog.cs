@@ -191,6 +191,7 @@ public class StatusDialog : MonoBehaviour
 		{
 			msg = _bodyText[0];
 			_bodyText.RemoveAt(0);
+			msg.done?.Invoke();
 		}
 		if (_bodyText.Count > 0)
 		{
@@ -198,7 +199,6 @@ public class StatusDialog : MonoBehaviour
 		}
 		else if (msg?.done != null)
 		{
-			msg.done.Invoke();
 			this.gameObject.SetActive(false);
 		}
 	}

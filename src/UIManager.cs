@@ -241,10 +241,11 @@ public class UIManager : MonoBehaviour
         /// </summary>
         public void OnConfirm()
         {
-            _confirm?.Invoke();
+            UnityAction confirm = _confirm;
             _confirm = null;
-            ShowGameplayUI();
             Dialog.ok.RemoveListener(OnConfirm);
+            confirm?.Invoke();
+            ShowGameplayUI();
         }
 
     }
@@ -767,12 +768,15 @@ public class UIManager : MonoBehaviour
 
         if (_optionsMenu.gameObject.activeInHierarchy)
         {
+            _optionsMenu.MenuClosing -= HideOptions;
             _optionsMenu.gameObject.SetActive(false);
+            InputWrapper.Instance.PopHandlerSet(_menuControlHandler);
         }
 
         if (_escMenu.gameObject.activeInHierarchy)
         {
             _escMenu.gameObject.SetActive(false);
+            InputWrapper.Instance.PopHandlerSet(_menuControlHandler);
         }
 
         HideStatusDialog();

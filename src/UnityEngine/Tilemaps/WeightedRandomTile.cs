@@ -42,6 +42,7 @@ namespace UnityEngine.Tilemaps
             hash = hash + 0x46AC12FDL + (hash << 7);
             hash = hash + 0xBE9730AFL ^ (hash << 11);
             // Random.InitState forces signed int, which might cause negative value
+            var oldState = Random.state;
             Random.InitState((int) hash);
 
             var totalWeight = 0;
@@ -51,6 +52,7 @@ namespace UnityEngine.Tilemaps
             // The draw falls in [0, totalWeight). For example, weights 3 and 1 give 0 to 3, where
             // 0 to 2 pick the first sprite and 3 picks the second.
             var value = Random.Range(0, totalWeight);
+            Random.state = oldState;
 
             foreach (var weightedSprite in Sprites)
             {

@@ -23,6 +23,16 @@ namespace UnityEngine
             if ((s0 | s1 | s2 | s3) == 0u) s3 = 1u;
         }
 
+        // The generator's whole state, to save and put back.
+        [System.Serializable]
+        public struct State { internal uint s0, s1, s2, s3; }
+
+        public static State state
+        {
+            get => new State { s0 = s0, s1 = s1, s2 = s2, s3 = s3 };
+            set { s0 = value.s0; s1 = value.s1; s2 = value.s2; s3 = value.s3; }
+        }
+
         private static uint NextUInt()
         {
             uint t = s0 ^ (s0 << 11);

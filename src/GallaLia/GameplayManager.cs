@@ -2337,8 +2337,9 @@ namespace GallaLia
             ResumeWithDelay();
             if (!string.IsNullOrEmpty(_commDialogCompleteTrigger))
             {
-                TriggerSystem.instance.Trigger(null, null, _commDialogCompleteTrigger, null);
+                string completedTrigger = _commDialogCompleteTrigger;
                 _commDialogCompleteTrigger = null;
+                TriggerSystem.instance.Trigger(null, null, completedTrigger, null);
             }
         }
 

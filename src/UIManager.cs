@@ -304,6 +304,15 @@ public class UIManager : MonoBehaviour
         var alpha = _isHUDEnabled ? 1 : 0;
         _hud.GetComponent<CanvasGroup>().alpha = alpha;
         InputWrapper.Instance.ControllerDisconnected += OnControllerDisconnected;
+        _started = true;
+    }
+
+    bool _started;
+
+    // Called by Unity; Start subscribes on the first enable.
+    private void OnEnable()
+    {
+        if (_started) InputWrapper.Instance.ControllerDisconnected += OnControllerDisconnected;
     }
 
     // The controller in use went away: the notice asks for it back and pauses until dismissed.

@@ -14,9 +14,12 @@ namespace GallaLia
         [Tooltip("The trigger that turns off cinematic mode")]
         private string _endTrigger = "";
         
+        private bool _started;
+
         // Start is called before the first frame update
         void Start()
         {
+            _started = true;
             if (!string.IsNullOrEmpty(_startTrigger))
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_startTrigger, OnStartTrigger);
@@ -25,6 +28,11 @@ namespace GallaLia
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_endTrigger, OnEndTrigger);
             }
+        }
+
+        private void OnEnable()
+        {
+            if (_started) Start();
         }
 
         private void OnDisable()

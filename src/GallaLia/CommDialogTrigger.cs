@@ -40,12 +40,20 @@ namespace GallaLia
 
         }
 
+        private bool _started;
+
         void Start()
         {
+            _started = true;
             if (_trigger.Length > 0)
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
             }
+        }
+
+        private void OnEnable()
+        {
+            if (_started) Start();
         }
 
         private void OnDisable()

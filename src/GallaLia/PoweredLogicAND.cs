@@ -29,6 +29,7 @@ namespace GallaLia
         private Dictionary<string, int> _toggleTriggerSpecLookup = new Dictionary<string, int>();
 
         private int _enabledCount;
+        private bool _started;
 
         void Awake()
         {
@@ -71,6 +72,27 @@ namespace GallaLia
                 if (_inputs[i].StartsEnabled)
                 {
                     _enabledCount++;
+                }
+            }
+            _started = true;
+        }
+
+        void OnEnable()
+        {
+            if (!_started) { return; }
+            for (int i = 0; i < _inputs.Length; ++i)
+            {
+                if (!string.IsNullOrEmpty(_inputs[i].EnableTriggerName))
+                {
+                    TriggerSystem.instance.RegisterTriggerHandler(_inputs[i].EnableTriggerName, OnEnableTrigger);
+                }
+                if (!string.IsNullOrEmpty(_inputs[i].DisableTriggerName))
+                {
+                    TriggerSystem.instance.RegisterTriggerHandler(_inputs[i].DisableTriggerName, OnDisableTrigger);
+                }
+                if (!string.IsNullOrEmpty(_inputs[i].ToggleTriggerName))
+                {
+                    TriggerSystem.instance.RegisterTriggerHandler(_inputs[i].ToggleTriggerName, OnToggleTrigger);
                 }
             }
         }

@@ -21,6 +21,7 @@ namespace GallaLia.Scripting
         private string _layerName = "Additive";
 
         private GameObject _layerObject;
+        private bool _started;
 
         [Serializable]
         public class TriggerSpec
@@ -48,6 +49,21 @@ namespace GallaLia.Scripting
             if(!_layerObject)
             {
                 Debug.LogErrorFormat("Unable to find grid layer {0}", _layerName);
+            }
+            _started = true;
+        }
+
+        void OnEnable()
+        {
+            if(!_started) { return; }
+            if(_enableTrigger != null && !string.IsNullOrEmpty(_enableTrigger.TriggerName))
+            {
+                TriggerSystem.instance.RegisterTriggerHandler(_enableTrigger.TriggerName, OnEnableTrigger);
+            }
+
+            if(_disableTrigger != null && !string.IsNullOrEmpty(_disableTrigger.TriggerName))
+            {
+                TriggerSystem.instance.RegisterTriggerHandler(_disableTrigger.TriggerName, OnDisableTrigger);
             }
         }
 

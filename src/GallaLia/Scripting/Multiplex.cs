@@ -40,13 +40,21 @@ namespace GallaLia.Scripting
             _powered = GetComponent<Powered>();
         }
 
+        private bool _started;
+
         // Start is called before the first frame update
         void Start()
         {
+            _started = true;
             if(string.IsNullOrEmpty(_inputTriggerName) == false)
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_inputTriggerName, OnReceiveTrigger);
             }
+        }
+
+        void OnEnable()
+        {
+            if (_started) Start();
         }
 
         void OnDisable()

@@ -29,12 +29,20 @@ namespace GallaLia.Scripting
         [SerializeField]
         private bool _clearFlag;
 
+        private bool _started;
+
         void Start()
         {
+            _started = true;
             if(_trigger != null && !string.IsNullOrEmpty(_trigger.TriggerName))
             {
                 TriggerSystem.instance.RegisterTriggerHandler(_trigger.TriggerName, OnTrigger);
             }
+        }
+
+        void OnEnable()
+        {
+            if (_started) Start();
         }
 
         void OnDisable()

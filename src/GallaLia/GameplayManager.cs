@@ -2033,7 +2033,7 @@ namespace GallaLia
 
         public GameObject GiveGrenade()
         {
-            return _grenades.Pop();
+            return _grenades.Count > 0 ? _grenades.Pop() : null;
         }
 
         public void ResetAndReturnGrenade(GameObject grenade)

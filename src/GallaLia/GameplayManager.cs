@@ -1534,11 +1534,6 @@ namespace GallaLia
                 this.Player.DeactivateLaser();
             }
 
-            if(this.Player.CurrentGun.IsEmpty)
-            {
-                AudioManager.PlaySFX(this.Player.CurrentGun.emptySoundEvent, 1);
-            }
-
             this.Player.CurrentGun.StartFiring();
 
             return true;

@@ -38,7 +38,7 @@ namespace GallaLia
 
 		private void DeactivateForActor(GameObject actor)
 		{
-            if (_powered.HasPower && actor.CompareTag("Player"))
+            if (actor.CompareTag("Player"))
             {
                 inRange = false;
                 interactable.BecomeInactive(GameplayManager.instance.Player.gameObject);

@@ -231,7 +231,7 @@ namespace GallaLia.Tests
 
         /// <summary>
         /// Starts in German and loads the level with
-        /// a pausing and a non-pausing comm dialog trigger and a status message trigger; the comm dialog's OK is its menu's control.
+        /// a pausing and a non-pausing comm dialog trigger, a pausing one whose completed trigger opens the other, and a status message trigger; the comm dialog's OK is its menu's control.
         /// </summary>
         void StartLevel()
         {
@@ -248,6 +248,8 @@ namespace GallaLia.Tests
                     .Set("_completedTrigger", "Call Done").Set("_pauseGame", true).Set("_dialogEntries", Entry("ALIEN QUEEN"));
                 Level.Child(objects.gameObject, "Joule Note").AddComponent<CommDialogTrigger>().Set("_trigger", "Note")
                     .Set("_completedTrigger", "Note Done").Set("_dialogEntries", Entry("JOULE"));
+                Level.Child(objects.gameObject, "Chain Call").AddComponent<CommDialogTrigger>().Set("_trigger", "Chain")
+                    .Set("_completedTrigger", "Note").Set("_pauseGame", true).Set("_dialogEntries", Entry("ALIEN QUEEN"));
                 Level.Child(objects.gameObject, "Door Message").AddComponent<StatusMessageTrigger>().Set("_trigger", "Show")
                     .Set("_hideTrigger", "Hide").Set("_dialogText", new[] { "ui/door_locked" });
             });
@@ -292,6 +294,25 @@ namespace GallaLia.Tests
             Wait(5.1f);
             Assert.False(Level.UI.IsCommDialogVisible());
             Assert.Equal(new[] { "Call Done", "Note Done" }, _fired);
+        }
+
+        [Fact]
+        public void ACommDialogWhoseCompletedTriggerOpensTheNextClosesAndTheNextClosesByItselfFiringItsOwnTriggerOnce()
+        {
+            StartLevel();
+
+            Fire("Chain");
+            Tap("Return");
+            Wait(0.8f);
+            Tap("Return");
+            Wait(0.8f);
+            Tap("Return");
+            Assert.True(Level.UI.IsCommDialogVisible());
+            Assert.Equal("Joule", Level.GetField<TextMeshProUGUI>(Level.UI.CommDialog, "_title").text);
+            Wait(5.1f);
+            Wait(5.1f);
+            Assert.False(Level.UI.IsCommDialogVisible());
+            Assert.Equal(new[] { "Note Done" }, _fired);
         }
 
         [Fact]

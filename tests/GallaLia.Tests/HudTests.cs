@@ -167,6 +167,24 @@ namespace GallaLia.Tests
         }
 
         [Fact]
+        public void TheSoundViewsRequestToShowTheControlsShowsTheControlOptionsNotTheOptionsList()
+        {
+            Start(OptionsParts);
+            Load();
+            Tap("ESC");
+            Level.UI.EscMenu.OnOptionsButton();
+            Wait(0.1f);
+            var options = GetField<UI.InGameOptions>(Level.UI, "_optionsMenu");
+            var list = GetField<GameObject>(options, "_optionsList");
+            list.GetComponentInChildren<Button>().onClick.Invoke();
+            Wait(1f);
+
+            GetField<Options.SoundOptions>(options, "_soundOptions").OnControls();
+            Assert.True(GetField<Options.ControlOptions>(options, "_controlOptions").gameObject.activeSelf);
+            Assert.False(list.activeSelf);
+        }
+
+        [Fact]
         public void HudShowsTheGameStateFollowsHitsPickupsAndTheBossAndHTogglesItOutsideTheEscMenu()
         {
             Start();

@@ -127,6 +127,22 @@ namespace GallaLia.Tests
         }
 
         [Fact]
+        public void RifleAmmoTouchedBeforeTheRifleIsHeldStaysWhereItLiesAndAddsToTheRifleOnceItIsTaken()
+        {
+            GameObject ammo = null, rifle = null;
+            Play(o => { ammo = Item(o, "Ammo", PickupType.RIFLE_AMMO, 5); rifle = Item(o, "Rifle", PickupType.RIFLE, 3); }, "Pick Up RIFLE_AMMO", "Pick Up RIFLE");
+
+            Enter(ammo);
+            Assert.Empty(_fired);
+
+            Leave(ammo);
+            Enter(rifle);
+            Enter(ammo);
+            Assert.Equal(new[] { "Pick Up RIFLE", "Pick Up RIFLE_AMMO 5" }, _fired);
+            Assert.Equal(8, Level.Player.Guns.Single(g => g.GunName == "Rifle").CurrentAmmo);
+        }
+
+        [Fact]
         public void AnItemSpawnerSpawnsFromThePickupsBundleOnItsTriggerAndNotASecondWhileTheFirstLies()
         {
             Transform objects = null;
@@ -385,6 +401,30 @@ namespace GallaLia.Tests
 
             Assert.Equal(new[] { "Up: ", "Up: Counted", "Up: ", "Up: Counted", "Up: ", "Down: Counted", "Down: Counted", "A on: Any", "A on: ", "B: All",
                 "A off: Not All", "A off: ", "B: None", "B: Any" }, steps);
+        }
+
+        [Fact]
+        public void ACounterAndADelaySwitchedOffAndOnAgainStillPassTheirTriggerOnce()
+        {
+            GameObject counter = null, delay = null;
+            Play(o =>
+            {
+                counter = Thing(o, "Counter", 0f, typeof(TriggerCounter));
+                counter.GetComponent<TriggerCounter>().Set("_incrementTrigger", "Count").Set("_count", 0).Set("_triggerCount", 1f).Set("_triggerName", "Counted");
+                delay = Thing(o, "Delay", 0f, typeof(DelayedTrigger));
+                delay.GetComponent<DelayedTrigger>().Set("_inputTriggerName", "Counted").Set("_triggerDelay", 0.5f).Set("_outputTriggerName", "Delayed");
+            }, "Counted", "Delayed");
+            foreach (var part in new[] { counter, delay })
+            {
+                part.SetActive(false);
+                EngineHost.Step(1f / 60f);
+                part.SetActive(true);
+                EngineHost.Step(1f / 60f);
+            }
+
+            TriggerSystem.instance.Trigger(null, null, "Count");
+            EngineHost.StepUntil(() => false, 60);
+            Assert.Equal(new[] { "Counted", "Delayed" }, _fired);
         }
 
         // ---- 29 Elevators

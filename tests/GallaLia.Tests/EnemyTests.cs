@@ -522,6 +522,36 @@ namespace GallaLia.Tests
             Assert.True(additive.activeSelf);
         }
 
+        [Fact]
+        public void ABridgeSwitchedOffMidExtensionAndOnAgainFinishesExtendingAndStillRetracts()
+        {
+            GameObject bridge = null;
+            Foes.Enter(_data, objects =>
+            {
+                bridge = Foes.Child(objects.gameObject, "Bridge", 10f, 6f);
+                bridge.AddComponent<ExtendingBridge>().Set("_isMagneticSurface", false).Set("_numberOfBlocks", 3);
+                bridge.GetComponent<Powered>().Set("_hasPower", false).Set("_enableTrigger", "Bridge On").Set("_disableTrigger", "Bridge Off");
+            });
+            var blocks = Foes.Live<RetractableBlock>();
+            Action clips = () =>
+            {
+                foreach (var block in blocks)
+                    if (block.GetComponent<Animator>().GetBool("Extended") != block.Extended)
+                        AnimationEvent(block, block.Extended ? "AnimRetractComplete" : "AnimExtendComplete");
+            };
+
+            Foes.Fire("Bridge On");
+            Foes.Run(0.3f, clips);
+            bridge.SetActive(false);
+            Foes.Run(0.5f, clips);
+            bridge.SetActive(true);
+            Foes.Run(1.5f, clips);
+            Assert.All(blocks, b => Assert.True(b.Extended));
+            Foes.Fire("Bridge Off");
+            Foes.Run(1.5f, clips);
+            Assert.All(blocks, b => Assert.False(b.Extended));
+        }
+
         static GameObject WeakWall(Transform objects, float x, float y, WeakWallBehavior.MaterialType material, float health)
         {
             var wall = Foes.Thing(objects, material + " Wall", x, y, Foes.Wall, RigidbodyType2D.Static);

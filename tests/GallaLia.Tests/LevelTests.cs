@@ -241,6 +241,24 @@ namespace GallaLia.Tests
         }
 
         [Fact]
+        public void PressingETwiceWhileACheckpointSavesLeavesItsGlassAtItsSortingOrderOnceSavingEnds()
+        {
+            StartWithSavePoints();
+            Load();
+            var checkpoint = Find<CheckpointBehavior>("Checkpoint");
+            Level.Player.transform.position = checkpoint.transform.position;
+            Touch(checkpoint);
+            MenuTests.Tap("E");
+            MenuTests.Wait(0.5f);
+            checkpoint.SendMessage("OnActivateAnimationComplete");
+
+            MenuTests.Tap("E");
+            MenuTests.Tap("E");
+            MenuTests.Wait(4f);
+            Assert.Equal(0, Find<SpriteRenderer>("Checkpoint/Glass").sortingOrder);
+        }
+
+        [Fact]
         public void AFreshStartLoadingTheCheckpointBringsBackThePlayerAndTheSavedObjectsAndWithoutTheLevelFileTheSceneAsItIs()
         {
             StartWithSavePoints();

@@ -270,6 +270,45 @@ namespace GallaLia.Tests
         }
 
         [Fact]
+        public void ASpawnersAllDeadTriggerFiresOnlyWhenItsLastCreatureDies()
+        {
+            Foes.Enter(_data, objects => Foes.Spawns(objects, EnemyType.MidTier, -2f, 2f, 2, "More Mids")
+                .Set("_creaturesDeadTrigger", "All Down"));
+            Listen("All Down");
+            Foes.Fire("More Mids");
+            Foes.Fire("More Mids");
+            var mids = Foes.Live<MidTierBrain>().Select(b => b.GetComponent<Enemy>()).ToArray();
+            Assert.Equal(2, mids.Length);
+
+            mids[0].TakeDamage(10f, Vector2.zero, DamageType.Bullet);
+            AnimationEvent(mids[0], "DeathAnimationComplete");
+            Foes.Run(0.2f);
+            Assert.Empty(_fired);
+
+            mids[1].TakeDamage(10f, Vector2.zero, DamageType.Bullet);
+            AnimationEvent(mids[1], "DeathAnimationComplete");
+            Foes.Run(0.2f);
+            Assert.Equal(new[] { "All Down" }, _fired);
+        }
+
+        [Fact]
+        public void ASpawnerWithAnActiveLimitSpawnsAgainAfterItsCreatureDies()
+        {
+            Foes.Enter(_data, objects => Foes.Spawns(objects, EnemyType.MidTier, -2f, 2f, 2, "More Mids")
+                .Set("_activeSpawnLimit", 1));
+            Foes.Fire("More Mids");
+            var first = Foes.Live<MidTierBrain>().Single().GetComponent<Enemy>();
+
+            first.TakeDamage(10f, Vector2.zero, DamageType.Bullet);
+            AnimationEvent(first, "DeathAnimationComplete");
+            Foes.Run(0.2f);
+            Foes.Fire("More Mids");
+            Foes.Fire("More Mids");
+            Assert.True(first == null);
+            Assert.Single(Foes.Live<MidTierBrain>());
+        }
+
+        [Fact]
         public void TheFirstBossIsShieldedByItsBatteryPackUntilTheLaserBreaksItGoesThroughItsPhasesAndItsDeathSetsBeatFirstBoss()
         {
             Foes.Enter(_data, objects => Foes.Spawns(objects, EnemyType.Boss1, 12f, 2f));

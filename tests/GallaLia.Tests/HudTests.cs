@@ -19,7 +19,7 @@ namespace GallaLia.Tests
 
         /// <summary>
         /// Starts the game and registers the tests' level; the UI prefab also holds what the saved one would for these
-        /// jobs: the health and grenade pickup images and the minimap's colours.
+        /// tests: the health and grenade pickup images and the minimap's colours.
         /// </summary>
         void Start(Action<UIManager> prefab = null)
         {

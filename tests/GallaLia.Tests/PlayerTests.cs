@@ -11,7 +11,7 @@ using Xunit;
 
 namespace GallaLia.Tests
 {
-    /// <summary>The player's jobs (19-23, 32) in a running level, driven by keys, the mouse and a pad.</summary>
+    /// <summary>The player in a running level, driven by keys, the mouse and a pad.</summary>
     public class PlayerTests : IDisposable
     {
         const string Deck = "Deck";

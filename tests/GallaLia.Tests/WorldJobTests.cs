@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GallaLia.Tests
 {
-    /// <summary>The world jobs (24-29) in the tests' level: the hero walks into objects built as the level's scene holds them and acts by keys.</summary>
+    /// <summary>The world objects in the tests' level: the hero walks into objects built as the level's scene holds them and acts by keys.</summary>
     public class WorldJobTests : IDisposable
     {
         readonly string _data = Game.NewDataFolder();
@@ -17,10 +17,10 @@ namespace GallaLia.Tests
 
         public void Dispose() => Game.Stop(_data);
 
-        // ---- 24 Interact
+        // ---- Interact
 
         [Fact]
-        public void Job24_AtALeverThePromptShowsAndEFiresItsTriggerLeavingHidesIt()
+        public void AtALeverThePromptShowsAndEFiresItsTriggerLeavingHidesIt()
         {
             GameObject lever = null;
             Play(o => lever = Lever(o), "Door Open");
@@ -76,10 +76,10 @@ namespace GallaLia.Tests
             Assert.True(a.GetComponent<Animator>().GetBool("On"));
         }
 
-        // ---- 25 Pick up items
+        // ---- Pick up items
 
         [Fact]
-        public void Job25_AHealthPackHealsTheHeroShowsOnTheHudAndGoesAtItsAnimationEvent()
+        public void AHealthPackHealsTheHeroShowsOnTheHudAndGoesAtItsAnimationEvent()
         {
             GameObject pack = null;
             Play(o => pack = Item(o, "Health", PickupType.HEALTH, 2), "Pick Up HEALTH");
@@ -173,10 +173,10 @@ namespace GallaLia.Tests
             Assert.Single(Items());
         }
 
-        // ---- 26 Consoles
+        // ---- Consoles
 
         [Fact]
-        public void Job26_ARechargeConsoleRefillsAndAnUpgradeConsoleUnlocksBootsThroughItsMenu()
+        public void ARechargeConsoleRefillsAndAnUpgradeConsoleUnlocksBootsThroughItsMenu()
         {
             GameObject recharge = null, upgrade = null;
             Play(o =>
@@ -237,10 +237,10 @@ namespace GallaLia.Tests
             Assert.Equal(new[] { new[] { false, true, false, false }, new[] { true, true, true, false }, new[] { true, true, true, true } }, levels);
         }
 
-        // ---- 27 Doors and keys
+        // ---- Doors and keys
 
         [Fact]
-        public void Job27_ALockedDoorRefusesWithoutItsKeyThenOpensClosesAndReopensWithIt()
+        public void ALockedDoorRefusesWithoutItsKeyThenOpensClosesAndReopensWithIt()
         {
             DoorBehavior door = null;
             GameObject key = null;
@@ -297,10 +297,10 @@ namespace GallaLia.Tests
             Assert.True(Opening(door));
         }
 
-        // ---- 28 Switches, power and scripting
+        // ---- Switches, power and scripting
 
         [Fact]
-        public void Job28_AChainOfScriptingPartsFiresEachOnceAndItsFlagIsSaved()
+        public void AChainOfScriptingPartsFiresEachOnceAndItsFlagIsSaved()
         {
             string[] chain = { "Stepped", "Count", "Set Flag", "Counted", "Delayed", "Tick", "Both", "Either", "Flagged", "From Ship", "Done" };
             GameObject plate = null;
@@ -427,10 +427,10 @@ namespace GallaLia.Tests
             Assert.Equal(new[] { "Counted", "Delayed" }, _fired);
         }
 
-        // ---- 29 Elevators
+        // ---- Elevators
 
         [Fact]
-        public void Job29_ACallSwitchBringsTheLiftToItsFloorWithTheDoorsFollowing()
+        public void ACallSwitchBringsTheLiftToItsFloorWithTheDoorsFollowing()
         {
             ElevatorBehavior lift = null;
             GameObject call = null;

@@ -114,22 +114,22 @@ namespace GallaLia {
 			if (Target.x >= 0) {
                 if (!GameplayManager.instance.Player.IsCrouching)
                 {
-                    _rotAngle = Mathf.Atan2(Target.y, Target.x) * 57.29578f;
+                    _rotAngle = Mathf.Atan2(Target.y, Target.x) * Mathf.Rad2Deg;
                 }
                 else
                 {
-                    _rotAngle = Mathf.Atan2(Target.y - 0.1f, Target.x) * 57.29578f;
+                    _rotAngle = Mathf.Atan2(Target.y - 0.1f, Target.x) * Mathf.Rad2Deg;
                 }
             }
 			else
             {
                 if(!GameplayManager.instance.Player.IsCrouching)
                 {
-                    _rotAngle = Mathf.Atan2(-1 * Target.y, -1 * Target.x) * 57.29578f;
+                    _rotAngle = Mathf.Atan2(-1 * Target.y, -1 * Target.x) * Mathf.Rad2Deg;
                 }
                 else
                 {
-                    _rotAngle = Mathf.Atan2(-1 * Target.y + 0.1f, -1 * Target.x) * 57.29578f;
+                    _rotAngle = Mathf.Atan2(-1 * Target.y + 0.1f, -1 * Target.x) * Mathf.Rad2Deg;
                 }
             }
             AimToward(_rotAngle);

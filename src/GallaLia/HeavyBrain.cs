@@ -512,7 +512,7 @@ namespace GallaLia
         private int _fireCount;
         private void Attacking_FireComplete()
         {
-            if (_fireCount < 3)
+            if (_fireCount < ShotsPerAttack)
             {
                 _fireCount++;
                 _gunEnergy--;
@@ -730,7 +730,7 @@ namespace GallaLia
             }
 
             var angle = Vector2.Angle(_enemy.VecToHero, aimVec);
-            if (Mathf.Abs(angle) >= 67.5f) return false;
+            if (Mathf.Abs(angle) >= Enemy.HalfFieldOfView) return false;
 
             bool visible = false;
             Vector2 origin = _enemy.FiringSource != null ? (Vector2)_enemy.FiringSource.transform.position : (Vector2)transform.position;

@@ -691,7 +691,7 @@ public class MidTierBrain : MonoBehaviour, ISavedComponent {
             gunDir.x = -gunDir.x;
         }
         var angle = Mathf.Abs (Vector2.Angle (_enemy.VecToHero, gunDir));
-        if (angle >= 67.5f) { // half gun pivot coverage
+        if (angle >= Enemy.HalfFieldOfView) { // half gun pivot coverage
             return false;
         }
 

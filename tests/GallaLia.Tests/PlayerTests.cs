@@ -133,7 +133,7 @@ namespace GallaLia.Tests
         static void Key(string key, bool pressed, int frames = 2) => Set(ReInput.controllers.Keyboard, key, pressed, frames);
 
         static void Mouse(bool pressed, int frames = 2, string button = "Left Mouse Button")
-            => Set(ReInput.players.GetPlayer(0).controllers.Controllers.First(c => c.type == ControllerType.Mouse), button, pressed, frames);
+            => Set(ReInput.players.GetPlayer(RewiredConsts.RewiredPlayer.Delta).controllers.Controllers.First(c => c.type == ControllerType.Mouse), button, pressed, frames);
 
         static void Set(Controller controller, string element, bool pressed, int frames)
         {

@@ -174,7 +174,7 @@ public class UIManager : MonoBehaviour
         {
             if (_instance == null)
             {
-                GameObject instance = GameObject.Instantiate(Resources.Load("UI") as GameObject) as GameObject;
+                GameObject instance = GameObject.Instantiate(Resources.Load("UI") as GameObject);
                 DontDestroyOnLoad(instance);
                 _instance = instance.GetComponent<UIManager>();
             }

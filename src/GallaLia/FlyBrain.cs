@@ -430,7 +430,7 @@ namespace GallaLia
 				return false;
 			}
 
-			Vector2 playerEyes = (Vector2)GameplayManager.instance.Player.BodyPosition;
+			Vector2 playerEyes = GameplayManager.instance.Player.BodyPosition;
 			Vector2 vecToPlayerEyes = playerEyes - (Vector2)transform.position;
 			bool shouldDive =
 				Mathf.Abs(vecToPlayerEyes.x) < DIVE_RANGE.x &&
@@ -929,7 +929,7 @@ namespace GallaLia
 				return false;
 			}
 
-			int count = Physics2D.OverlapCircleNonAlloc(transform.position, _flyerAttackRange, _colliderBuffer, (int)Layers.HERO_ONLY_LAYER_MASK);
+			int count = Physics2D.OverlapCircleNonAlloc(transform.position, _flyerAttackRange, _colliderBuffer, Layers.HERO_ONLY_LAYER_MASK);
 
 			if (count <= 0)
 			{
@@ -982,7 +982,7 @@ namespace GallaLia
 						foreach (var obstacle in _environmentObstacles)
 						{
 							//Set closest as default.
-							float sqDistance = ((Vector2)(obstacle.point - (Vector2)transform.position)).sqrMagnitude;
+							float sqDistance = (obstacle.point - (Vector2)transform.position).sqrMagnitude;
 							if (sqDistance < closestDistance)
 							{
 								closestDistance = sqDistance;

@@ -2133,7 +2133,7 @@ namespace GallaLia
         public bool HasKey(int keyIndex)
         {
             return gameState.HasLevelKey(_currentScene, keyIndex) ||
-                   (gameState.UniversalKeys & (int)(1 << keyIndex)) != 0;
+                   (gameState.UniversalKeys & (1 << keyIndex)) != 0;
         }
 
         public void AddLevelKey(int keyIndex)
@@ -2152,7 +2152,7 @@ namespace GallaLia
         {
             if (keyIndex > 0 && keyIndex < 16)
             {
-                gameState.UniversalKeys |= (int)(1 << keyIndex);
+                gameState.UniversalKeys |= 1 << keyIndex;
                 _hud.KeysChanged();
                 _hud.BlinkKey(keyIndex);
             }

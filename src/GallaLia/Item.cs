@@ -342,7 +342,7 @@ namespace GallaLia
             // Add a rigidbody so we can apply simple physics.
             var rbody = gameObject.AddComponent<Rigidbody2D>();
             rbody.angularDrag = 0;
-            rbody.constraints = (RigidbodyConstraints2D)(RigidbodyConstraints2D.FreezeRotation);
+            rbody.constraints = RigidbodyConstraints2D.FreezeRotation;
 
             // Apply the force.
             rbody.AddForce(initialImpulse, ForceMode2D.Impulse);
@@ -364,7 +364,7 @@ namespace GallaLia
 
             // Cleanup our physics setup, and restore it for pickup
             gameObject.layer = Layers.DEFAULT;
-            rbody.constraints = (RigidbodyConstraints2D)(RigidbodyConstraints2D.FreezeRotation | RigidbodyConstraints2D.FreezePositionX | RigidbodyConstraints2D.FreezePositionY);
+            rbody.constraints = RigidbodyConstraints2D.FreezeRotation | RigidbodyConstraints2D.FreezePositionX | RigidbodyConstraints2D.FreezePositionY;
             lootCollider.isTrigger = true;
 
             // finish the coroutine.

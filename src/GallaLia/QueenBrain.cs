@@ -966,7 +966,7 @@ namespace GallaLia {
                 Vector3 beamHitNormal = Vector3.zero;
                 Vector2 beamDirection = Quaternion.Euler(0, 0, angle) * Vector3.down;
                 if( Physics2D.RaycastNonAlloc(Brain._beamLine.transform.position, beamDirection, _rayResults, MAX_RANGE, Layers.ENEMY_TARGET_LAYER_MASK ) > 0 ) {
-                    var h = (RaycastHit2D)_rayResults[0];
+                    var h = _rayResults[0];
                     if(h.collider && !h.collider.isTrigger) {
                         _beamHitPoint = _rayResults[0].point;
                         _beamHitTarget = _rayResults[0].collider.gameObject;

@@ -23,7 +23,7 @@ namespace GallaLia
 				if (_instance == null)
 				{
 					GameObject go = Resources.Load("Save Game Manager Prefab") as GameObject;
-					go = GameObject.Instantiate(go) as GameObject;
+					go = GameObject.Instantiate(go);
 					DontDestroyOnLoad(go);
 
 					_instance = go.GetComponent<SaveGameManager>();

@@ -292,8 +292,6 @@ namespace GallaLia {
         {
             bool shouldRun = Mathf.Abs(_rbody.velocity.x) > 0.1f;
             _animator.SetBool("Walk", shouldRun);
-            
-            float moveMag = Mathf.Abs(_rbody.velocity.x);
         }
 
         private void OnDeath(Enemy deadEntity)
@@ -780,7 +778,6 @@ namespace GallaLia {
                 {
                     if (Brain.IsInRocketRange)
                     {
-                        bool isInMeleeRange = Brain.IsInMeleeRange;
                         if (Brain.IsInMainGunRange)
                         {
                             if (Brain._previousBehavior != BehaviorState.FireMainGun)
@@ -880,7 +877,6 @@ namespace GallaLia {
             {
 
                 bool isInMainGunRange = Brain.IsInMainGunRange;
-                bool isInMeleeRange = Brain.IsInMeleeRange;
 
                 ApproachTimeLimiter -= deltaTime;
                 if (ApproachTimeLimiter <= 0.0f)

@@ -133,7 +133,6 @@ namespace GallaLia
         {
             Vector2 gunPos = _gun.Barrel.transform.position;
             _laser.SetPosition(0, gunPos);
-            Vector2 playerGunPos = GameplayManager.instance.Player.GunPivotAnchor;
 
             if (_gun.CanFireFromPivot(GameplayManager.instance.Player.GunPivotAnchor) == false)
             {

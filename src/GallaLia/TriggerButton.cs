@@ -108,7 +108,6 @@ namespace GallaLia
 			{
 				_animator.SetTrigger ("Hide");
 
-				Interactable intrct = GetComponent<Interactable>();
 				DeactivateForActor (actor);
 			}
 

@@ -47,8 +47,7 @@ namespace UnityEngine
         // Min inclusive, max inclusive.
         public static float Range(float minInclusive, float maxInclusive)
         {
-            float t = value;
-            return minInclusive + (maxInclusive - minInclusive) * t;
+            return minInclusive + (maxInclusive - minInclusive) * value;
         }
 
         // Min inclusive, max exclusive; returns min when the two are equal, and when max < min

@@ -286,7 +286,6 @@ namespace GallaLia
 				{
 					unloadOperation.allowSceneActivation = true;
 					yield return unloadOperation;
-					unloadOperation.allowSceneActivation = true;
 				}
 				else
 				{

@@ -29,10 +29,7 @@ namespace GallaLia {
 
         private void OnEnable()
         {
-            if (_started && !string.IsNullOrEmpty(_trigger) && !string.IsNullOrEmpty(_timeline) && !string.IsNullOrEmpty(_timelineBundle))
-            {
-                TriggerSystem.instance.RegisterTriggerHandler(_trigger, OnTrigger);
-            }
+            if (_started) Start();
         }
 
         private void OnDisable()

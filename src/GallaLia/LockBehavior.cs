@@ -88,16 +88,7 @@ public class LockBehavior : MonoBehaviour, ISavedComponent {
 	}
 
 	private void OnEnable () {
-		if (!_started) { return; }
-		if (_toggleTrigger.Length > 0) {
-			TriggerSystem.instance.RegisterTriggerHandler(_toggleTrigger, OnTriggerLockToggle);
-		}
-		if (_lockTrigger.Length > 0) {
-			TriggerSystem.instance.RegisterTriggerHandler(_lockTrigger, OnTriggerLock);
-		}
-		if (_unlockTrigger.Length > 0) {
-			TriggerSystem.instance.RegisterTriggerHandler(_unlockTrigger, OnTriggerUnlock);
-		}
+		if (_started) { Start(); }
 	}
 
 	public void SetKeyIndex (int index) {

@@ -22,10 +22,7 @@ namespace GallaLia
 
         private void OnEnable()
         {
-            if( _started && !string.IsNullOrEmpty( _triggerName ) )
-            {
-                TriggerSystem.instance.RegisterTriggerHandler( _triggerName, OnTrigger );
-            }
+            if( _started ) { Start(); }
         }
 
 		private void OnDisable()

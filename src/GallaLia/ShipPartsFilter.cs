@@ -29,10 +29,7 @@ namespace GallaLia
 
         private void OnEnable()
         {
-            if( _started && !string.IsNullOrEmpty( _inputTrigger ) )
-            {
-                TriggerSystem.instance.RegisterTriggerHandler( _inputTrigger, OnTrigger );
-            }
+            if( _started ) { Start(); }
         }
 
         private void OnDisable()

@@ -78,12 +78,8 @@ namespace GallaLia
 		}
 
 		private void OnEnable() {
-			if (!_started)
-				return;
-			if (_incrementTrigger.Length > 0)
-				TriggerSystem.instance.RegisterTriggerHandler(_incrementTrigger, OnIncrementTrigger);
-			if (_decrementTrigger.Length > 0)
-				TriggerSystem.instance.RegisterTriggerHandler(_decrementTrigger, OnDecrementTrigger);
+			if (_started)
+				Start();
 		}
 
 		private void OnDisable() {

@@ -91,10 +91,13 @@ namespace GallaLia.Data
             }
 
             var result = defaultValue;
-            // TryGetValue sets result to null on a miss, so the default has to be assigned again.
-            if (!_settings.TryGetValue(key, out result))
+            lock (_settings)
             {
-                result = defaultValue;
+                // TryGetValue sets result to null on a miss, so the default has to be assigned again.
+                if (!_settings.TryGetValue(key, out result))
+                {
+                    result = defaultValue;
+                }
             }
             return result;
         }
@@ -107,12 +110,15 @@ namespace GallaLia.Data
             }
 
             var result = defaultValue;
-            if (_settings.TryGetValue(key, out var s))
+            lock (_settings)
             {
-                // On parse failure TryParse writes 0 into result, so a stored non-numeric value
-                // returns 0, not defaultValue; the bool and float overloads behave the same way
-                // with false and 0.
-                Int32.TryParse(s, out result);
+                if (_settings.TryGetValue(key, out var s))
+                {
+                    // On parse failure TryParse writes 0 into result, so a stored non-numeric value
+                    // returns 0, not defaultValue; the bool and float overloads behave the same way
+                    // with false and 0.
+                    Int32.TryParse(s, out result);
+                }
             }
 
             return result;
@@ -126,9 +132,12 @@ namespace GallaLia.Data
             }
 
             var result = defaultValue;
-            if (_settings.TryGetValue(key, out var s))
+            lock (_settings)
             {
-                Boolean.TryParse(s, out result);
+                if (_settings.TryGetValue(key, out var s))
+                {
+                    Boolean.TryParse(s, out result);
+                }
             }
 
             return result;
@@ -142,9 +151,12 @@ namespace GallaLia.Data
             }
 
             float result = defaultValue;
-            if (_settings.TryGetValue(key, out var s))
+            lock (_settings)
             {
-                Single.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
+                if (_settings.TryGetValue(key, out var s))
+                {
+                    Single.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
+                }
             }
 
             return result;
@@ -159,7 +171,10 @@ namespace GallaLia.Data
 
             // Invariant formatting matches the float Get, which parses with invariant culture; a
             // float argument binds to this overload rather than to Set<T>.
-            _settings[key] = value.ToString(CultureInfo.InvariantCulture);
+            lock (_settings)
+            {
+                _settings[key] = value.ToString(CultureInfo.InvariantCulture);
+            }
         }
         
         public void Set<T>(string key, T value)
@@ -169,7 +184,10 @@ namespace GallaLia.Data
                 Debug.LogErrorFormat("Settings are not ready yet - wait for initialization (async) to complete.");
             }
 
-            _settings[key] = value.ToString();
+            lock (_settings)
+            {
+                _settings[key] = value.ToString();
+            }
         }
 
         /// <summary>
@@ -190,10 +208,13 @@ namespace GallaLia.Data
                     var loaded = JsonUtility.FromJson<SavedValues>(Encoding.UTF8.GetString(_loadPromise.Data));
                     // Clearing happens only after parsing succeeds, and it drops any values Set
                     // before loading completed.
-                    _settings.Clear();
-                    for (var i = 0; i < loaded.Values.Count; i++)
+                    lock (_settings)
                     {
-                        _settings[loaded.Values[i].K] = loaded.Values[i].V;
+                        _settings.Clear();
+                        for (var i = 0; i < loaded.Values.Count; i++)
+                        {
+                            _settings[loaded.Values[i].K] = loaded.Values[i].V;
+                        }
                     }
                 }
                 catch (Exception)
@@ -252,9 +273,12 @@ namespace GallaLia.Data
             // write; Save returns before the file is written.
             var saved = new SavedValues();
 
-            foreach (var k in _settings.Keys)
+            lock (_settings)
             {
-                saved.Values.Add(new SettingsValue() { K = k, V = _settings[k]});
+                foreach (var k in _settings.Keys)
+                {
+                    saved.Values.Add(new SettingsValue() { K = k, V = _settings[k]});
+                }
             }
             
             Debug.LogFormat("Saving settings to {0}", _settingsPath);

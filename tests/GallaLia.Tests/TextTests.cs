@@ -76,8 +76,10 @@ namespace GallaLia.Tests
                 _sound = view.AddComponent<SoundOptions>();
                 Slider Row(string name, string handler)
                 {
-                    var slider = new GameObject(name, typeof(RectTransform)).AddComponent<Slider>();
-                    slider.transform.SetParent(view.transform);
+                    var row = new GameObject(name, typeof(RectTransform));
+                    row.transform.SetParent(view.transform);
+                    var slider = new GameObject("Slider", typeof(RectTransform)).AddComponent<Slider>();
+                    slider.transform.SetParent(row.transform);
                     Call(slider.onValueChanged, _sound, handler);
                     return slider;
                 }
@@ -86,8 +88,9 @@ namespace GallaLia.Tests
                 var ok = new GameObject("OK", typeof(RectTransform)).AddComponent<Button>();
                 ok.transform.SetParent(view.transform);
                 Call(ok.onClick, _sound, "OnOk");
-                _sound.Set("musicVolumeSlider", _music.gameObject).Set("sfxVolumeSlider", _sfx.gameObject)
-                    .Set("controls", new[] { _music.gameObject, _sfx.gameObject, ok.gameObject })
+                GameObject music = _music.transform.parent.gameObject, sfx = _sfx.transform.parent.gameObject;
+                _sound.Set("musicVolumeSlider", music).Set("sfxVolumeSlider", sfx)
+                    .Set("controls", new[] { music, sfx, ok.gameObject })
                     .Set("buttonsArea", new GameObject("Buttons")).Set("gamepadCloseButton", new GameObject("Close"));
                 MenuKeys(view, _sound);
             });
@@ -130,6 +133,11 @@ namespace GallaLia.Tests
             AssertVolumes(0.7f, 0.25f);
 
             StartWithSoundOptions();
+            AssertVolumes(0.7f, 0.25f);
+            Press("Return");
+            Press("Left Arrow");
+            AssertVolumes(0.65f, 0.25f);
+            Press("ESC");
             AssertVolumes(0.7f, 0.25f);
         }
 

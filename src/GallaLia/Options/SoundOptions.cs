@@ -428,7 +428,7 @@ namespace GallaLia.Options
                 AudioManager.PlaySFX(selectedSoundEvent, 1.0f);
                 UpdateSelection();
                 _selectDelay = SELECTION_CHANGE_DELAY;
-                if (_activeSlider.gameObject == musicVolumeSlider)
+                if (_activeSlider == _musicVolumeSlider)
                 {
                     AudioManager.RevertMusicVolumeChange();
                     _musicVolumeSlider.value = AudioManager.GetMusicVolume();

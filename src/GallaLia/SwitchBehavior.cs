@@ -152,7 +152,6 @@ namespace GallaLia {
                 ActivateForActor(GameplayManager.instance.Player.gameObject);
             } else if (!_powered.HasPower && _isInteracting) {
                 bool wasWantingInteraction = _wantsInteraction;
-                _isInteracting = false;
                 DeactivateForActor(GameplayManager.instance.Player.gameObject);
                 _wantsInteraction = wasWantingInteraction;
             }

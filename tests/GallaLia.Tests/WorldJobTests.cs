@@ -60,6 +60,28 @@ namespace GallaLia.Tests
         }
 
         [Fact]
+        public void ALeverLosingPowerWhileTheHeroStandsDropsItsPromptUntilPoweredAgain()
+        {
+            GameObject lever = null;
+            Play(o =>
+            {
+                lever = Lever(o);
+                lever.AddComponent<Powered>().Set("_enableTrigger", "Power").Set("_disableTrigger", "Cut");
+            }, "Door Open");
+
+            Enter(lever);
+            var prompt = Level.GetField<GameObject>(Level.UI, "_interactOptionInstance");
+            TriggerSystem.instance.Trigger(null, null, "Cut");
+            Assert.False(prompt.activeSelf);
+            Assert.Null(Level.Player.Interactable);
+            Assert.False(lever.GetComponent<Animator>().GetBool("Activated"));
+
+            TriggerSystem.instance.Trigger(null, null, "Power");
+            MenuTests.Tap("E");
+            Assert.Equal(new[] { "Door Open on" }, _fired);
+        }
+
+        [Fact]
         public void LeavingOneOfTwoInteractablesLeavesThePromptOnTheOther()
         {
             GameObject a = null, b = null;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Tilemaps;
+using UnityEngine.UI;
 
 namespace GallaLia
 {
@@ -146,6 +147,9 @@ namespace GallaLia
         {
             foreach(var layer in _landscapeLayer.GetComponentsInChildren<MiniMapLayer>(true))
             {
+                var sprite = layer.GetComponent<Image>().sprite;
+                Destroy(sprite.texture);
+                Destroy(sprite);
                 Destroy(layer.gameObject);
             }
         }

@@ -242,6 +242,8 @@ namespace GallaLia.Tests
             Load();
             Assert.Equal(2, LayerImages().Length);
             Assert.Equal(play, Pixels(LayerImages()[0]));
+            var sprite = LayerImages()[0].GetComponent<Image>().sprite;
+            var texture = sprite.texture;
 
             var shuttle = GetField<RectTransform>(Level.UI.MiniMap, "_shuttle");
             Level.Player.transform.position = new Vector3(6f, 1f, 0f);
@@ -273,6 +275,7 @@ namespace GallaLia.Tests
             GallaLia.SceneManager.instance.LoadAndStartGameLevel("Second");
             Assert.True(EngineHost.StepUntil(() => Gameplay == null));
             Assert.Empty(LayerImages());
+            Assert.True(sprite == null && texture == null);
             Assert.True(EngineHost.StepUntil(Running, 1200));
             Assert.Equal(new[] { "##" }, Pixels(Assert.Single(LayerImages())));
         }

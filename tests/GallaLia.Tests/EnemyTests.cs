@@ -521,12 +521,7 @@ namespace GallaLia.Tests
                     .Set("_enableTrigger", new Scripting.GridLayerToggle.TriggerSpec { TriggerName = "Layer On", TriggerParameter = "A" });
             });
             var blocks = Foes.Live<RetractableBlock>().OrderBy(b => b.BlockIndex).ToArray();
-            Action clips = () =>
-            {
-                foreach (var block in blocks)
-                    if (block.GetComponent<Animator>().GetBool("Extended") != block.Extended)
-                        AnimationEvent(block, block.Extended ? "AnimRetractComplete" : "AnimExtendComplete");
-            };
+            Action clips = () => EndClips(blocks);
 
             Foes.Fire("Bridge On");
             Foes.Run(1f, clips);
@@ -561,6 +556,14 @@ namespace GallaLia.Tests
             Assert.True(additive.activeSelf);
         }
 
+        /// <summary>Ends the extend or retract clip of each block whose animator differs from its state.</summary>
+        static void EndClips(RetractableBlock[] blocks)
+        {
+            foreach (var block in blocks)
+                if (block.GetComponent<Animator>().GetBool("Extended") != block.Extended)
+                    AnimationEvent(block, block.Extended ? "AnimRetractComplete" : "AnimExtendComplete");
+        }
+
         [Fact]
         public void ABridgeSwitchedOffMidExtensionAndOnAgainFinishesExtendingAndStillRetracts()
         {
@@ -572,12 +575,7 @@ namespace GallaLia.Tests
                 bridge.GetComponent<Powered>().Set("_hasPower", false).Set("_enableTrigger", "Bridge On").Set("_disableTrigger", "Bridge Off");
             });
             var blocks = Foes.Live<RetractableBlock>();
-            Action clips = () =>
-            {
-                foreach (var block in blocks)
-                    if (block.GetComponent<Animator>().GetBool("Extended") != block.Extended)
-                        AnimationEvent(block, block.Extended ? "AnimRetractComplete" : "AnimExtendComplete");
-            };
+            Action clips = () => EndClips(blocks);
 
             Foes.Fire("Bridge On");
             Foes.Run(0.3f, clips);
